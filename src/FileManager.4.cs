@@ -1,0 +1,688 @@
+using HazelSMTP;
+using System;
+using System.Data;
+using System.Linq;
+using System.Net.Mail;
+using System.Net.NetworkInformation;
+using System.ServiceProcess;
+using HazelWebAccessService.Properties;
+using System.Windows.Forms;
+using System.Data.SqlClient;
+using RdlViewer;
+using Priberex.DataServer;
+
+namespace HazelWebAccessService
+{
+    public partial class FileManager : ServiceBase
+    {
+        #region sync Hazel Async Down
+        /// <summary>
+        /// Pulls invoices that the cloud has flagged with SyncDirection 'Down' for this client into
+        /// the local Invoice table, then clears the flag in the cloud. It returns quietly when no
+        /// client ID is configured, because every query below is scoped by that ID.
+        /// </summary>
+        private void SyncHazelAsyncDown()
+        {
+
+            string ConnectionStringCloud = "Data Source=clouddb.example;Initial Catalog=priberex;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+
+            string CId = "";
+            string local_ConnectionString = "";
+
+            try
+            {
+
+                local_ConnectionString = Settings.Default.LocalHazelDBConnection;
+
+                CId = GetClientID(local_ConnectionString);
+                // A null or empty client ID would match either no rows or rows from other clients,
+                // so the sync stops here rather than run unscoped.
+                if (CId == null)
+                {
+                    return;
+                }
+                if (CId == "")
+                {
+                    return;
+                }
+
+                DataServer ds = new DataServer();
+
+                // Backfills the client ID on local rows that lack one, both NULL and empty string,
+                // so that they match the ClientID filters used by this and later syncs. Each
+                // subquery must return a single row; if Options held more than one non-empty
+                // ClientID, the statement would fail.
+                string UpdateStatement = @"UPDATE INVOICE SET ClientID = (SELECT ClientID FROM Options WHERE ClientID <> '') WHERE ClientID IS NULL;
+                                    UPDATE INVOICE SET ClientID = (SELECT ClientID FROM Options WHERE ClientID <> '') WHERE ClientID = '';
+                                    UPDATE sidetails SET ClientID = (SELECT ClientID FROM Options WHERE ClientID <> '') WHERE ClientID IS NULL;
+                                    UPDATE sidetails SET ClientID = (SELECT ClientID FROM Options WHERE ClientID <> '') WHERE ClientID = ''";
+
+                ExcecuteSQLQuery(UpdateStatement, false, "Chess", local_ConnectionString);
+
+
+                // The flagged rows are read from the cloud, not from the local database. Ordering
+                // by InvoiceNo makes the downloads run in invoice number order.
+                string query = "SELECT * FROM invoice with(nolock) WHERE (ClientID = '" + EscapeSqlText(CId) + "' and SyncDirection = 'Down') ORDER BY InvoiceNo";
+
+                DataTable dt = ds.FillDataTable(query, ConnectionStringCloud);
+
+                if (dt.Rows.Count > 0)
+                {
+
+                    WriteLog(" SyncHazelAsyncDown Found Records To Download : " + dt.Rows.Count.ToString());
+                   
+                    // Download invoice data and update the local database
+
+                    foreach (DataRow ExistingSale in dt.Rows)
+                    {
+
+                        // Only invoices that already exist locally are updated. A cloud invoice
+                        // with no local row matches nothing here, so it is skipped and its cloud
+                        // flag stays 'Down'.
+                        string stt = "Select * from [Invoice] where InvoiceNo = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'";
+
+                        DataTable Invoices = ds.FillDataTable(stt, local_ConnectionString);
+
+                        foreach (DataRow Invoice in Invoices.Rows)
+                        {
+
+                            string updateSD = @"Update invoice set Amount = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "', Discount = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'," +
+                            "\tPayments = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'," +
+                            "\tBalance\t= '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "',InvoiceDate = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'," +
+                            "\tCustomerID = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "',\tCustomerName = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'," +
+                            "\tCustomerAddress = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'" +
+                            "\t,Paid = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "',\tUserName = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'," +
+                            "\tDelivered = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "',\tPaymentMode = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'," +
+                            "\tWholeSale = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "',\tIsComplete = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'," +
+                            "\tPaymentReference = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "' ,Comments = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "' " +
+                               "where InvoiceNo = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'";
+
+                            ExcecuteSQLQuery(updateSD, false, "Chess", local_ConnectionString);
+
+                            // The cloud flag is cleared inside the per-local-row loop. If the
+                            // local InvoiceNo matches several rows, the flag is reset once for
+                            // each of them. Clearing it means the next run no longer downloads
+                            // this invoice.
+                            ExcecuteSQLQuery("Update Invoice Set SyncDirection  = 'None' where InvoiceNo = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'  and ClientID  = '" + EscapeSqlText(CId) + "'", false, "Hazel", ConnectionStringCloud);
+                        }
+
+                    }
+
+                }
+
+            }
+            catch (Exception ex)
+            {
+                // Connection failures and pre-login handshake failures are not logged. The service
+                // runs repeatedly, so an offline cloud would otherwise fill the log on every pass.
+                // All other errors end this pass after they are logged.
+                if (ex.Message.Contains("A network-related or instance-specific error occurred while estab") == false && ex.Message.Contains("but then an error occurred during the pre-login handshake") == false)
+                {
+                    WriteLog(" SyncHazelAsyncDown An error occured while running the sync to cloud :  " + ex.Message);
+                }
+
+            }
+
+        }
+        #endregion
+
+        #region sync Hazel Voids To Mysql cloud database
+        /// <summary>
+        /// Pushes local void records flagged 'UP' to the cloud. For each invoice number, the cloud
+        /// rows are deleted first and then the local rows are inserted. After a row's insert
+        /// succeeds, its local flag is set to 'None'.
+        /// </summary>
+        private void SyncHazelVoids()
+        {
+           
+            string ConnectionStringCloud = "Data Source=clouddb.example;Initial Catalog=priberex;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+
+            string CId = "";
+            string local_ConnectionString = "";
+
+            try
+            {
+                local_ConnectionString = Settings.Default.LocalHazelDBConnection;
+
+                CId =  GetClientID(local_ConnectionString);
+                if (CId == null)
+                {
+                  
+                    return;
+                }
+                if (CId == "")
+                {
+                   
+                    return;
+                }
+
+
+                DataServer ds = new DataServer();
+
+                // Same ClientID backfill as the invoice sync, applied to SIVoidDetails so that the
+                // 'UP' query below can find rows that were saved without a client ID.
+                string UpdateStatement = @"UPDATE SIVoidDetails SET ClientID = (SELECT ClientID FROM Options WHERE ClientID <> '') WHERE ClientID IS NULL;
+                                    UPDATE SIVoidDetails SET ClientID = (SELECT ClientID FROM Options WHERE ClientID <> '') WHERE ClientID = '';";
+
+                ExcecuteSQLQuery(UpdateStatement, false, "Chess", local_ConnectionString);
+
+
+                // Ordering by InvoiceNo groups the void lines of each invoice together for the
+                // delete and insert passes.
+                string query = "SELECT * FROM SIVoidDetails with(nolock) WHERE ClientID = '" + EscapeSqlText(CId) + "' and SyncDirection  = 'UP' ORDER BY InvoiceNo";
+
+
+                DataTable dt = ds.FillDataTable(query, local_ConnectionString);
+
+                if (dt.Rows.Count > 0)
+                {
+                    // All the deletes are concatenated into one batch and sent in a single round
+                    // trip. An invoice with several void lines produces the same delete several
+                    // times, which does no harm.
+                    string Step1 = "";
+
+                    // clean up the data to be inserted 
+                    foreach (DataRow dataRow in dt.Rows)
+                    {
+                        // Deleting by InvoiceNo and ClientID removes every cloud void line for
+                        // that invoice. The insert loop then recreates them all from the local
+                        // rows, so the cloud copy ends up matching the local set instead of
+                        // gaining duplicates.
+                        Step1 = Step1 +
+                             "delete from [SIVoidDetails] where [InvoiceNo] = '" + EscapeSqlText(dataRow["InvoiceNo"].ToString()) +
+                                  "' and ClientID = '" + EscapeSqlText(CId) + "' ;";
+
+                    }
+
+                    ExcecuteSQLQuery(Step1, false, "Hazel", ConnectionStringCloud);
+
+
+                    // insert the new data into the cloud
+                    foreach (DataRow dataRow in dt.Rows)
+                    {
+                        Step1 =
+                            @"INSERT INTO [dbo].[SIVoidDetails]([InvoiceNo],[ProductId],[TransactionTime],[SellingPrice],[VoidReason],[VoidedBy],[Specification],[ClientID],[ApprovedBy],[ShiftDate],[ComputerName]) VALUES (@InvoiceNo,@ProductId,@TransactionTime,@SellingPrice,@VoidReason,@VoidedBy,@Specification,@ClientID,@ApprovedBy,@ShiftDate,@ComputerName)";
+
+                        SqlCommand command = new SqlCommand(Step1);
+
+                        command.Parameters.AddWithValue("@InvoiceNo", dataRow["InvoiceNo"].ToString());
+                        command.Parameters.AddWithValue("@ProductId", dataRow["ProductId"].ToString());
+                        // The time is parsed and re-emitted as yyyy/MM/dd HH:mm:ss, so the cloud
+                        // gets a fixed layout whatever culture produced the local string. For
+                        // example, 5 March 2024 at 14:07:09 becomes 2024/03/05 14:07:09. An
+                        // unparseable value throws here, and the inner catch skips the row.
+                        DateTime dtOrderDate = DateTime.Parse(dataRow["TransactionTime"].ToString());
+                        command.Parameters.AddWithValue("@TransactionTime", dtOrderDate.ToString("yyyy/MM/dd HH:mm:ss"));
+                        command.Parameters.AddWithValue("@SellingPrice", dataRow["SellingPrice"].ToString());
+                        command.Parameters.AddWithValue("@VoidReason", dataRow["VoidReason"].ToString());
+                        command.Parameters.AddWithValue("@VoidedBy", dataRow["VoidedBy"].ToString());
+                        command.Parameters.AddWithValue("@Specification", dataRow["Specification"].ToString());
+                        command.Parameters.AddWithValue("@ClientID", dataRow["ClientID"].ToString());
+                        command.Parameters.AddWithValue("@ApprovedBy", dataRow["ApprovedBy"].ToString());
+                        command.Parameters.AddWithValue("@ShiftDate", dataRow["ShiftDate"].ToString());
+                        command.Parameters.AddWithValue("@ComputerName", dataRow["ComputerName"].ToString());
+
+                        command.CommandType = CommandType.Text;
+
+                        try
+                        {
+                            // The parameters are inlined as literal SQL text so that the statement
+                            // can go through ExcecuteSQLQuery, which takes a string and returns a
+                            // status message.
+                            var firstQueryStringReplacement = ConvertCommandParamatersToLiteralValues(command).Replace("'Sig,", "',");
+                             string result = ExcecuteSQLQuery(firstQueryStringReplacement, false, "Hazel", ConnectionStringCloud);
+                            
+                            // Transient failures are detected by matching text in the returned
+                            // message: timeout, pool exhaustion, or handshake failure. The insert
+                            // is repeated until the message no longer matches one of these.
+                            while (result.Contains("timeout") == true || result.Contains("This may have occured because all pooled connections were in use and max pool size was reached") == true || result.Contains("but then an error occurred during the pre-login handshake") == true)
+                            {
+
+                                WriteLog(" Retrying...\n" + result);
+                                result = ExcecuteSQLQuery(firstQueryStringReplacement, false, "Hazel", ConnectionStringCloud);
+                            }
+
+                            // Any result other than "Success" leaves the local flag at 'UP', so
+                            // the row is retried on the next run. Its cloud rows were already
+                            // deleted in the pass above.
+                            if (result != "Success")
+                            {
+                                WriteLog(" SyncHazelVoids The sql error that caused the exception is \n" + firstQueryStringReplacement);
+                                continue;
+                            }
+
+
+                            // The flag is reset for every void line with this InvoiceNo, with no
+                            // ClientID filter. This is done each time one line's insert succeeds.
+                            string theQuery = "Update SIVoidDetails set SyncDirection  = 'None' where [InvoiceNo] = '" + EscapeSqlText(dataRow["InvoiceNo"].ToString()) +"'";
+                            string result2 = ExcecuteSQLQuery(theQuery, false, "Chess", local_ConnectionString);
+
+                        }
+
+                        catch (Exception ex)
+                        {
+                            // An error on one row is logged and the loop moves on to the next row.
+                            // Known connectivity errors are dropped from the log for the same
+                            // reason as in the outer catch.
+                            if (ex.Message.Contains("A network-related or instance-specific error occurred while estab") == false && ex.Message.Contains("but then an error occurred during the pre-login handshake") == false)
+                            {
+                                WriteLog(" SyncHazelVoids An exception occurred while synching the data :\n" + ex.Message);
+                            }
+
+                        }
+
+                    }
+                }
+
+            }
+            catch (Exception ex)
+            {
+                if (ex.Message.Contains("A network-related or instance-specific error occurred while estab") == false && ex.Message.Contains("but then an error occurred during the pre-login handshake") == false)
+                {
+                    WriteLog(" SyncHazelVoids An error occured while running the sync to cloud :  " + ex.Message);
+                }
+            }
+
+        }
+        #endregion
+
+        #region Sync Hazel Users to cloud
+        /// <summary>
+        /// Pushes local user accounts flagged 'UP' from exk to the cloud Exk table. Each account is
+        /// deleted and then reinserted with SyncDirection 'None'. It returns "" when no client ID
+        /// is set and "done" otherwise, even if rows failed.
+        /// </summary>
+        private string SyncHazelUsers()
+        {
+         
+            string ConnectionStringCloud = "Data Source=clouddb.example;Initial Catalog=priberex;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+
+            string CId = "";
+            string local_ConnectionString = "";
+
+            try
+            {
+                local_ConnectionString = Settings.Default.LocalHazelDBConnection;
+
+
+                CId =  GetClientID(local_ConnectionString);
+                if (CId == null)
+                {
+                    return "";
+                }
+                if (CId == "")
+                {
+                    return "";
+                }
+
+
+                DataServer ds = new DataServer();
+
+                // ClientID backfill for exk, so that accounts saved without a client ID are picked
+                // up by the 'UP' query.
+                string UpdateStatement = @"UPDATE exk SET ClientID = (SELECT ClientID FROM Options WHERE ClientID <> '') WHERE ClientID IS NULL;
+                                    UPDATE exk SET ClientID = (SELECT ClientID FROM Options WHERE ClientID <> '') WHERE ClientID = '';";
+
+                ExcecuteSQLQuery(UpdateStatement, false, "Chess", local_ConnectionString);
+
+                string query = "SELECT * FROM exk with(nolock) WHERE ClientID = '" + EscapeSqlText(CId) + "' and SyncDirection  = 'UP'";
+
+                DataTable dt = ds.FillDataTable(query, local_ConnectionString);
+
+                int SyncedCount = dt.Rows.Count;
+
+
+                if (SyncedCount > 0)
+                {
+                    WriteLog(" SyncHazelUsers Count " + SyncedCount.ToString() );
+                }
+
+                if (dt.Rows.Count > 0)
+                {
+
+                    // clean up the data to be inserted 
+                    foreach (DataRow ExistingSale in dt.Rows)
+                    {
+                        // [User Name] together with ClientID identifies an account in the cloud.
+                        // Deleting first makes the insert below replace the account instead of
+                        // duplicating it.
+                        string Step1 =
+                             "delete from [exk] where [User Name] = '" + EscapeSqlText(ExistingSale["User Name"].ToString()) +
+                                  "' and ClientID = '" + EscapeSqlText(CId) + "' ";
+
+                        ExcecuteSQLQuery(Step1, false, "Hazel", ConnectionStringCloud);
+
+                    }
+
+
+                    // insert the new data into the cloud
+                    foreach (DataRow ExistingSale in dt.Rows)
+                    {
+
+                        // SyncDirection is written as 'None', so the cloud copy is never itself
+                        // flagged for another transfer.
+                        var command = new SqlCommand(@"INSERT INTO [dbo].[Exk]([User Name],[Password],[User Level],[IDNumber],[Address],[Email],[MobileNo],[DateTime],[DateCreated],[TimeIn],[UpdatedBy],[LoggedIn],[Add],[Delete],[Edit],[Inventory],[Reports],[Locked],[Logs],[Users],[CanChangePwd],[MustChangePwd],[Accounts],[Void],[Backup],[Restore],[Customers],[POS],[SystemAdmin],[Orders],[CreatedBy],[WebAccess],[FullNames],[RolNotify],[BackGroundColour],[MouseOverColour],[Font],[FontColour],[FieldColour],[FocusColour],[TextColour],[StartUp],[FontSize],[FontItalic],[MouseOver],[FontName],[AccessCode],[CanCloseBill],[CategoriesAssigned],[MSRCOde],[Discount],[ClientID],[Rooms],SyncDirection)     VALUES(@UserName ,@Password ,@UserLevel,@IDNumber,@Address ,@Email,@MobileNo,@DateTime ,@DateCreated ,@TimeIn,@UpdatedBy,@LoggedIn ,@Add ,@Delete ,@Edit,@Inventory,@Reports,@Locked,@Logs,@Users,@CanChangePwd,@MustChangePwd,@Accounts,@Void,@Backup,@Restore,@Customers,@POS,@SystemAdmin,@Orders,@CreatedBy,@WebAccess ,@FullNames ,@RolNotify ,@BackGroundColour,@MouseOverColour,@Font ,@FontColour,@FieldColour,@FocusColour,@TextColour,@StartUp ,@FontSize,@FontItalic,@MouseOver,@FontName,@AccessCode ,@CanCloseBill ,@CategoriesAssigned ,@MSRCOde ,@Discount ,@ClientID ,@Rooms,@SyncDirection)");
+
+
+                        command.Parameters.AddWithValue("@UserName", ExistingSale["User Name"].ToString());
+                        command.Parameters.AddWithValue("@Password", ExistingSale["Password"].ToString());
+                        command.Parameters.AddWithValue("@UserLevel", ExistingSale["User Level"].ToString());
+                        command.Parameters.AddWithValue("@IDNumber", ExistingSale["IDNumber"].ToString());
+                        command.Parameters.AddWithValue("@Address", ExistingSale["Address"].ToString());
+                        // Both dates are normalised to yyyy/MM/dd HH:mm:ss, as in the void sync. A
+                        // value that cannot be parsed throws, and that account is skipped for this
+                        // run.
+                        DateTime dtOrderDate = DateTime.Parse(ExistingSale["DateTime"].ToString());
+                        command.Parameters.AddWithValue("@DateTime", dtOrderDate.ToString("yyyy/MM/dd HH:mm:ss"));
+                        DateTime dtstkDate = DateTime.Parse(ExistingSale["DateCreated"].ToString());
+                        command.Parameters.AddWithValue("@DateCreated", dtstkDate.ToString("yyyy/MM/dd HH:mm:ss"));
+                        command.Parameters.AddWithValue("@Email", ExistingSale["Email"].ToString());
+                        command.Parameters.AddWithValue("@MobileNo", ExistingSale["MobileNo"].ToString());
+                        command.Parameters.AddWithValue("@TimeIn", ExistingSale["TimeIn"].ToString());
+                        command.Parameters.AddWithValue("@UpdatedBy", ExistingSale["UpdatedBy"].ToString());
+                        command.Parameters.AddWithValue("@LoggedIn", ExistingSale["LoggedIn"].ToString());
+                        command.Parameters.AddWithValue("@Add", ExistingSale["Add"].ToString());
+                        command.Parameters.AddWithValue("@Delete", ExistingSale["Delete"].ToString());
+                        command.Parameters.AddWithValue("@Edit", ExistingSale["Edit"].ToString());
+                        command.Parameters.AddWithValue("@Inventory", ExistingSale["Inventory"].ToString());
+                        command.Parameters.AddWithValue("@Reports", ExistingSale["Reports"].ToString());
+                        command.Parameters.AddWithValue("@Locked", ExistingSale["Locked"].ToString());
+                        command.Parameters.AddWithValue("@Logs", ExistingSale["Logs"].ToString());
+                        command.Parameters.AddWithValue("@Users", ExistingSale["Users"].ToString());
+                        command.Parameters.AddWithValue("@CanChangePwd", ExistingSale["CanChangePwd"].ToString());
+                        command.Parameters.AddWithValue("@MustChangePwd", ExistingSale["MustChangePwd"].ToString());
+                        command.Parameters.AddWithValue("@Accounts", ExistingSale["Accounts"].ToString());
+                        command.Parameters.AddWithValue("@Void", ExistingSale["Void"].ToString());
+                        command.Parameters.AddWithValue("@Backup", ExistingSale["Backup"].ToString());
+                        command.Parameters.AddWithValue("@Restore", ExistingSale["Restore"].ToString());
+                        command.Parameters.AddWithValue("@Customers", ExistingSale["Customers"].ToString());
+                        command.Parameters.AddWithValue("@POS", ExistingSale["POS"].ToString());
+                        command.Parameters.AddWithValue("@SystemAdmin", ExistingSale["SystemAdmin"].ToString());
+                        command.Parameters.AddWithValue("@Orders", ExistingSale["Orders"].ToString());
+                        command.Parameters.AddWithValue("@CreatedBy", ExistingSale["CreatedBy"].ToString());
+                        command.Parameters.AddWithValue("@WebAccess", ExistingSale["WebAccess"].ToString());
+                        command.Parameters.AddWithValue("@FullNames", ExistingSale["FullNames"].ToString());
+                        command.Parameters.AddWithValue("@RolNotify", ExistingSale["RolNotify"].ToString());
+                        command.Parameters.AddWithValue("@BackGroundColour", ExistingSale["BackGroundColour"].ToString());
+                        command.Parameters.AddWithValue("@MouseOverColour", ExistingSale["MouseOverColour"].ToString());
+                        command.Parameters.AddWithValue("@Font", ExistingSale["Font"].ToString());
+                        command.Parameters.AddWithValue("@FontColour", ExistingSale["FontColour"].ToString());
+                        command.Parameters.AddWithValue("@FieldColour", ExistingSale["FieldColour"].ToString());
+                        command.Parameters.AddWithValue("@FocusColour", ExistingSale["FocusColour"].ToString());
+                        command.Parameters.AddWithValue("@TextColour", ExistingSale["TextColour"].ToString());
+                        command.Parameters.AddWithValue("@StartUp", ExistingSale["StartUp"].ToString());
+                        command.Parameters.AddWithValue("@FontSize", ExistingSale["FontSize"].ToString());
+                        command.Parameters.AddWithValue("@FontItalic", ExistingSale["FontItalic"].ToString());
+                        command.Parameters.AddWithValue("@MouseOver", ExistingSale["MouseOver"].ToString());
+                        command.Parameters.AddWithValue("@FontName", ExistingSale["FontName"].ToString());
+                        command.Parameters.AddWithValue("@AccessCode", ExistingSale["AccessCode"].ToString());
+                        command.Parameters.AddWithValue("@CanCloseBill", ExistingSale["CanCloseBill"].ToString());
+                        command.Parameters.AddWithValue("@CategoriesAssigned", ExistingSale["CategoriesAssigned"].ToString());
+                        command.Parameters.AddWithValue("@MSRCOde", ExistingSale["MSRCOde"].ToString());
+                        command.Parameters.AddWithValue("@Discount", ExistingSale["Discount"].ToString());
+                        command.Parameters.AddWithValue("@Rooms", ExistingSale["Rooms"].ToString());
+                        command.Parameters.AddWithValue("@SyncDirection", "None");
+                        command.Parameters.AddWithValue("@ClientID", ExistingSale["ClientID"].ToString());
+
+                        command.CommandType = CommandType.Text;
+
+                        try
+                        {
+                            // The inlined SQL text is built here, but the command below is run
+                            // with its own parameters.
+                            var firstQueryStringReplacement = ConvertCommandParamatersToLiteralValues(command).Replace("'Sig,", "',");
+
+                            // The insert runs on a new cloud connection for each account. If it
+                            // throws, control goes to the catch, so the local flag below stays
+                            // 'UP' and the account is retried on the next run.
+                            using (SqlConnection conn = new SqlConnection(ConnectionStringCloud))
+                            {
+                                conn.Open();
+                                command.Connection = conn;
+                                SqlDataReader myReader;
+                                myReader = command.ExecuteReader();
+                                myReader.Close();
+                            }
+
+                            // Reaching this line means ExecuteReader did not throw, so the insert
+                            // is treated as successful.
+                            string result = "Success";
+                            
+                            WriteLog(" SyncHazelUsers update done, result =" + result);
+                            while (result.Contains("timeout") == true || result.Contains("This may have occured because all pooled connections were in use and max pool size was reached") == true || result.Contains("but then an error occurred during the pre-login handshake") == true)
+                            {
+                                WriteLog(" SyncHazelUsers Retrying...\n" + result);
+
+                            }
+
+                            if (result != "Success")
+                            {
+                                WriteLog(" SyncHazelUsers The sql error that caused the exception is for user " + ExistingSale["User Name"].ToString());
+                                continue;
+                            }
+
+
+                            // The local flag is cleared by user name only, so the account is not
+                            // uploaded again until something flags it 'UP'.
+                            string result2 = ExcecuteSQLQuery("Update exk set SyncDirection  = 'None' where [User Name] = '" + EscapeSqlText(ExistingSale["User Name"].ToString()) + "'", false, "Chess", local_ConnectionString);
+                            WriteLog(" SyncHazelUsers Successfully synched User" + ExistingSale["User Name"].ToString());
+
+
+
+                        }
+
+                        catch (Exception ex)
+                        {
+                            if (ex.Message.Contains("A network-related or instance-specific error occurred while estab") == false  && ex.Message.Contains("but then an error occurred during the pre-login handshake") == false)
+                            {
+                                WriteLog(" An exception occurred while synching the data :\n" + ex.Message);
+                            }
+
+                        }
+
+                    }
+
+                }
+
+            }
+            catch (Exception ex)
+            {
+                if (ex.Message.Contains("A network-related or instance-specific error occurred while estab") == false && ex.Message.Contains("but then an error occurred during the pre-login handshake") == false)
+                {
+                    WriteLog(" An error occured while running printoption sync to cloud :  " + ex.Message);
+                }
+            }
+
+            return "done";
+        }
+
+        #endregion
+
+        #region Sync Hazel Customers to cloud
+        /// <summary>
+        /// Pushes local customers flagged 'UP' to the cloud. Each customer is deleted and then
+        /// reinserted under the same CustomerId. It returns "" when no client ID is set and "done"
+        /// otherwise.
+        /// </summary>
+        private string SyncHazelCustomers()
+        {
+            string ConnectionStringCloud = "Data Source=clouddb.example;Initial Catalog=priberex;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string CId = "";
+            string local_ConnectionString = "";
+
+            try
+            {
+
+                local_ConnectionString = Settings.Default.LocalHazelDBConnection;
+
+                CId = GetClientID(local_ConnectionString);
+                
+
+                if (CId == null)
+                {
+                    return "";
+                }
+                if (CId == "")
+                {
+                    return "";
+                }
+                DataServer ds = new DataServer();
+                // ClientID backfill for Customers, so that customers saved without a client ID are
+                // picked up by the 'UP' query.
+                string UpdateStatement = @"UPDATE Customers SET ClientID = (SELECT ClientID FROM Options WHERE ClientID <> '') WHERE ClientID IS NULL;
+                                    UPDATE Customers SET ClientID = (SELECT ClientID FROM Options WHERE ClientID <> '') WHERE ClientID = '';";
+
+                ExcecuteSQLQuery(UpdateStatement, false, "Chess", local_ConnectionString);
+
+                string query = "SELECT * FROM Customers with(nolock) WHERE ClientID = '" + EscapeSqlText(CId) + "' and SyncDirection  = 'UP'";
+
+                DataTable dt = ds.FillDataTable(query, local_ConnectionString);
+
+                int SyncedCount = dt.Rows.Count;
+
+
+                if (SyncedCount > 0)
+                {
+                    WriteLog(" SyncHazelCustomers Count " + SyncedCount.ToString() );
+                }
+
+                if (dt.Rows.Count > 0)
+                {
+
+                    // clean up the data to be inserted 
+                    foreach (DataRow ExistingSale in dt.Rows)
+                    {
+                        // The customer is removed from the cloud by CustomerId and ClientID before
+                        // it is reinserted, so each customer keeps a single cloud row.
+                        string Step1 =
+                             "delete from [Customers] where [CustomerId] = '" + EscapeSqlText(ExistingSale["CustomerId"].ToString()) +
+                                  "' and ClientID = '" + EscapeSqlText(CId) + "' ";
+
+                        ExcecuteSQLQuery(Step1, false, "Hazel", ConnectionStringCloud);
+
+                    }
+
+
+                    // insert the new data into the cloud
+                    foreach (DataRow ExistingSale in dt.Rows)
+                    {
+
+                        // IDENTITY_INSERT is switched on so the cloud row keeps the local
+                        // CustomerId instead of getting a new identity value. The setting lasts
+                        // only for this connection's session, which ends with the using block.
+                        SqlCommand command = new SqlCommand(@"SET IDENTITY_INSERT Customers ON;INSERT INTO [dbo].[Customers](CustomerId, [CustomerName],[CustomerAddress],[Balance],[Mobile],[Email],[DateBroughtFwd],[BalBroughtFwd],[Nationality],[IdentificationNumber],[Company],[Profession],[BillingInstructions],[ArrivalDate],[DepartureDate],[Destination],[Comments],[SalesPerson],[UserName],[DateOfEntry],[CreditLimit],[PostalCode],[Town],[BirthDay],[Anniversary],[AdvanceCredit],[FirstName],[ClientID],[SyncDirection],[BranchDetails],[UseWholeSalePrice])     VALUES(@CustomerId, @CustomerName,@CustomerAddress,@Balance,@Mobile,@Email,@DateBroughtFwd,@BalBroughtFwd,@Nationality,@IdentificationNumber,@Company,@Profession,@BillingInstructions,@ArrivalDate,@DepartureDate,@Destination,@Comments,@SalesPerson,@UserName,@DateOfEntry,@CreditLimit,@PostalCode,@Town,@BirthDay,@Anniversary,@AdvanceCredit,@FirstName,@ClientID,@SyncDirection,@BranchDetails,@UseWholeSalePrice)");
+
+
+                        command.Parameters.AddWithValue("@CustomerId", ExistingSale["CustomerId"].ToString());
+                        command.Parameters.AddWithValue("@CustomerName", ExistingSale["CustomerName"].ToString());
+                        command.Parameters.AddWithValue("@CustomerAddress", ExistingSale["CustomerAddress"].ToString());
+                        command.Parameters.AddWithValue("@Balance", ExistingSale["Balance"].ToString());
+                        command.Parameters.AddWithValue("@Mobile", ExistingSale["Mobile"].ToString());
+                        command.Parameters.AddWithValue("@PostalCode", ExistingSale["PostalCode"].ToString());
+                        command.Parameters.AddWithValue("@Email", ExistingSale["Email"].ToString());
+                        command.Parameters.AddWithValue("@DateBroughtFwd", ExistingSale["DateBroughtFwd"].ToString());
+                        command.Parameters.AddWithValue("@BalBroughtFwd", ExistingSale["BalBroughtFwd"].ToString());
+                        command.Parameters.AddWithValue("@Nationality", ExistingSale["Nationality"].ToString());
+                        command.Parameters.AddWithValue("@IdentificationNumber", ExistingSale["IdentificationNumber"].ToString());
+                        command.Parameters.AddWithValue("@Company", ExistingSale["Company"].ToString());
+                        command.Parameters.AddWithValue("@Profession", ExistingSale["Profession"].ToString());
+                        command.Parameters.AddWithValue("@BillingInstructions", ExistingSale["BillingInstructions"].ToString());
+                        command.Parameters.AddWithValue("@ArrivalDate", ExistingSale["ArrivalDate"].ToString());
+                        command.Parameters.AddWithValue("@DepartureDate", ExistingSale["DepartureDate"].ToString());
+                        command.Parameters.AddWithValue("@Destination", ExistingSale["Destination"].ToString());
+                        command.Parameters.AddWithValue("@Comments", ExistingSale["Comments"].ToString());
+                        command.Parameters.AddWithValue("@SalesPerson", ExistingSale["SalesPerson"].ToString());
+                        command.Parameters.AddWithValue("@UserName", ExistingSale["UserName"].ToString());
+                        command.Parameters.AddWithValue("@DateOfEntry", ExistingSale["DateOfEntry"].ToString());
+                        command.Parameters.AddWithValue("@CreditLimit", ExistingSale["CreditLimit"].ToString());
+                        command.Parameters.AddWithValue("@Town", ExistingSale["Town"].ToString());
+                        command.Parameters.AddWithValue("@BirthDay", ExistingSale["BirthDay"].ToString());
+                        command.Parameters.AddWithValue("@Anniversary", ExistingSale["Anniversary"].ToString());
+                        command.Parameters.AddWithValue("@AdvanceCredit", ExistingSale["AdvanceCredit"].ToString());
+                        command.Parameters.AddWithValue("@FirstName", ExistingSale["FirstName"].ToString());
+                        command.Parameters.AddWithValue("@ClientID", ExistingSale["ClientID"].ToString());
+                        command.Parameters.AddWithValue("@SyncDirection", "None");
+                        command.Parameters.AddWithValue("@BranchDetails", ExistingSale["BranchDetails"].ToString());
+                        command.Parameters.AddWithValue("@UseWholeSalePrice", ExistingSale["UseWholeSalePrice"].ToString());
+
+
+                        command.CommandType = CommandType.Text;
+
+                        try
+                        {
+                            var firstQueryStringReplacement = ConvertCommandParamatersToLiteralValues(command).Replace("'Sig,", "',");
+
+                            // A failure to open the connection or run the insert throws into the
+                            // catch below, which leaves the customer flagged 'UP'.
+                            using (SqlConnection conn = new SqlConnection(ConnectionStringCloud))
+                            {
+                                conn.Open();
+                                command.Connection = conn;
+                                SqlDataReader myReader;
+                                myReader = command.ExecuteReader();
+                                myReader.Close();
+                            }
+
+                            string result = "Success";
+                            while (result.Contains("timeout") == true || result.Contains("This may have occured because all pooled connections were in use and max pool size was reached") == true || result.Contains("but then an error occurred during the pre-login handshake") == true)
+                            {
+                                
+                                WriteLog(" SyncHazelCustomers Retrying...\n" + result);
+                                
+                            }
+
+                            if (result != "Success")
+                            {
+                                WriteLog(" SyncHazelCustomers The sql error that caused the exception is \n" + firstQueryStringReplacement);
+                                continue;
+                            }
+
+
+                            // After a successful insert, the local customer row is marked 'None'
+                            // by CustomerID.
+                            string result2 = ExcecuteSQLQuery("Update Customers set SyncDirection  = 'None' where [CustomerID] = '" + EscapeSqlText(ExistingSale["CustomerID"].ToString()) + "'", false, "Chess", local_ConnectionString);
+                            WriteLog(" SyncHazelCustomers Successfully synched Customer " + ExistingSale["CustomerName"].ToString());
+
+
+
+                        }
+
+                        catch (Exception ex)
+                        {
+                            if (ex.Message.Contains("A network-related or instance-specific error occurred while estab") == false && ex.Message.Contains("but then an error occurred during the pre-login handshake") == false)
+                            {
+                                WriteLog(" An exception occurred while synching the data :\n" + ex.Message);
+                            }
+
+                        }
+
+                    }
+
+                }
+
+            }
+            catch (Exception ex)
+            {
+                if (ex.Message.Contains("A network-related or instance-specific error occurred while estab") == false && ex.Message.Contains("but then an error occurred during the pre-login handshake") == false)
+                {
+                    WriteLog(" An error occured while running printoption sync to cloud :  " + ex.Message);
+                }
+            }
+
+            return "done";
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Doubles single quotes so that a value can sit inside a quoted SQL string literal. For
+        /// example, O'Brien becomes O''Brien. A null value becomes an empty string.
+        /// </summary>
+        private static string EscapeSqlText(string value)
+        {
+            return value == null ? "" : value.Replace("'", "''");
+        }
+
+
+    }
+}
