@@ -2,10 +2,10 @@ using System;
 using System.Linq;
 using System.Text;
 using System.ServiceProcess;
-using Amali.Core;
+using Priberex.Core;
 using System.Data.SqlClient;
 using System.Data;
-using Amali.DataServer;
+using Priberex.DataServer;
 using System.Net.Mail;
 using Hazel;
 

@@ -8,7 +8,6 @@ using System.ServiceProcess;
 using HazelWebAccessService.Properties;
 using System.Windows.Forms;
 using System.Data.SqlClient;
-using RdlViewer;
 using Priberex.DataServer;
 
 namespace HazelWebAccessService

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Net.Mail;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
-using Amali.DataServer;
+using Priberex.DataServer;
 
 namespace HazelWebAccessService
 {

@@ -4,11 +4,11 @@ using System.ServiceProcess;
 using System.IO;
 using System.Data.SqlClient;
 using System.Drawing;
-using Amali.DataServer;
+using Priberex.DataServer;
 using System.Timers;
 using System.Security.Cryptography;
 using System.ComponentModel;
-using Amali.Core;
+using Priberex.Core;
 
 namespace HazelWebAccessService
 {
