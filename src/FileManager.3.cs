@@ -130,8 +130,9 @@ namespace HazelWebAccessService
                         rec++;
                         sb.Append(@"delete from [Invoice] where InvoiceNo = '" +
                                       dr["InvoiceNo"].ToString() + "' and ClientID = '" + ClientID + "';" + Environment.NewLine);
-                        if (rec > 200) { sb.Clear(); rec = 0; }
+                        if (rec > 200) { ExcecuteSQLQuery(sb.ToString(), false, "Hazel", HazelConnectionString); sb.Clear(); rec = 0; }
                     }
+                    ExcecuteSQLQuery(sb.ToString(), false, "Hazel", HazelConnectionString);
                     foreach (DataRow dr in dtblInvoice.Rows)
                     {
                         sql = "INSERT INTO [dbo].[invoice](InvoiceNo,Amount,Discount,Payments,Balance,InvoiceDate,CustomerID,CustomerName,CustomerAddress,Paid,UserName,Delivered,PaymentMode,WholeSale,IsComplete,PaymentReference,TableNumber,BusinessDate,AutoID,TotalBillBeforeDiscount,Section,PriceMode,ComputerName,BranchName,CurrentUser,Comments,ClientID, SyncDirection) VALUES (@InvoiceNo,@Amount,@Discount,@Payments,@Balance,@InvoiceDate,@CustomerID,@CustomerName,@CustomerAddress,@Paid,@UserName,@Delivered,@PaymentMode,@WholeSale,@IsComplete,@PaymentReference,@TableNumber,@BusinessDate,@AutoID,@TotalBillBeforeDiscount,@Section,@PriceMode,@ComputerName,@BranchName,@CurrentUser,@Comments,@ClientID,@SyncDirection)";

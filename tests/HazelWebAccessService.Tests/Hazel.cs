@@ -26,6 +26,19 @@ namespace HazelWebAccessService.Tests
         {
             Directory.CreateDirectory(Path);
             Environment.CurrentDirectory = Path;
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            File.Copy(System.IO.Path.Combine(bin, "Images", "Blank.jpg"), @"C:\Program Files\Hazel\Images\ProductID\Blank.jpg");
+        }
+
+        /// <summary>A small JPEG picture, as the point-of-sale program stores them.</summary>
+        public static byte[] Picture(int width)
+        {
+            using (var bitmap = new System.Drawing.Bitmap(width, 10))
+            using (var ms = new MemoryStream())
+            {
+                bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+                return ms.ToArray();
+            }
         }
 
         public string Log()
