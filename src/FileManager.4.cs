@@ -85,15 +85,15 @@ namespace HazelWebAccessService
                         foreach (DataRow Invoice in Invoices.Rows)
                         {
 
-                            string updateSD = @"Update invoice set Amount = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "', Discount = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'," +
-                            "\tPayments = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'," +
-                            "\tBalance\t= '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "',InvoiceDate = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'," +
-                            "\tCustomerID = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "',\tCustomerName = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'," +
-                            "\tCustomerAddress = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'" +
-                            "\t,Paid = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "',\tUserName = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'," +
-                            "\tDelivered = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "',\tPaymentMode = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'," +
-                            "\tWholeSale = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "',\tIsComplete = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'," +
-                            "\tPaymentReference = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "' ,Comments = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "' " +
+                            string updateSD = @"Update invoice set Amount = '" + EscapeSqlText(ExistingSale["Amount"].ToString()) + "', Discount = '" + EscapeSqlText(ExistingSale["Discount"].ToString()) + "'," +
+                            "\tPayments = '" + EscapeSqlText(ExistingSale["Payments"].ToString()) + "'," +
+                            "\tBalance\t= '" + EscapeSqlText(ExistingSale["Balance"].ToString()) + "',InvoiceDate = '" + EscapeSqlText(ExistingSale["InvoiceDate"].ToString()) + "'," +
+                            "\tCustomerID = '" + EscapeSqlText(ExistingSale["CustomerID"].ToString()) + "',\tCustomerName = '" + EscapeSqlText(ExistingSale["CustomerName"].ToString()) + "'," +
+                            "\tCustomerAddress = '" + EscapeSqlText(ExistingSale["CustomerAddress"].ToString()) + "'" +
+                            "\t,Paid = '" + EscapeSqlText(ExistingSale["Paid"].ToString()) + "',\tUserName = '" + EscapeSqlText(ExistingSale["UserName"].ToString()) + "'," +
+                            "\tDelivered = '" + EscapeSqlText(ExistingSale["Delivered"].ToString()) + "',\tPaymentMode = '" + EscapeSqlText(ExistingSale["PaymentMode"].ToString()) + "'," +
+                            "\tWholeSale = '" + EscapeSqlText(ExistingSale["WholeSale"].ToString()) + "',\tIsComplete = '" + EscapeSqlText(ExistingSale["IsComplete"].ToString()) + "'," +
+                            "\tPaymentReference = '" + EscapeSqlText(ExistingSale["PaymentReference"].ToString()) + "' ,Comments = '" + EscapeSqlText(ExistingSale["Comments"].ToString()) + "' " +
                                "where InvoiceNo = '" + EscapeSqlText(ExistingSale["InvoiceNo"].ToString()) + "'";
 
                             ExcecuteSQLQuery(updateSD, false, "Chess", local_ConnectionString);
