@@ -349,7 +349,8 @@ CREATE TABLE [dbo].[DisplayLayoutOptions](
     [DateOfEntry] [datetime] NULL,
     [UserName] [nvarchar](255) NULL,
     [ClientID] [nvarchar](255) NULL,
-    [SyncDirection] [nvarchar](255) NULL)
+    [SyncDirection] [nvarchar](255) NULL);
+
 CREATE TABLE [dbo].[Email](
     [ID] [int] IDENTITY(1,1) NOT NULL,
     [ToMail] [nvarchar](1000) NULL,

@@ -233,6 +233,7 @@ namespace SqlServerStandIn
             }
             catch (SqlError ex)
             {
+                Console.Error.WriteLine("error: " + ex.Message.Replace('\n', ' ') + " | " + sql.Replace('\n', ' '));
                 w.Error(ex.Message);
                 w.Done(done, 0x02, 0);
             }
