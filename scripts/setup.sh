@@ -7,3 +7,15 @@ apt-get update -qq
 apt-get install -y -qq mono-devel mono-4.0-service libgdiplus ca-certificates-mono libmono-sqlite4.0-cil >/dev/null
 hosts="sql.hazelcloud.example clouddb.example cloudsql.example sqlhost.example cloud-sql.example"
 grep -q "hazel cloud stand-ins" /etc/hosts || echo "127.0.0.1 $hosts # hazel cloud stand-ins" >> /etc/hosts
+apt-get install -y -qq python3-aiosmtpd openssl >/dev/null
+# The SMTP stand-in's certificate for localhost, signed by a test CA that this machine trusts.
+pki=/etc/hazel-test-pki
+if [ ! -f "$pki/localhost.crt" ]; then
+    mkdir -p "$pki"
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Hazel test CA" -keyout "$pki/ca.key" -out "$pki/ca.crt" 2>/dev/null
+    openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout "$pki/localhost.key" -out "$pki/localhost.csr" 2>/dev/null
+    printf 'subjectAltName=DNS:localhost,IP:127.0.0.1\n' >"$pki/san.ext"
+    openssl x509 -req -days 3650 -in "$pki/localhost.csr" -CA "$pki/ca.crt" -CAkey "$pki/ca.key" -CAcreateserial -extfile "$pki/san.ext" -out "$pki/localhost.crt" 2>/dev/null
+    cp "$pki/ca.crt" /usr/local/share/ca-certificates/hazel-test-ca.crt
+    update-ca-certificates >/dev/null 2>&1
+fi
