@@ -31,6 +31,21 @@ namespace HazelWebAccessService.Tests
         }
 
         [Fact]
+        public void NothingIsDownloadedWithoutAClientID()
+        {
+            using (new WorkDir())
+            {
+                Db.Shop("");
+                Db.Exec(Db.Amali, User + "('mary', 'new', '2024/02/01', '2024/01/01', 'DOWN', '')");
+
+                Hazel.Invoke(new FileManager(), "SyncHazelUsersDown");
+
+                Assert.Empty(Db.Rows(Db.Local, "select * from Exk"));
+                Assert.Equal("DOWN", Db.Value(Db.Amali, "select SyncDirection from Exk"));
+            }
+        }
+
+        [Fact]
         public void DeletedUsersAreRemovedLocallyAndInTheCloud()
         {
             using (new WorkDir())

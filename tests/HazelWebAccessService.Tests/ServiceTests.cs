@@ -28,5 +28,26 @@ namespace HazelWebAccessService.Tests
                 Assert.Contains(" Priberex HazelWebAccessService Stopped.", log);
             }
         }
+
+        [Fact]
+        public void APassRunsTheJobsAndFreesTheTimerForTheNextPass()
+        {
+            using (new WorkDir())
+            {
+                Db.Reset();
+                Db.Shop();
+                Db.Exec(Db.Local, "insert into Customers (CustomerName, SyncDirection, ClientID) values ('Ann', 'UP', 'C1')");
+                Db.Exec(Db.Amali, "insert into Exk ([User Name], DateTime, DateCreated, SyncDirection, ClientID) values ('web', '2024/02/01', '2024/01/01', 'DOWN', 'C1')");
+                var service = new FileManager();
+                var running = typeof(FileManager).GetField("timerIsRunning", BindingFlags.NonPublic | BindingFlags.Instance);
+                running.SetValue(service, true);
+
+                Hazel.Invoke(service, "RunProcesses");
+
+                Assert.Equal("Ann", Db.Value(Db.Priberex, "select CustomerName from Customers"));
+                Assert.Equal("web", Db.Value(Db.Local, "select [User Name] from Exk"));
+                Assert.False((bool)running.GetValue(service));
+            }
+        }
     }
 }
