@@ -291,44 +291,14 @@ namespace SqlServerStandIn
             int type = Byte();
             switch (type)
             {
-                case 0xE7: case 0xEF:
+                case 0xE7:
                     {
                         int max = UShort(); Pos += 5;
                         var b = Sized(max);
                         return b == null ? null : Encoding.Unicode.GetString(b);
                     }
-                case 0xA7: case 0xAF:
-                    {
-                        int max = UShort(); Pos += 5;
-                        var b = Sized(max);
-                        return b == null ? null : Encoding.GetEncoding(1252).GetString(b);
-                    }
-                case 0xA5: case 0xAD:
+                case 0xA5:
                     return Sized(UShort());
-                case 0x26:
-                    {
-                        Byte();
-                        int n = Byte();
-                        if (n == 0) return null;
-                        long v = n == 1 ? m[Pos] : n == 2 ? BitConverter.ToInt16(m, Pos) : n == 4 ? BitConverter.ToInt32(m, Pos) : BitConverter.ToInt64(m, Pos);
-                        Pos += n;
-                        return v;
-                    }
-                case 0x68:
-                    {
-                        Byte();
-                        int n = Byte();
-                        return n == 0 ? null : (object)(long)Take(n)[0];
-                    }
-                case 0x6D:
-                    {
-                        Byte();
-                        int n = Byte();
-                        if (n == 0) return null;
-                        double v = n == 4 ? BitConverter.ToSingle(m, Pos) : BitConverter.ToDouble(m, Pos);
-                        Pos += n;
-                        return v;
-                    }
                 case 0x6A: case 0x6C:
                     {
                         Byte(); Byte();
@@ -341,16 +311,6 @@ namespace SqlServerStandIn
                         for (int i = magnitude.Length - 1; i >= 0; i--) v = v * 256 + magnitude[i];
                         for (int i = 0; i < scale; i++) v /= 10;
                         return positive ? v : -v;
-                    }
-                case 0x6F:
-                    {
-                        Byte();
-                        int n = Byte();
-                        if (n == 0) return null;
-                        int days = n == 4 ? BitConverter.ToUInt16(m, Pos) : BitConverter.ToInt32(m, Pos);
-                        long part = n == 4 ? BitConverter.ToUInt16(m, Pos + 2) * 60L * 300 : BitConverter.ToUInt32(m, Pos + 4);
-                        Pos += n;
-                        return new DateTime(1900, 1, 1).AddDays(days).AddMilliseconds(part * 10 / 3.0).ToString("yyyy-MM-dd HH:mm:ss.fff");
                     }
                 default:
                     throw new SqlError("Parameter type 0x" + type.ToString("X2") + " is not supported by this server.");

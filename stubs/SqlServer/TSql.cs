@@ -300,8 +300,6 @@ namespace SqlServerStandIn
                 if (k.IsName("dbo") && i + 1 < t.Count && t[i + 1].Is(".")) { i++; continue; }
                 if (k.Is("WITH") && i + 2 < t.Count && t[i + 1].Is("(") && t[i + 2].Is("NOLOCK")) { i = Close(t, i + 1); continue; }
                 if (k.Is("GETDATE") && i + 2 < t.Count && t[i + 1].Is("(")) { sb.Append(Now).Append(' '); i += 2; continue; }
-                if (k.Is("ISNULL") && i + 1 < t.Count && t[i + 1].Is("(")) { sb.Append("ifnull "); continue; }
-                if (k.Is("LEN") && i + 1 < t.Count && t[i + 1].Is("(")) { sb.Append("length "); continue; }
                 if (k.Is("COL_LENGTH") && i + 5 < t.Count && t[i + 1].Is("("))
                 {
                     var table = t[i + 2].Text;
@@ -375,8 +373,7 @@ namespace SqlServerStandIn
 
         static bool IsDateType(string type)
         {
-            string s = type.ToLowerInvariant();
-            return s == "datetime" || s == "date" || s == "smalldatetime" || s == "datetime2";
+            return type.Equals("datetime", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>The SQLite column type for a T-SQL type, e.g. [nvarchar](50).</summary>
@@ -416,7 +413,7 @@ namespace SqlServerStandIn
                 if (k.Is("IDENTITY")) { column.Identity = true; i = i + 1 < item.Count && item[i + 1].Is("(") ? Close(item, i + 1) + 1 : i + 1; continue; }
                 if (k.Is("NOT") && i + 1 < item.Count && item[i + 1].Is("NULL")) { column.NotNull = true; i += 2; continue; }
                 if (k.Is("CONSTRAINT")) { i += 2; continue; }
-                if (k.Is("PRIMARY") || k.Is("UNIQUE") || k.Is("REFERENCES") || k.Is("FOREIGN")) break;
+                if (k.Is("PRIMARY")) break;
                 if (k.Is("DEFAULT"))
                 {
                     int end = i + 2;
@@ -438,7 +435,7 @@ namespace SqlServerStandIn
             var columns = new List<Column>();
             foreach (var item in SplitList(t.GetRange(open + 1, Close(t, open) - open - 1)))
             {
-                if (item.Count == 0 || item[0].Is("CONSTRAINT") || item[0].Is("PRIMARY") || item[0].Is("UNIQUE") || item[0].Is("INDEX")) continue;
+                if (item.Count == 0 || item[0].Is("CONSTRAINT") || item[0].Is("PRIMARY")) continue;
                 columns.Add(ParseColumn(db, item));
             }
             if (Columns(db, table).Count > 0)
@@ -599,7 +596,7 @@ namespace SqlServerStandIn
         {
             static readonly Dictionary<long, string> Styles = new Dictionary<long, string>
             {
-                { 101, "MM/dd/yyyy" }, { 103, "dd/MM/yyyy" }, { 110, "MM-dd-yyyy" }, { 111, "yyyy/MM/dd" }, { 112, "yyyyMMdd" }, { 120, "yyyy-MM-dd HH:mm:ss" }, { 121, "yyyy-MM-dd HH:mm:ss.fff" }
+                { 110, "MM-dd-yyyy" }, { 111, "yyyy/MM/dd" }
             };
 
             public override object Invoke(object[] args)
@@ -621,7 +618,5 @@ namespace SqlServerStandIn
                 return text;
             }
         }
-
-        internal static void Dump(string text) { Console.Error.WriteLine(text); }
     }
 }
