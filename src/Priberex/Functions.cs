@@ -13,11 +13,11 @@ namespace Priberex.Core
     public class Functions
     {
         /// <summary>
-        /// Rounds a number to the given decimals and shows it with that many, e.g. 0.1666 as "0.17".
+        /// Shows a number with the given decimals, e.g. 0.1666 with 2 as "0.17".
         /// </summary>
         public string FormatNumber(decimal value, int decimals)
         {
-            return Math.Round(value, decimals).ToString("N" + decimals, CultureInfo.InvariantCulture);
+            return value.ToString("N" + decimals, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
