@@ -18,6 +18,7 @@ namespace HazelWebAccessService.Tests
                 Db.Shop();
                 Db.Exec(Db.Local, User + "('mary', 'old', '2024/01/01 09:00:00', '2024/01/01 09:00:00', 'None', 'C1')");
                 Db.Exec(Db.Amali, User + "('mary', 'new', '2024/02/01 09:00:00', '2024/01/01 09:00:00', 'DOWN', 'C1'), ('tom', 'x', '2024/02/01 09:00:00', '2024/01/01 09:00:00', 'DOWN', 'C2')");
+                Db.Exec(Db.Amali, "update Exk set [Add] = '1', Address = '12 O''Hara St', IDNumber = 'ID77', Void = '1' where [User Name] = 'mary'");
 
                 Hazel.Invoke(new FileManager(), "SyncHazelUsersDown");
 
@@ -25,6 +26,7 @@ namespace HazelWebAccessService.Tests
                 Assert.Single(local);
                 Assert.Equal("new", local[0]["Password"]);
                 Assert.Equal("2024/02/01 09:00:00", local[0]["DateTime"]);
+                Assert.Equal("1 12 O'Hara St ID77 1", local[0]["Add"] + " " + local[0]["Address"] + " " + local[0]["IDNumber"] + " " + local[0]["Void"]);
                 Assert.Equal("None", Db.Value(Db.Amali, "select SyncDirection from Exk where [User Name] = 'mary'"));
                 Assert.Equal("DOWN", Db.Value(Db.Amali, "select SyncDirection from Exk where [User Name] = 'tom'"));
             }

@@ -34,7 +34,7 @@ namespace HazelWebAccessService.Tests
                 insert into Invoice (InvoiceNo, InvoiceDate, BusinessDate, UserName) values ('1', '2020/05/01 10:00:00', '', 'mary');
                 insert into CashBook (TransactionDate, BusinessDate) values ('2020/05/01 10:00:00', NULL);
                 insert into ProfitAndLossLog (TransactionDate) values ('2020/05/01');
-                insert into SystemValues (KeyName, KeyValue) values ('VATRate', '16')");
+                insert into SystemValues (KeyName, KeyValue) values ('VATRate', '15')");
         }
 
         [Fact]
@@ -57,7 +57,7 @@ namespace HazelWebAccessService.Tests
                     Assert.Empty(Db.Rows(Db.Local, "select * from " + table));
                 Assert.Equal("YES,YES,NO,YES,NO", string.Join(",", Db.Rows(Db.Local, "select Active from HappyHour order by ProductID").Select(r => r[0])));
                 Assert.Equal("1,1,1,1,1", string.Join(",", Db.Rows(Db.Local, "select QuantityOnOffer from HappyHour").Select(r => r[0])));
-                Assert.Equal("140,160,0", string.Join(",", Db.Rows(Db.Local, "select VATAmount from SIDetails order by InvoiceNo").Select(r => r[0])));
+                Assert.Equal("140,150,0", string.Join(",", Db.Rows(Db.Local, "select VATAmount from SIDetails order by InvoiceNo").Select(r => r[0])));
                 Assert.Equal("2020/05/01 10:00:00,2021/05/01 10:00:00,2022/05/01", string.Join(",", Db.Rows(Db.Local, "select BusinessDate from SIDetails order by InvoiceNo").Select(r => r[0])));
                 Assert.Equal("2021/05/01", Db.Value(Db.Local, "select ShiftDate from SIDetails where InvoiceNo = '2'"));
                 Assert.Equal("2020/05/01 10:00:00", Db.Value(Db.Local, "select BusinessDate from Invoice"));
