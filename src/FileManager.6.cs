@@ -141,21 +141,18 @@ namespace HazelWebAccessService
                                 ii = ii + 1;
                             }
                         }
-                        if (ToCC.Contains(";"))
+                        if (ToCC != "")
                         {
                             var ccs = ToCC.Split(';');
                             var iii = 0;
                             foreach (var email in ccs)
                             {
-                                if (iii > 0)
-                                {
-                                    var cc = ToCC.Split(';')[iii];
+                                var cc = ToCC.Split(';')[iii];
 
-                                    if (cc != "")
-                                    {
-                                        var CCAddress = new MailAddress(cc, cc);
-                                        message.CC.Add(CCAddress);
-                                    }
+                                if (cc != "")
+                                {
+                                    var CCAddress = new MailAddress(cc, cc);
+                                    message.CC.Add(CCAddress);
                                 }
                                 iii = iii + 1;
                             }

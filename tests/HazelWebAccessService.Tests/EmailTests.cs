@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace HazelWebAccessService.Tests
@@ -43,6 +44,13 @@ namespace HazelWebAccessService.Tests
             return Directory.GetFiles(Path.Combine(Maildir, "new")).Select(File.ReadAllText).OrderBy(m => m.IndexOf("Subject: Second", StringComparison.Ordinal) >= 0).ToArray();
         }
 
+        /// <summary>The addresses in a message's Cc header, folded lines included.</summary>
+        static string Cc(string mail)
+        {
+            string header = Regex.Match(mail, @"^Cc:.*(\r?\n[ \t].*)*", RegexOptions.Multiline).Value;
+            return string.Join(", ", Regex.Matches(header, "<([^>]+)>").Cast<Match>().Select(m => m.Groups[1].Value));
+        }
+
         [Fact]
         public void QueuedEmailsAreSentWithTheirRecipientsAndAttachmentsAndMarkedSent()
         {
@@ -51,7 +59,7 @@ namespace HazelWebAccessService.Tests
                 SmtpOptions("secret-pw");
                 string attachment = Path.Combine(dir.Path, "report.txt");
                 File.WriteAllText(attachment, "daily totals");
-                Db.Exec(Db.Local, Queue + "('boss@example.com;deputy@example.com', 'Boss', 'me@example.com;audit@example.com', 'First', 'Hello<br>there', '', 'Wait4Service'), ('boss@example.com', 'Boss', '', 'Second', 'See attached', @a, 'Wait4Service'), ('x@example.com', 'X', '', 'Old', 'done', '', 'Sent')", "@a", attachment);
+                Db.Exec(Db.Local, Queue + "('boss@example.com;deputy@example.com', 'Boss', 'me@example.com;audit@example.com', 'First', 'Hello<br>there', '', 'Wait4Service'), ('boss@example.com', 'Boss', 'lone@example.com', 'Second', 'See attached', @a, 'Wait4Service'), ('x@example.com', 'X', '', 'Old', 'done', '', 'Sent')", "@a", attachment);
 
                 Hazel.Invoke(new FileManager(), "SendEmails");
 
@@ -59,9 +67,9 @@ namespace HazelWebAccessService.Tests
                 Assert.Equal(2, mails.Length);
                 Assert.Contains("Subject: First", mails[0]);
                 Assert.Contains("deputy@example.com", mails[0]);
-                Assert.Contains("audit@example.com", mails[0]);
-                Assert.DoesNotContain("me@example.com", mails[0]);
+                Assert.Equal("me@example.com, audit@example.com", Cc(mails[0]));
                 Assert.Contains("Subject: Second", mails[1]);
+                Assert.Equal("lone@example.com", Cc(mails[1]));
                 Assert.Contains("report.txt", mails[1]);
                 Assert.Contains(Convert.ToBase64String(Encoding.ASCII.GetBytes("daily totals")), mails[1]);
                 Assert.Equal("Sent Service,Sent Service,Sent ", string.Join(",", Db.Rows(Db.Local, "select Status, Mode from Email order by ID").Select(r => r[0] + " " + r[1])));
