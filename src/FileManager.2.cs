@@ -57,10 +57,10 @@ public partial class FileManager : ServiceBase
             // the rest. It runs before ClientID and SyncDirection are added, so the duplicates are
             // never given the new values.
             cls.ExcecuteQuery("delete from ExpenseCategory where CategoryId not in (SELECT CategoryId FROM ExpenseCategory WHERE CategoryId IN(SELECT DISTINCT MIN(CategoryId) FROM ExpenseCategory GROUP BY CategoryName))", ConString);
-            // The column is added and back-filled in the same batch. Rows with no value are marked
-            // 'UP'. On a database that already has the column, the ALTER part can fail, and then
-            // the UPDATE in the same batch may not run either.
-            cls.ExcecuteQuery("Alter table ExpenseCategory add SyncDirection nvarchar(10) default ('');Update ExpenseCategory set SyncDirection  = 'UP'where SyncDirection = '' or SyncDirection is null ;", ConString);
+            // The column is added, and then back-filled in a batch of its own, because a batch
+            // that names a column it adds does not compile. Rows with no value are marked 'UP'.
+            cls.ExcecuteQuery("Alter table ExpenseCategory add SyncDirection nvarchar(10) default ('');", ConString);
+            cls.ExcecuteQuery("Update ExpenseCategory set SyncDirection  = 'UP'where SyncDirection = '' or SyncDirection is null ;", ConString);
 
 
             cls.ExcecuteQuery("Alter table Audit add MACAddress nvarchar(32) default('')", ConString);
@@ -70,10 +70,13 @@ public partial class FileManager : ServiceBase
             cls.ExcecuteQuery("alter table PrintOptions add ClientID nvarchar(30) default ''", ConString);
             cls.ExcecuteQuery("alter table DisplayLayoutOptions add ClientID nvarchar(30) default ''", ConString);
             // The primary key and the index on invoiceno are dropped first, because the column
-            // type cannot be changed while a constraint or index depends on it.
+            // type cannot be changed while a constraint or index depends on it. Both are made
+            // again on the changed column.
             cls.ExcecuteQuery("alter table invoice drop constraint PK_Invoice", ConString);
             cls.ExcecuteQuery("DROP INDEX idxInvoiceNo ON invoice", ConString);
-            cls.ExcecuteQuery("alter table invoice alter column invoiceno nvarchar(50)", ConString);
+            cls.ExcecuteQuery("alter table invoice alter column invoiceno nvarchar(50) NOT NULL", ConString);
+            cls.ExcecuteQuery("alter table invoice add constraint PK_Invoice primary key (invoiceno)", ConString);
+            cls.ExcecuteQuery("CREATE INDEX idxInvoiceNo ON invoice (invoiceno)", ConString);
             cls.ExcecuteQuery("alter table email add Attachment1 nvarchar(650) default('')", ConString);
             cls.ExcecuteQuery("alter table email add Attachment2 nvarchar(650) default('')", ConString);
             cls.ExcecuteQuery("alter table email add Attachment3 nvarchar(650) default('')", ConString);
@@ -224,11 +227,9 @@ public partial class FileManager : ServiceBase
             // Running the same CREATE a second time has no effect when the first one worked,
             // because the view already exists.
             cls.ExcecuteQuery("Create View [dbo].[SIDEtailsPandLView] as SELECT  ProfitAndLossLog.InvoiceNo,  ProfitAndLossLog.ProductId AS ProductId, Description = (Select Case when Product.Description is null THEN ProfitAndLossLog.ProductId else Product.Description END), ProfitAndLossLog.BuyingPrice,  ProfitAndLossLog.Qty, TotalProfit TAmount, ProfitAndLossLog.SellingPrice SellPrice , ItemProfit, TotalProfit, TransactionDate, ShiftDate,PaymentMode FROM Product right outer JOIN ProfitAndLossLog ON Product.ProductId = ProfitAndLossLog.ProductId", ConString);
-            // SellingPrice is TAmount / Qty, and there is no check for zero, so a row with Qty 0
-            // can make a select on this view fail. The inner column names in the UnitPrice and
-            // UserName subqueries resolve to the nearest table in scope, so those subqueries are
-            // not linked to the outer row.
-            cls.ExcecuteQuery("Create View [dbo].[SIDEtailsPandLViewAdv] as Select top 100 percent InvoiceNo, ProductId, Qty QtySold, TAmount, CONVERT(nvarchar(15), CAST(TransactionDate AS datetime), 111) TransactionDate, ShiftDate, '0' Void, SellingPrice  = (cast(TAmount as decimal(18,2)) / Qty),    UnitPrice = (Select case BuyingPrice when NULL then (select BuyingPrice from SIDetails where ProductId = SIDetails.ProductId and InvoiceNo = SIDetails.InvoiceNo) else BuyingPrice end), PaymentMode, UserName  = (Select top 1 UserName from iNVOICE WHERE iNVOICE.InvoiceNo = InvoiceNo) from [SIDEtailsPandLView] order by InvoiceNo", ConString);
+            // SellingPrice is TAmount / Qty, or 0 where Qty is 0. The UnitPrice and UserName
+            // subqueries name the outer view's columns, so they are linked to the outer row.
+            cls.ExcecuteQuery("Create View [dbo].[SIDEtailsPandLViewAdv] as Select top 100 percent InvoiceNo, ProductId, Qty QtySold, TAmount, CONVERT(nvarchar(15), CAST(TransactionDate AS datetime), 111) TransactionDate, ShiftDate, '0' Void, SellingPrice  = (Select case Qty when 0 then 0 else cast(TAmount as decimal(18,2)) / Qty end),    UnitPrice = (Select case BuyingPrice when NULL then (select BuyingPrice from SIDetails where [SIDEtailsPandLView].ProductId = SIDetails.ProductId and [SIDEtailsPandLView].InvoiceNo = SIDetails.InvoiceNo) else BuyingPrice end), PaymentMode, UserName  = (Select top 1 UserName from iNVOICE WHERE iNVOICE.InvoiceNo = [SIDEtailsPandLView].InvoiceNo) from [SIDEtailsPandLView] order by InvoiceNo", ConString);
             cls.ExcecuteQuery("Create view [ProfitAndLossView] as SELECT ProfitAndLossLog.ProductId AS ProductId, Description = (Select Case when Product.Description is null THEN ProfitAndLossLog.ProductId else Product.Description END), ProfitAndLossLog.BuyingPrice,  ProfitAndLossLog.Qty, TotalProfit TAmount, ProfitAndLossLog.SellingPrice SellPrice , ItemProfit, TotalProfit, TransactionDate, ShiftDate,PaymentMode FROM Product right outer JOIN ProfitAndLossLog ON Product.ProductId = ProfitAndLossLog.ProductId", ConString);
             cls.ExcecuteQuery("Alter table HappyHour add StartDate nvarchar(12) Default ''", ConString);
             cls.ExcecuteQuery("Alter table HappyHour add EndDate nvarchar(12) Default ''", ConString);
@@ -326,8 +327,10 @@ public partial class FileManager : ServiceBase
             cls.ExcecuteQuery("IF COL_LENGTH('product', 'KitchenOrder') IS NULL BEGIN alter table product add KitchenOrder int default 0 end;", ConString);
             cls.ExcecuteQuery("IF COL_LENGTH('Invoice', 'TotalBillBeforeDiscount') IS NULL BEGIN alter table Invoice add TotalBillBeforeDiscount nvarchar(30) default '' end;", ConString);
             cls.ExcecuteQuery("Update product set KitchenOrder  = '0' where kitchenorder is null", ConString);
-            // Single quotes are removed from product IDs. This changes the keys only in Product,
-            // so rows that refer to those IDs elsewhere keep the old value.
+            // Single quotes are removed from product IDs, in Product and in the rows that refer
+            // to them, so the keys still match.
+            foreach (var table in new[] { "SIDetails", "SIVoidDetails", "SIDetailsArchive", "Inventory", "InventoryHistory", "ProfitAndLossLog" })
+                cls.ExcecuteQuery("Update " + table + " set Productid  = replace(productid,'''','') where productid like '%''%'", ConString);
             cls.ExcecuteQuery("Update product set Productid  = replace(productid,'''','') where productid like '%''%'", ConString);
             cls.ExcecuteQuery("ALTER TABLE [Product] ADD  StockSheetDate nvarchar(20) DEFAULT '' NOT NULL", ConString);
             cls.ExcecuteQuery("ALTER TABLE [Product] ADD  StockSheetUserName nvarchar(20) DEFAULT '' NOT NULL", ConString);
@@ -345,9 +348,8 @@ public partial class FileManager : ServiceBase
             cls.ExcecuteQuery("ALTER TABLE [Product] Alter Column Quantity  Decimal(18,2)", ConString);
             cls.ExcecuteQuery("ALTER TABLE [sidetails] Alter Column qtysold  Decimal(18,2)", ConString);
             cls.ExcecuteQuery("ALTER TABLE [Product] ADD Pic Image NULL", ConString);
-            // SellingPrice here divides by QtySold without a zero check, unlike UnitRate. A sales
-            // line with QtySold 0 can make a select on this view fail.
-            cls.ExcecuteQuery("ALTER View SIDetailsReportView as SELECT top 100 percent   CONVERT(nvarchar(15), CAST(TransactionDate AS datetime), 111) TransactionDate,  Invoice.PaymentMode,  Invoice.InvoiceNo,Invoice.UserName, Product.KitchenOrder,  SIDetails.ProductId, Product.Name, Product.Description, SIDetails.QtySold, SIDetails.SChargeAmount, SIDetails.VATAmount, UnitRate = (Select case SIDetails.QtySold when NULL then '0' WHEN 0 THEN '0' ELSE SIDetails.TAmount/SIDetails.QtySold end) , SIDetails.TAmount, SellingPrice = SIDetails.TAmount/SIDetails.QtySold, SIDetails.TrainingLevy, SIDetails.Void, SIDetails.VoidReason, SIDetails.Category, SIDetails.TimeOfOrder, SIDetails.Specification, SIDetails.ShiftDate, SIDetails.UnitPrice FROM (Product RIGHT OUTER JOIN SIDetails ON Product.ProductId = SIDetails.ProductId) INNER JOIN Invoice ON SIDetails.InvoiceNo = Invoice.InvoiceNo  ORDER BY SIDetails.TimeOfOrder Asc, SIDetails.ProductId", ConString);
+            // SellingPrice, like UnitRate, is 0 for a sales line with QtySold 0.
+            cls.ExcecuteQuery("ALTER View SIDetailsReportView as SELECT top 100 percent   CONVERT(nvarchar(15), CAST(TransactionDate AS datetime), 111) TransactionDate,  Invoice.PaymentMode,  Invoice.InvoiceNo,Invoice.UserName, Product.KitchenOrder,  SIDetails.ProductId, Product.Name, Product.Description, SIDetails.QtySold, SIDetails.SChargeAmount, SIDetails.VATAmount, UnitRate = (Select case SIDetails.QtySold when NULL then '0' WHEN 0 THEN '0' ELSE SIDetails.TAmount/SIDetails.QtySold end) , SIDetails.TAmount, SellingPrice = (Select case SIDetails.QtySold WHEN 0 THEN '0' ELSE SIDetails.TAmount/SIDetails.QtySold end), SIDetails.TrainingLevy, SIDetails.Void, SIDetails.VoidReason, SIDetails.Category, SIDetails.TimeOfOrder, SIDetails.Specification, SIDetails.ShiftDate, SIDetails.UnitPrice FROM (Product RIGHT OUTER JOIN SIDetails ON Product.ProductId = SIDetails.ProductId) INNER JOIN Invoice ON SIDetails.InvoiceNo = Invoice.InvoiceNo  ORDER BY SIDetails.TimeOfOrder Asc, SIDetails.ProductId", ConString);
             // The values are back-filled so that existing rows do not stay null.
             cls.ExcecuteQuery("ALTER TABLE [Exk] ADD MSRCOde varchar(Max) DEFAULT '' NOT NULL", ConString);
             cls.ExcecuteQuery("Update Exk set MSRCOde =  '' where MSRCOde is null", ConString);
@@ -375,8 +377,8 @@ public partial class FileManager : ServiceBase
             cls.ExcecuteQuery("ALTER TABLE [SIDetails] ADD  Specification varchar(50) DEFAULT '' NOT NULL", ConString);
             cls.ExcecuteQuery("ALTER TABLE [SIVoidDetails] ADD  Specification varchar(50) DEFAULT '' NOT NULL", ConString);
             cls.ExcecuteQuery("ALTER TABLE [SIDetailsArchive] ADD  Specification varchar(50) DEFAULT '' NOT NULL", ConString);
-            // UnitRate divides TAmount by QtySold with no zero guard.
-            cls.ExcecuteQuery("ALTER View [dbo].[SalesRep] as SELECT Invoice.InvoiceDate,Invoice.InvoiceNo, SIDetails.ProductId, SIDetails.Specification, Product.Description, SIDetails.QtySold, SIDetails.SChargeAmount, SIDetails.VATAmount, SIDetails.TAmount/SIDetails.QtySold AS UnitRate, SIDetails.TAmount, Product.SellingPrice, SIDetails.TrainingLevy, SIDetails.Void, SIDetails.VoidReason, Invoice.UserName FROM (Product RIGHT JOIN SIDetails ON Product.ProductId = SIDetails.ProductId) INNER JOIN Invoice ON SIDetails.InvoiceNo = Invoice.InvoiceNo;", ConString);
+            // UnitRate is 0 for a sales line with QtySold 0.
+            cls.ExcecuteQuery("ALTER View [dbo].[SalesRep] as SELECT Invoice.InvoiceDate,Invoice.InvoiceNo, SIDetails.ProductId, SIDetails.Specification, Product.Description, SIDetails.QtySold, SIDetails.SChargeAmount, SIDetails.VATAmount, (Select case SIDetails.QtySold WHEN 0 THEN '0' ELSE SIDetails.TAmount/SIDetails.QtySold end) AS UnitRate, SIDetails.TAmount, Product.SellingPrice, SIDetails.TrainingLevy, SIDetails.Void, SIDetails.VoidReason, Invoice.UserName FROM (Product RIGHT JOIN SIDetails ON Product.ProductId = SIDetails.ProductId) INNER JOIN Invoice ON SIDetails.InvoiceNo = Invoice.InvoiceNo;", ConString);
             cls.ExcecuteQuery("ALTER VIEW SalesDetailsView AS SELECT TOP (100) PERCENT SIDetails.ProductId, Product.Description,  Product.CategoryId, SIDetails.QtySold, Invoice.InvoiceDate, Invoice.UserName, SIDetails.TimeOfOrder, SIDetails.ShiftDate, CONVERT(VARCHAR(10),InvoiceDate,110) As FormattedDate FROM Product  RIGHT OUTER  JOIN SIDetails ON Product.ProductId = SIDetails.ProductId INNER JOIN Invoice ON SIDetails.InvoiceNo = Invoice.InvoiceNo ORDER BY Invoice.InvoiceDate", ConString);
             cls.ExcecuteQuery("ALTER View [SalesListDetailsView] as  SELECT top 100 percent Invoice.InvoiceNo  AS ID,Invoice.Paid,Invoice.Amount ,Invoice.IsComplete,  Invoice.InvoiceNo,Invoice.UserName,SIDetails.ShiftDate , CONVERT(VARCHAR(10),Invoice.InvoiceDate,110) as FormattedDate, count(sidetails.productid) ItemsOrdered FROM (Product RIGHT OUTER JOIN SIDetails ON Product.ProductId = SIDetails.ProductId) INNER JOIN Invoice ON sidetails.InvoiceNo = invoice.InvoiceNo group by  invoice.InvoiceNo, Invoice.InvoiceDate,Invoice.Paid, Invoice.IsComplete,Invoice.Amount, Invoice.UserName,  SIDetails.ShiftDate ORDER BY Invoice.InvoiceNo Desc;", ConString);
             cls.ExcecuteQuery("update SIVoidDetails set shiftdate  = TransactionTime where shiftdate is null", ConString);

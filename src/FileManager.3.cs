@@ -186,10 +186,10 @@ namespace HazelWebAccessService
                             sqlError = ConvertCommandParamatersToLiteralValues(InsertCmd).Replace("'Sig,", "',");
                             InsertCmd.Dispose();
                             string result = "";
-                            while (true)
+                            for (int tries = 1; ; tries++)
                             {
                                 result = ExcecuteSQLQuery(sqlError, false, "Hazel", HazelConnectionString);
-                                if (result.Contains("timeout") || result.Contains("This may have occured because all pooled connections were in use and max pool size was reached") || result.Contains("but then an error occurred during the pre-login handshake")) { WriteLog(" SynchazelInvoices Retrying...\n" + result); }
+                                if (tries < 5 && (result.Contains("timeout") || result.Contains("This may have occured because all pooled connections were in use and max pool size was reached") || result.Contains("but then an error occurred during the pre-login handshake"))) { WriteLog(" SynchazelInvoices Retrying...\n" + result); System.Threading.Thread.Sleep(2000); }
                                 else break;
                             }
                             
@@ -252,11 +252,11 @@ namespace HazelWebAccessService
                                     sqlError = ConvertCommandParamatersToLiteralValues(InsertCmd).Replace("'Sig,", "',");
                                     InsertCmd.Dispose();
                                     string result = "";
-                                    while (true)
+                                    for (int tries = 1; ; tries++)
                                     {
                                         result = ExcecuteSQLQuery(sqlError, false, "Hazel", HazelConnectionString);
                                         WriteLog(" SynchazelInvoices Cloud SIDetails SLQ result " + result);
-                                        if (result.Contains("timeout") || result.Contains("This may have occured because all pooled connections were in use and max pool size was reached") || result.Contains("but then an error occurred during the pre-login handshake")) { WriteLog(" Retrying...\n" + result); }
+                                        if (tries < 5 && (result.Contains("timeout") || result.Contains("This may have occured because all pooled connections were in use and max pool size was reached") || result.Contains("but then an error occurred during the pre-login handshake"))) { WriteLog(" Retrying...\n" + result); System.Threading.Thread.Sleep(2000); }
                                         else break;
                                     }
 
@@ -361,7 +361,7 @@ namespace HazelWebAccessService
                             }
                         }
 
-                        sql = "INSERT INTO [dbo].[invoice](InvoiceNo,Amount,Discount,Payments,Balance,InvoiceDate,CustomerID,CustomerName,CustomerAddress,Paid,UserName,Delivered,PaymentMode,WholeSale,IsComplete,PaymentReference,TableNumber,BusinessDate,AutoID,TotalBillBeforeDiscount,Section,PriceMode,ComputerName,BranchName,CurrentUser,Comments,ClientID) VALUES (@InvoiceNo,@Amount,@Discount,@Payments,@Balance,@InvoiceDate,@CustomerID,@CustomerName,@CustomerAddress,@Paid,@UserName,@Delivered,@PaymentMode,@WholeSale,@IsComplete,@PaymentReference,@TableNumber,@BusinessDate,@AutoID,@TotalBillBeforeDiscount,@Section,@PriceMode,@ComputerName,@BranchName,@CurrentUser,@Comments,@ClientID)";
+                        sql = "INSERT INTO [dbo].[invoice](InvoiceNo,Amount,Discount,Payments,Balance,InvoiceDate,CustomerID,CustomerName,CustomerAddress,Paid,UserName,Delivered,PaymentMode,WholeSale,IsComplete,PaymentReference,TableNumber,BusinessDate,AutoID,TotalBillBeforeDiscount,Section,PriceMode,ComputerName,BranchName,CurrentUser,Comments,ClientID,SyncDirection) VALUES (@InvoiceNo,@Amount,@Discount,@Payments,@Balance,@InvoiceDate,@CustomerID,@CustomerName,@CustomerAddress,@Paid,@UserName,@Delivered,@PaymentMode,@WholeSale,@IsComplete,@PaymentReference,@TableNumber,@BusinessDate,@AutoID,@TotalBillBeforeDiscount,@Section,@PriceMode,@ComputerName,@BranchName,@CurrentUser,@Comments,@ClientID,@SyncDirection)";
                         SqlCommand InsertCmd = new SqlCommand(sql);
 
                         WriteLog(" SynchazelInvoicesDown writing Invoice db entries... for invoice number " + dr["InvoiceNo"].ToString());
@@ -402,6 +402,7 @@ namespace HazelWebAccessService
                         InsertCmd.Parameters.AddWithValue("@CurrentUser", dr["CurrentUser"].ToString());
                         InsertCmd.Parameters.AddWithValue("@Comments", dr["Comments"].ToString());
                         InsertCmd.Parameters.AddWithValue("@ClientID", dr["ClientID"].ToString());
+                        InsertCmd.Parameters.AddWithValue("@SyncDirection", "None");
 
                         InsertCmd.CommandType = CommandType.Text;
                         string sqlError = "";
@@ -410,10 +411,10 @@ namespace HazelWebAccessService
                             sqlError = "SET IDENTITY_INSERT Invoice ON;" + ConvertCommandParamatersToLiteralValues(InsertCmd).Replace("'Sig,", "',");
                             InsertCmd.Dispose();
                             string result = "";
-                            while (true)
+                            for (int tries = 1; ; tries++)
                             {
                                 result = ExcecuteSQLQuery(sqlError, false, "Hazel", ConnectionString);
-                                if (result.Contains("timeout") || result.Contains("This may have occured because all pooled connections were in use and max pool size was reached") || result.Contains("but then an error occurred during the pre-login handshake")) { WriteLog(" SynchazelInvoicesDown Retrying...\n" + result); }
+                                if (tries < 5 && (result.Contains("timeout") || result.Contains("This may have occured because all pooled connections were in use and max pool size was reached") || result.Contains("but then an error occurred during the pre-login handshake"))) { WriteLog(" SynchazelInvoicesDown Retrying...\n" + result); System.Threading.Thread.Sleep(2000); }
                                 else break;
                             }
 
@@ -480,11 +481,11 @@ namespace HazelWebAccessService
                                     sqlError = "SET IDENTITY_INSERT SIDetails ON;" + ConvertCommandParamatersToLiteralValues(InsertCmd).Replace("'Sig,", "',");
                                     InsertCmd.Dispose();
                                     string result = "";
-                                    while (true)
+                                    for (int tries = 1; ; tries++)
                                     {
                                         result = ExcecuteSQLQuery(sqlError, false, "Hazel", ConnectionString);
                                         WriteLog(" SynchazelInvoicesDown Cloud SIDetails SLQ result " + result);
-                                        if (result.Contains("timeout") || result.Contains("This may have occured because all pooled connections were in use and max pool size was reached") || result.Contains("but then an error occurred during the pre-login handshake")) { WriteLog(" Retrying...\n" + result); }
+                                        if (tries < 5 && (result.Contains("timeout") || result.Contains("This may have occured because all pooled connections were in use and max pool size was reached") || result.Contains("but then an error occurred during the pre-login handshake"))) { WriteLog(" Retrying...\n" + result); System.Threading.Thread.Sleep(2000); }
                                         else break;
                                     }
 

@@ -127,9 +127,9 @@ namespace HazelWebAccessService
 
         #region sync Hazel Voids To Mysql cloud database
         /// <summary>
-        /// Pushes local void records flagged 'UP' to the cloud. For each invoice number, the cloud
-        /// rows are deleted first and then the local rows are inserted. After a row's insert
-        /// succeeds, its local flag is set to 'None'.
+        /// Pushes the local void lines of each invoice with a line flagged 'UP' to the cloud. For
+        /// each invoice number, the cloud rows are deleted first and then the local rows are
+        /// inserted. After a row's insert succeeds, its local flag is set to 'None'.
         /// </summary>
         private void SyncHazelVoids()
         {
@@ -166,9 +166,10 @@ namespace HazelWebAccessService
                 ExcecuteSQLQuery(UpdateStatement, false, "Chess", local_ConnectionString);
 
 
-                // Ordering by InvoiceNo groups the void lines of each invoice together for the
-                // delete and insert passes.
-                string query = "SELECT * FROM SIVoidDetails with(nolock) WHERE ClientID = '" + EscapeSqlText(CId) + "' and SyncDirection  = 'UP' ORDER BY InvoiceNo";
+                // Every void line of an invoice that has a line flagged 'UP' is read, because the
+                // delete below removes all of that invoice's cloud lines. Ordering by InvoiceNo
+                // groups the void lines of each invoice together for the delete and insert passes.
+                string query = "SELECT * FROM SIVoidDetails with(nolock) WHERE ClientID = '" + EscapeSqlText(CId) + "' and InvoiceNo in (select InvoiceNo from SIVoidDetails where SyncDirection  = 'UP') ORDER BY InvoiceNo";
 
 
                 DataTable dt = ds.FillDataTable(query, local_ConnectionString);
@@ -197,6 +198,7 @@ namespace HazelWebAccessService
 
 
                     // insert the new data into the cloud
+                    var failedInvoices = new System.Collections.Generic.List<string>();
                     foreach (DataRow dataRow in dt.Rows)
                     {
                         Step1 =
@@ -233,26 +235,32 @@ namespace HazelWebAccessService
                             
                             // Transient failures are detected by matching text in the returned
                             // message: timeout, pool exhaustion, or handshake failure. The insert
-                            // is repeated until the message no longer matches one of these.
-                            while (result.Contains("timeout") == true || result.Contains("This may have occured because all pooled connections were in use and max pool size was reached") == true || result.Contains("but then an error occurred during the pre-login handshake") == true)
+                            // is tried up to five times, two seconds apart, while the message
+                            // matches one of these.
+                            for (int tries = 1; tries < 5 && (result.Contains("timeout") == true || result.Contains("This may have occured because all pooled connections were in use and max pool size was reached") == true || result.Contains("but then an error occurred during the pre-login handshake") == true); tries++)
                             {
 
                                 WriteLog(" Retrying...\n" + result);
+                                System.Threading.Thread.Sleep(2000);
                                 result = ExcecuteSQLQuery(firstQueryStringReplacement, false, "Hazel", ConnectionStringCloud);
                             }
 
-                            // Any result other than "Success" leaves the local flag at 'UP', so
-                            // the row is retried on the next run. Its cloud rows were already
-                            // deleted in the pass above.
+                            // Any result other than "Success" sets the invoice's lines back to
+                            // 'UP', so the whole invoice is sent again on the next run. Its cloud
+                            // rows were already deleted in the pass above.
                             if (result != "Success")
                             {
                                 WriteLog(" SyncHazelVoids The sql error that caused the exception is \n" + firstQueryStringReplacement);
+                                failedInvoices.Add(dataRow["InvoiceNo"].ToString());
+                                ExcecuteSQLQuery("Update SIVoidDetails set SyncDirection  = 'UP' where [InvoiceNo] = '" + EscapeSqlText(dataRow["InvoiceNo"].ToString()) + "'", false, "Chess", local_ConnectionString);
                                 continue;
                             }
 
 
                             // The flag is reset for every void line with this InvoiceNo, with no
-                            // ClientID filter. This is done each time one line's insert succeeds.
+                            // ClientID filter, each time one line's insert succeeds, unless a line
+                            // of that invoice failed in this run.
+                            if (failedInvoices.Contains(dataRow["InvoiceNo"].ToString())) continue;
                             string theQuery = "Update SIVoidDetails set SyncDirection  = 'None' where [InvoiceNo] = '" + EscapeSqlText(dataRow["InvoiceNo"].ToString()) +"'";
                             string result2 = ExcecuteSQLQuery(theQuery, false, "Chess", local_ConnectionString);
 

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Linq;
 using System.Net.Mail;
 using System.Security.Cryptography.X509Certificates;
@@ -56,11 +57,11 @@ namespace HazelWebAccessService
                         string strQuery = "delete from [exk] where [User Name] = '" + row["User Name"].ToString().Replace("'", "''") + "' and ClientID = '" + lvClientID.Replace("'", "''") + "' ";
                         ExcecuteSQLQuery(strQuery, false, "Hazel", localHazelConnection);
                     }
-                    // Inserts start only after all the deletes are done. Because of this, two
-                    // cloud rows with the same user name both end up inserted rather than
-                    // replacing each other.
+                    // Each insert is preceded by the same delete, so that when the cloud holds
+                    // the same user name twice, the later row replaces the earlier one.
                     foreach (DataRow row in dtInvoiceData.Rows)
                     {
+                        ExcecuteSQLQuery("delete from [exk] where [User Name] = '" + row["User Name"].ToString().Replace("'", "''") + "' and ClientID = '" + lvClientID.Replace("'", "''") + "' ", false, "Hazel", localHazelConnection);
                         SqlCommand cmd = new SqlCommand("INSERT INTO [dbo].[Exk]([User Name],[Password],[User Level],[IDNumber],[Address],[Email],[MobileNo],[DateTime],[DateCreated],[TimeIn],[UpdatedBy],[LoggedIn],[Add],[Delete],[Edit],[Inventory],[Reports],[Locked],[Logs],[Users],[CanChangePwd],[MustChangePwd],[Accounts],[Void],[Backup],[Restore],[Customers],[POS],[SystemAdmin],[Orders],[CreatedBy],[WebAccess],[FullNames],[RolNotify],[BackGroundColour],[MouseOverColour],[Font],[FontColour],[FieldColour],[FocusColour],[TextColour],[StartUp],[FontSize],[FontItalic],[MouseOver],[FontName],[AccessCode],[CanCloseBill],[CategoriesAssigned],[MSRCOde],[Discount],[ClientID],[Rooms],SyncDirection)     " +
                         "VALUES(@UserName ,@Password ,@UserLevel,@IDNumber,@Address ,@Email,@MobileNo,@DateTime ,@DateCreated ,@TimeIn,@UpdatedBy,@LoggedIn ,@Add ,@Delete ,@Edit,@Inventory,@Reports,@Locked,@Logs,@Users,@CanChangePwd,@MustChangePwd,@Accounts,@Void,@Backup,@Restore,@Customers,@POS,@SystemAdmin,@Orders,@CreatedBy,@WebAccess ,@FullNames ,@RolNotify ,@BackGroundColour,@MouseOverColour,@Font ,@FontColour,@FieldColour,@FocusColour,@TextColour,@StartUp ,@FontSize,@FontItalic,@MouseOver,@FontName,@AccessCode ,@CanCloseBill ,@CategoriesAssigned ,@MSRCOde ,@Discount ,@ClientID ,@Rooms,@SyncDirection)");
                         cmd.Parameters.AddWithValue("@UserName", row["User Name"].ToString());
@@ -68,15 +69,14 @@ namespace HazelWebAccessService
                         cmd.Parameters.AddWithValue("@UserLevel", row["User Level"].ToString());
                         cmd.Parameters.AddWithValue("@IDNumber", row["IDNumber"].ToString());
                         cmd.Parameters.AddWithValue("@Address", row["Address"].ToString());
-                        // DateTime.Parse follows the service's current culture, and it throws on
-                        // an empty or unparseable value. That skips the whole row, because the
-                        // exception propagates out of the loop to the outer catch. Re-formatting
+                        // DateTime.TryParse follows the service's current culture. Re-formatting
                         // as "yyyy/MM/dd HH:mm:ss" keeps the literal independent of that culture,
-                        // for example 2024/03/05 14:07:00.
-                        DateTime DT1 = DateTime.Parse(row["DateTime"].ToString());
-                        cmd.Parameters.AddWithValue("@DateTime", DT1.ToString("yyyy/MM/dd HH:mm:ss"));
-                        DateTime DT2 = DateTime.Parse(row["DateCreated"].ToString());
-                        cmd.Parameters.AddWithValue("@DateCreated", DT2.ToString("yyyy/MM/dd HH:mm:ss"));
+                        // for example 2024/03/05 14:07:00. An empty or unparseable value is passed
+                        // on as it is, so one bad date cannot end the loop for the other users.
+                        DateTime DT1;
+                        cmd.Parameters.AddWithValue("@DateTime", DateTime.TryParse(row["DateTime"].ToString(), out DT1) ? DT1.ToString("yyyy/MM/dd HH:mm:ss") : row["DateTime"].ToString());
+                        DateTime DT2;
+                        cmd.Parameters.AddWithValue("@DateCreated", DateTime.TryParse(row["DateCreated"].ToString(), out DT2) ? DT2.ToString("yyyy/MM/dd HH:mm:ss") : row["DateCreated"].ToString());
                         cmd.Parameters.AddWithValue("@Email", row["Email"].ToString());
                         cmd.Parameters.AddWithValue("@MobileNo", row["MobileNo"].ToString());
 
@@ -136,21 +136,21 @@ namespace HazelWebAccessService
                             // the literal list stays in step with the column list.
                             string execStr = ConvertCommandParamatersToLiteralValues(cmd).Replace("'Sig,", "',");
                             string res = "";
-                            // This retries with no attempt limit and no delay for as long as the
+                            // This retries up to five times, two seconds apart, while the
                             // result text names a timeout, an exhausted connection pool or a
                             // failed pre-login handshake. Any other result, including "Success",
-                            // ends the loop. A server that keeps timing out holds this thread
-                            // here.
-                            while (true)
+                            // ends the loop.
+                            for (int tries = 1; ; tries++)
                             {
                                 res = ExcecuteSQLQuery(execStr, false, "Hazel", localHazelConnection);
                                 WriteLog(" SyncHazelUsers update done, result ="+res);
                                 // These checks are substring matches on the error text that
                                 // ExcecuteSQLQuery returns, so rewording that text changes which
                                 // failures get retried.
-                                if ((res.Contains("timeout") || res.Contains("This may have occured because all pooled connections were in use and max pool size was reached")) || res.Contains("but then an error occurred during the pre-login handshake"))
+                                if (tries < 5 && ((res.Contains("timeout") || res.Contains("This may have occured because all pooled connections were in use and max pool size was reached")) || res.Contains("but then an error occurred during the pre-login handshake")))
                                 {
                                     WriteLog(" SyncHazelUsers Retrying...\n" + res);
+                                    System.Threading.Thread.Sleep(2000);
                                 }
                                 else
                                 {
@@ -315,8 +315,8 @@ namespace HazelWebAccessService
                         cmd.Parameters.AddWithValue("@HazelPOSItemWidth", row["HazelPOSItemWidth"].ToString());
                         cmd.Parameters.AddWithValue("@HazelPOSFrameItemHeight", row["HazelPOSFrameItemHeight"].ToString());
                         cmd.Parameters.AddWithValue("@HazelPOSListItemHeight", row["HazelPOSListItemHeight"].ToString());
-                        DateTime DT2 = DateTime.Parse(row["DateOfEntry"].ToString());
-                        cmd.Parameters.AddWithValue("@DateOfEntry", DT2.ToString("yyyy/MM/dd HH:mm:ss"));
+                        DateTime DT2;
+                        cmd.Parameters.AddWithValue("@DateOfEntry", DateTime.TryParse(row["DateOfEntry"].ToString(), out DT2) ? DT2.ToString("yyyy/MM/dd HH:mm:ss") : row["DateOfEntry"].ToString());
                         cmd.Parameters.AddWithValue("@UserName", row["UserName"].ToString());
                         cmd.Parameters.AddWithValue("@ClientID", row["ClientID"].ToString());
                         cmd.CommandType = CommandType.Text;
@@ -324,12 +324,13 @@ namespace HazelWebAccessService
                         {
                             string execStr = ConvertCommandParamatersToLiteralValues(cmd).Replace("'Sig,", "',");
                             var res = "";
-                            while (true)
+                            for (int tries = 1; ; tries++)
                             {
                                 res = ExcecuteSQLQuery(execStr, false, "Hazel", cloudHazelConnection);
-                                if ((res.Contains("timeout") || res.Contains("This may have occured because all pooled connections were in use and max pool size was reached")) || res.Contains("but then an error occurred during the pre-login handshake"))
+                                if (tries < 5 && ((res.Contains("timeout") || res.Contains("This may have occured because all pooled connections were in use and max pool size was reached")) || res.Contains("but then an error occurred during the pre-login handshake")))
                                 {
                                     WriteLog(" Retrying...\n" + res);
+                                    System.Threading.Thread.Sleep(2000);
                                 }
                                 else
                                 {
@@ -420,23 +421,24 @@ namespace HazelWebAccessService
                         cmd.Parameters.AddWithValue("@CaptainOrderPrinter", row["CaptainOrderPrinter"].ToString());
                         cmd.Parameters.AddWithValue("@KitchenPrinter", row["KitchenPrinter"].ToString());
                         cmd.Parameters.AddWithValue("@UserName", row["UserName"].ToString());
-                        DateTime DT2 = DateTime.Parse(row["DateOfEntry"].ToString());
-                        cmd.Parameters.AddWithValue("@DateOfEntry", DT2.ToString("yyyy/MM/dd HH:mm:ss"));
+                        DateTime DT2;
+                        cmd.Parameters.AddWithValue("@DateOfEntry", DateTime.TryParse(row["DateOfEntry"].ToString(), out DT2) ? DT2.ToString("yyyy/MM/dd HH:mm:ss") : row["DateOfEntry"].ToString());
                         cmd.Parameters.AddWithValue("@ClientID", row["ClientID"].ToString());
                         cmd.CommandType = CommandType.Text;
                         try
                         {
                             string execStr = ConvertCommandParamatersToLiteralValues(cmd).Replace("'Sig,", "',");
                             var res = "";
-                            while (true)
+                            for (int tries = 1; ; tries++)
                             {
                                 res = ExcecuteSQLQuery(execStr, false, "Hazel", cloudHazelConnection);
                                 // Unlike the user and layout syncs, this retry check does not
                                 // include the pre-login handshake message. That failure ends the
                                 // loop and is logged as an SQL error.
-                                if ((res.Contains("timeout") || res.Contains("This may have occured because all pooled connections were in use and max pool size was reached")))
+                                if (tries < 5 && ((res.Contains("timeout") || res.Contains("This may have occured because all pooled connections were in use and max pool size was reached"))))
                                 {
                                     WriteLog(" Retrying...\n" + res);
+                                    System.Threading.Thread.Sleep(2000);
                                 }
                                 else
                                 {
@@ -537,16 +539,16 @@ namespace HazelWebAccessService
                         cmd.Parameters.AddWithValue("@ID", row["ID"].ToString());
                         try
                         {
-                            // ExDate uses "MMM", a month abbreviation such as 2024/Mar/05
-                            // 00:00:00, which depends on the culture, unlike the numeric months
-                            // used elsewhere. If parsing fails, the fallback writes the current
-                            // time instead of dropping the row.
+                            // ExDate uses "MMM", the English month abbreviation such as
+                            // 2024/Mar/05 00:00:00, whatever the service's culture. If parsing
+                            // fails, the fallback writes the current time instead of dropping the
+                            // row.
                             DateTime DT1 = DateTime.Parse(row["DateFormatted"].ToString());
-                            cmd.Parameters.AddWithValue("@ExDate", DT1.ToString("yyyy/MMM/dd HH:mm:ss"));
+                            cmd.Parameters.AddWithValue("@ExDate", DT1.ToString("yyyy/MMM/dd HH:mm:ss", CultureInfo.InvariantCulture));
                         }
                         catch(Exception)
                         {
-                            cmd.Parameters.AddWithValue("@ExDate", DateTime.Now.ToString("yyyy/MMM/dd HH:mm:ss"));
+                            cmd.Parameters.AddWithValue("@ExDate", DateTime.Now.ToString("yyyy/MMM/dd HH:mm:ss", CultureInfo.InvariantCulture));
                         }
                         cmd.Parameters.AddWithValue("@Person", row["Person"].ToString());
                         cmd.Parameters.AddWithValue("@Description", row["Description"].ToString());
@@ -583,12 +585,13 @@ namespace HazelWebAccessService
                         {
                             string execStr = ConvertCommandParamatersToLiteralValues(cmd).Replace("'Sig,", "',");
                             var res = "";
-                            while (true)
+                            for (int tries = 1; ; tries++)
                             {
                                 res = ExcecuteSQLQuery(execStr, false, "Hazel", cloudHazelConnection);
-                                if ((res.Contains("timeout") || res.Contains("This may have occured because all pooled connections were in use and max pool size was reached")))
+                                if (tries < 5 && ((res.Contains("timeout") || res.Contains("This may have occured because all pooled connections were in use and max pool size was reached"))))
                                 {
                                     WriteLog(" Retrying...\n" + res);
+                                    System.Threading.Thread.Sleep(2000);
                                 }
                                 else
                                 {

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Mail;
@@ -107,7 +108,7 @@ namespace HazelWebAccessService
                     foreach (DataRow dr in dt.Rows)
                     {
                         // The row is read through the counter i rather than dr. Both step through
-                        // the same table together, so i must go up once per row and nowhere else.
+                        // the same table together, so i must go up once per row, skipped or sent.
                         emailID = dt.Rows[i]["ID"].ToString();
                         ToMail = dt.Rows[i]["ToMail"].ToString();
                         ToName = dt.Rows[i]["ToName"].ToString();
@@ -117,7 +118,19 @@ namespace HazelWebAccessService
                         Subject = dt.Rows[i]["Subject"].ToString();
 
                         var recipient = ToMail.Split(';')[0];
-                        var to = new MailAddress(recipient, ToName);
+                        MailAddress to;
+                        try
+                        {
+                            to = new MailAddress(recipient, ToName);
+                        }
+                        catch (Exception exception)
+                        {
+                            // An e-mail whose first recipient is empty or malformed stays queued
+                            // and the later e-mails are still sent.
+                            WriteLog(" Email " + emailID + " not sent: " + exception.Message);
+                            i = i + 1;
+                            continue;
+                        }
                         var from = new MailAddress(SMTPEmailAddress, SMTPAddressName);
                         var message = new MailMessage(from, to);
                         if (ToMail.Contains(";"))
@@ -315,12 +328,12 @@ namespace HazelWebAccessService
                         // time.
                         smtp.Send(message);
                         // DateSent is written as text with a month abbreviation, for example
-                        // "2024/Mar/05 14:30:00". It depends on the current culture and on the
-                        // server being able to parse that form. Quotes in the ID are doubled
-                        // because it is joined straight into the SQL.
+                        // "2024/Mar/05 14:30:00", in English whatever the current culture. Quotes
+                        // in the ID are doubled because it is joined straight into the SQL.
                         var s = PriberexDs.ExcecuteQuery(
-                            "Update Email set Status  = 'Sent',DateSent = '" + DateTime.Now.ToString("yyyy/MMM/dd HH:mm:ss") + "', Mode  = 'Service' where Id  = '" + emailID.Replace("'", "''") + "'", false, "Service",
+                            "Update Email set Status  = 'Sent',DateSent = '" + DateTime.Now.ToString("yyyy/MMM/dd HH:mm:ss", CultureInfo.InvariantCulture) + "', Mode  = 'Service' where Id  = '" + emailID.Replace("'", "''") + "'", false, "Service",
                             localHazelConnection);
+                        message.Dispose();
                         i = i + 1;
                     }
                 }
@@ -429,8 +442,8 @@ namespace HazelWebAccessService
                         localCon2.Open();
                         // The picture is always read from the first local Options row for the
                         // client, not from the row being synced. It is saved as a JPEG named with
-                        // a new GUID under C:\Hazel, which must already exist. These files are
-                        // never deleted.
+                        // a new GUID under C:\Hazel, which must already exist, and the file is
+                        // deleted once it has been read.
                         var cmd12 = new SqlCommand("select Pic from Options where ClientID = '" + lvClientID.Replace("'", "''") + "'", localCon2);
                         var filePath = "C:\\Hazel\\" + Guid.NewGuid() + ".jpg";
                         Bitmap bmp = null;
@@ -446,22 +459,25 @@ namespace HazelWebAccessService
                                     {
                                         bmp = new Bitmap(ms);
                                         bmp.Save(filePath);
+                                        bmp.Dispose();
                                     }
                                 }
                             }
                         }
+                        localCon2.Close();
                         // When there is no picture, or it could not be saved, the file is missing
-                        // and ReadAllBytes throws. The method then stops and returns "done":
-                        // nothing is inserted in the cloud and SyncDirection stays 'UP'.
+                        // and ReadAllBytes throws. The row is then inserted in the cloud with no
+                        // picture.
                         try
                         {
                             var pic = File.ReadAllBytes(filePath);
                             cmdOwn.Parameters.Add("@Pic", pic);
+                            File.Delete(filePath);
                         }
                         catch (Exception exD)
                         {
                             WriteLog(" SyncHazelOptions exception " + exD.Message);
-                            return "done";
+                            cmdOwn.Parameters.Add("@Pic", SqlDbType.VarBinary, -1).Value = DBNull.Value;
                         }
 
                         cmdOwn.Parameters.AddWithValue("@PicSize", row["PicSize"].ToString());
@@ -533,6 +549,8 @@ namespace HazelWebAccessService
 
                                 break;
                             }
+                            cmd.Close();
+                            con.Close();
                             if (res != "Success")
                             {
                                 WriteLog(" The sql error that caused the exception is \n" + condensedCommand);

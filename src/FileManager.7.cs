@@ -4,6 +4,7 @@ using System.ServiceProcess;
 using System.IO;
 using System.Data.SqlClient;
 using System.Drawing;
+using System.Globalization;
 using Priberex.DataServer;
 using System.Timers;
 using System.Security.Cryptography;
@@ -63,14 +64,14 @@ namespace HazelWebAccessService
                         strQuery = @"INSERT INTO [Product](ProductId,Name,Description,Dosage,Treatment,CategoryId,Brand,SupplierID,Quantify,Quantity,UnitPrice,SellingPrice,ReorderPt,Expires,ManfDate,ExpiryDate,EntryDate,VAT,ServiceCharge,TrainingLevy,UserName,PicSize,WholeSalePrice,Location,OwnerID,QuantityBought,Hide,MasterQtyToReduce,KitchenOrder,BarCode,StockSheetQty,StockSheetDate,StockSheetUserName,MasterProductID,Pic,MSRCOde,StockSheetDiff,Commission,FandFSellingPrice,HazelBarcode,ClientID,StoreQuantity,Specify,DiscountedUnitPrice,DateSynched) VALUES (@ProductId,@Name,@Description,@Dosage,@Treatment,@CategoryId,@Brand,@SupplierID,@Quantify,@Quantity,@UnitPrice,@SellingPrice,@ReorderPt,@Expires,@ManfDate,@ExpiryDate,@EntryDate,@VAT,@ServiceCharge,@TrainingLevy,@UserName,@PicSize,@WholeSalePrice,@Location,@OwnerID,@QuantityBought,@Hide,@MasterQtyToReduce,@KitchenOrder,@BarCode,@StockSheetQty,@StockSheetDate,@StockSheetUserName,@MasterProductID,@Pic,@MSRCOde,@StockSheetDiff,@Commission,@FandFSellingPrice,@HazelBarcode,@ClientID,@StoreQuantity,@Specify,@DiscountedUnitPrice,@DateSynched)";
                         
                         SqlCommand cmd = new SqlCommand(strQuery);
-                        cmd.Parameters.AddWithValue("@ProductId", row["ProductId"].ToString().Replace("'", "''"));
-                        cmd.Parameters.AddWithValue("@Name", row["Name"].ToString().Replace("'", "''"));
-                        cmd.Parameters.AddWithValue("@Description", row["Description"].ToString().Replace("'", "''"));
+                        cmd.Parameters.AddWithValue("@ProductId", row["ProductId"].ToString());
+                        cmd.Parameters.AddWithValue("@Name", row["Name"].ToString());
+                        cmd.Parameters.AddWithValue("@Description", row["Description"].ToString());
                         cmd.Parameters.AddWithValue("@Dosage", row["Dosage"].ToString());
                         cmd.Parameters.AddWithValue("@Treatment", row["Treatment"].ToString());
-                        cmd.Parameters.AddWithValue("@CategoryId", row["CategoryId"].ToString().Replace("'", "''"));
+                        cmd.Parameters.AddWithValue("@CategoryId", row["CategoryId"].ToString());
                         cmd.Parameters.AddWithValue("@Brand", row["Brand"].ToString());
-                        cmd.Parameters.AddWithValue("@SupplierID", row["SupplierID"].ToString().Replace("'", "''"));
+                        cmd.Parameters.AddWithValue("@SupplierID", row["SupplierID"].ToString());
                         cmd.Parameters.AddWithValue("@Quantify", row["Quantify"].ToString());
                         cmd.Parameters.AddWithValue("@Quantity", row["Quantity"].ToString());
                         cmd.Parameters.AddWithValue("@UnitPrice", row["UnitPrice"].ToString());
@@ -82,8 +83,8 @@ namespace HazelWebAccessService
 
                         if (row["ManfDate"].ToString() != null && row["ManfDate"].ToString().Length != 0)
                         {
-                            DateTime dtManfDate = DateTime.Parse(row["ManfDate"].ToString());
-                            cmd.Parameters.AddWithValue("@ManfDate", dtManfDate.ToString("yyyy/MM/dd HH:mm:ss"));
+                            DateTime dtManfDate;
+                            cmd.Parameters.AddWithValue("@ManfDate", DateTime.TryParse(row["ManfDate"].ToString(), out dtManfDate) ? dtManfDate.ToString("yyyy/MM/dd HH:mm:ss") : row["ManfDate"].ToString());
                         }
                         else
                         {
@@ -92,21 +93,22 @@ namespace HazelWebAccessService
                         }
                         if (row["ExpiryDate"].ToString() != null && row["ExpiryDate"].ToString().Length != 0)
                         {
-                            DateTime dtExpiryDate = DateTime.Parse(row["ExpiryDate"].ToString());
-                            cmd.Parameters.AddWithValue("@ExpiryDate", dtExpiryDate.ToString("yyyy/MM/dd HH:mm:ss"));
+                            DateTime dtExpiryDate;
+                            cmd.Parameters.AddWithValue("@ExpiryDate", DateTime.TryParse(row["ExpiryDate"].ToString(), out dtExpiryDate) ? dtExpiryDate.ToString("yyyy/MM/dd HH:mm:ss") : row["ExpiryDate"].ToString());
                         }
                         else
                         {
                             cmd.Parameters.AddWithValue("@ExpiryDate", row["ExpiryDate"].ToString());
 
                         }
-                        DateTime DT1 = DateTime.Parse(row["EntryDate"].ToString());
-
-                        cmd.Parameters.AddWithValue("@EntryDate", DT1.ToString("yyyy/MM/dd HH:mm:ss"));
+                        // A date that does not parse is passed on as it is, so that one product
+                        // cannot end the loop after the cloud copies were all deleted.
+                        DateTime DT1;
+                        cmd.Parameters.AddWithValue("@EntryDate", DateTime.TryParse(row["EntryDate"].ToString(), out DT1) ? DT1.ToString("yyyy/MM/dd HH:mm:ss") : row["EntryDate"].ToString());
                         cmd.Parameters.AddWithValue("@VAT", row["VAT"].ToString());
                         cmd.Parameters.AddWithValue("@ServiceCharge", row["ServiceCharge"].ToString());
                         cmd.Parameters.AddWithValue("@TrainingLevy", row["TrainingLevy"].ToString());
-                        cmd.Parameters.AddWithValue("@UserName", row["UserName"].ToString().Replace("'", "''"));
+                        cmd.Parameters.AddWithValue("@UserName", row["UserName"].ToString());
                         cmd.Parameters.AddWithValue("@PicSize", row["PicSize"].ToString());
                         cmd.Parameters.AddWithValue("@WholeSalePrice", row["WholeSalePrice"].ToString());
                         cmd.Parameters.AddWithValue("@Location", row["Location"].ToString());
@@ -139,6 +141,7 @@ namespace HazelWebAccessService
                                     {
                                         bmp = new Bitmap(ms);
                                         bmp.Save(imagePath);
+                                        bmp.Dispose();
                                     }
                                 }
                             }
@@ -173,7 +176,7 @@ namespace HazelWebAccessService
                         cmd.Parameters.AddWithValue("@DiscountedUnitPrice", row["DiscountedUnitPrice"].ToString());
 
 
-                        cmd.Parameters.AddWithValue("@DateSynched", DateTime.Now.ToString("yyyy/MMM/dd HH:mm:ss"));
+                        cmd.Parameters.AddWithValue("@DateSynched", DateTime.Now.ToString("yyyy/MMM/dd HH:mm:ss", CultureInfo.InvariantCulture));
                         cmd.CommandType = CommandType.Text;
                         try
                         {
@@ -283,6 +286,7 @@ namespace HazelWebAccessService
                 catch (Exception exp)
                 {
                     WriteLog(" SyncHazelInventoryAsyncDown  exception " + exp.Message);
+                    con.Close();
                 }
 
 
@@ -313,7 +317,7 @@ namespace HazelWebAccessService
                         string ProductId = row["ProductID"].ToString();
                         cmd1.Parameters.AddWithValue("@ProductId", row["ProductID"].ToString());
                         DateTime DTDate = DateTime.Parse(row["TransactionDate"].ToString());
-                        cmd1.Parameters.AddWithValue("@TransactionDate", DTDate.ToString("yyyy/MMM/dd HH:mm:ss"));
+                        cmd1.Parameters.AddWithValue("@TransactionDate", DTDate.ToString("yyyy/MMM/dd HH:mm:ss", CultureInfo.InvariantCulture));
                         string qtyReceivedstr = row["QtyReceived"].ToString().Replace(",", "");
                         if (qtyReceivedstr == "")
                         {
@@ -373,12 +377,12 @@ namespace HazelWebAccessService
 
                             // Update the Product table
                             ProductID = row["ProductID"].ToString();
-                            string sqlupd = "Update Product set Quantity = Quantity + '" + qtyReceived.ToString()+ "',UnitPrice = '" + unitPriceValue.ToString() + "', DiscountedUnitPrice = '"+discountedUnitPriceValue.ToString()+"', SupplierID = '" + SupplierName.Replace("'", "''") + "',UserName = '" + UserName.Replace("'", "''") + "', EntryDate = '" + DateTime.Now.ToString("yyyy/MMM/dd HH:mm:ss") + "' where ProductID = '" + ProductID.Replace("'", "''") + "'";
+                            string sqlupd = "Update Product set Quantity = Quantity + '" + qtyReceived.ToString()+ "',UnitPrice = '" + unitPriceValue.ToString() + "', DiscountedUnitPrice = '"+discountedUnitPriceValue.ToString()+"', SupplierID = '" + SupplierName.Replace("'", "''") + "',UserName = '" + UserName.Replace("'", "''") + "', EntryDate = '" + DateTime.Now.ToString("yyyy/MMM/dd HH:mm:ss", CultureInfo.InvariantCulture) + "' where ProductID = '" + ProductID.Replace("'", "''") + "'";
                             string updRes = ExcecuteSQLQuery(sqlupd, false, "Chess", localHazelConnection);
-                            if (updRes.ToLower().Contains("success"))
+                            if (updRes == "Success")
                             {
                                 WriteLog(" SyncHazelInventoryAsyncDown Successfully updated the received stock for ProductID " + ProductId);
-                                sqlupd = "Update Inventory set SyncDirection  = 'None' where ProductID = '" + ProductID.Replace("'", "''") + "' and ClientID ='" + lvClientID + "'";
+                                sqlupd = "Update Inventory set SyncDirection  = 'None' where ID = '" + row["ID"].ToString().Replace("'", "''") + "' and ProductID = '" + ProductID.Replace("'", "''") + "' and ClientID ='" + lvClientID + "'";
                                 updRes = ExcecuteSQLQuery(sqlupd, false, "Chess", cloudHazelConnection);
                             }
                             else
@@ -490,11 +494,11 @@ namespace HazelWebAccessService
                             try
                             {
                                 DateTime InvoiceTime = DateTime.Parse(row["DateFormatted"].ToString());
-                                cmd.Parameters.AddWithValue("@ExDate", InvoiceTime.ToString("yyyy/MMM/dd HH:mm:ss"));
+                                cmd.Parameters.AddWithValue("@ExDate", InvoiceTime.ToString("yyyy/MMM/dd HH:mm:ss", CultureInfo.InvariantCulture));
                             }
                             catch (Exception)
                             {
-                                cmd.Parameters.AddWithValue("@ExDate", DateTime.Now.ToString("yyyy/MMM/dd HH:mm:ss"));
+                                cmd.Parameters.AddWithValue("@ExDate", DateTime.Now.ToString("yyyy/MMM/dd HH:mm:ss", CultureInfo.InvariantCulture));
                             }
                             
                         }
@@ -534,14 +538,15 @@ namespace HazelWebAccessService
                         {
                             string execStr = ConvertCommandParamatersToLiteralValues(cmd).Replace("'Sig,", "',");
                             string res;
-                            while (true)
+                            for (int tries = 1; ; tries++)
                             {
                                 res = ExecuteLocalCommand(cmd, localHazelConnection);
-                                if (!(res.Contains("timeout") || res.Contains("This may have occured because all pooled connections were in use and max pool size was reached")))
+                                if (tries == 5 || !(res.Contains("timeout") || res.Contains("This may have occured because all pooled connections were in use and max pool size was reached")))
                                 {
                                     break;
                                 }
                                 WriteLog(" SyncHazelExpensesDown Retrying...\n" + res);
+                                System.Threading.Thread.Sleep(2000);
                             }
 
                             if (res != "Success")

@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Drawing.Printing;
 using System.ServiceProcess;
 using System.Timers;
@@ -100,14 +101,14 @@ UPDATE Inventory SET ClientID = (SELECT top 1 ClientID FROM Options WHERE Client
                     try
                     {
                         // If this update fails, the error is only logged and the upload goes on
-                        // with whatever ClientIDs are already there. In that case con is left
-                        // open.
+                        // with whatever ClientIDs are already there.
                         cmd.ExecuteNonQuery();
                         con.Close();
                     }
                     catch (Exception ex)
                     {
                         WriteLog(" SyncHazelInventoryAsyncUp  exception " + ex.Message + " SQL \n" + sqlUpdate);
+                        con.Close();
                     }
                     //Get  inventory records which are created for this client 
                     string sql = "SELECT * FROM Inventory where ClientID = @ClientID and SyncDirection = 'UP' ORDER BY ProductID";
@@ -135,10 +136,9 @@ UPDATE Inventory SET ClientID = (SELECT top 1 ClientID FROM Options WHERE Client
                             string ProductId = row["ProductID"].ToString();
                             cmd1.Parameters.AddWithValue("@ProductId", row["ProductID"].ToString());
                             DateTime DTDate = DateTime.Parse(row["TransactionDate"].ToString());
-                            // The date is sent as text with a month abbreviation, for example
-                            // "2024/Mar/05 14:30:00". The cloud server has to parse this text
-                            // under its own language setting.
-                            cmd1.Parameters.AddWithValue("@TransactionDate", DTDate.ToString("yyyy/MMM/dd HH:mm:ss"));
+                            // The date is sent as text with an English month abbreviation, for
+                            // example "2024/Mar/05 14:30:00", whatever the service's culture.
+                            cmd1.Parameters.AddWithValue("@TransactionDate", DTDate.ToString("yyyy/MMM/dd HH:mm:ss", CultureInfo.InvariantCulture));
                             // Thousands separators are stripped and an empty value is treated as 0
                             // before decimal.Parse. For example, "1,250.5" becomes 1250.5 and ""
                             // becomes 0. Any other text that is not a number throws, which ends
@@ -203,9 +203,9 @@ UPDATE Inventory SET ClientID = (SELECT top 1 ClientID FROM Options WHERE Client
                                 string updres = ExcecuteSQLCommand(updCmd, localHazelConnection);
                                 // ExcecuteSQLCommand returns "Success" on success, "" on a
                                 // connection error, and the error message otherwise. So anything
-                                // other than "success" means the row stays 'UP' locally while it
+                                // other than "Success" means the row stays 'UP' locally while it
                                 // already exists in the cloud.
-                                if (updres.ToLower().Contains("success"))
+                                if (updres == "Success")
                                 {
 
                                     WriteLog(" SyncHazelInventoryAsyncUp Successfully updated the received stock for " + ProductId + " @ ID" + row["ID"].ToString());
@@ -327,7 +327,7 @@ UPDATE Inventory SET ClientID = (SELECT top 1 ClientID FROM Options WHERE Client
                                 cmd.Parameters.AddWithValue("ExpiryDate", row["ExpiryDate"].ToString());
                                 // EntryDate is stamped with the local time of the download, not
                                 // the cloud value.
-                                cmd.Parameters.AddWithValue("EntryDate", DateTime.Now.ToString("yyyy/MMM/dd HH:mm:ss"));
+                                cmd.Parameters.AddWithValue("EntryDate", DateTime.Now.ToString("yyyy/MMM/dd HH:mm:ss", CultureInfo.InvariantCulture));
                                 cmd.Parameters.AddWithValue("VAT", row["VAT"].ToString());
                                 cmd.Parameters.AddWithValue("ServiceCharge", row["ServiceCharge"].ToString());
                                 cmd.Parameters.AddWithValue("TrainingLevy", row["TrainingLevy"].ToString());
@@ -364,7 +364,7 @@ UPDATE Inventory SET ClientID = (SELECT top 1 ClientID FROM Options WHERE Client
                                     webCmd.Parameters.AddWithValue("@ProductID", row["ProductID"].ToString());
                                     webCmd.Parameters.AddWithValue("@ClientID", lvClientID);
                                     string supdate = ExcecuteSQLCommand(webCmd, cloudHazelConnection);
-                                    if (!supdate.ToLower().Contains("success"))
+                                    if (supdate != "Success")
                                         WriteLog(" SyncHazelProductsAsyncDown SQL exception SQL " + sqlweb);
                                 }
                                 catch (Exception ex)
@@ -390,11 +390,11 @@ UPDATE Inventory SET ClientID = (SELECT top 1 ClientID FROM Options WHERE Client
                                     // If the cloud EntryDate cannot be parsed, or is empty, the
                                     // current time is used instead, so that one bad date does not
                                     // stop the update.
-                                    EntryDateStr = DateTime.Parse(row["EntryDate"].ToString()).ToString("yyyy/MMM/dd HH:mm:ss");
+                                    EntryDateStr = DateTime.Parse(row["EntryDate"].ToString()).ToString("yyyy/MMM/dd HH:mm:ss", CultureInfo.InvariantCulture);
                                 }
                                 catch (Exception)
                                 {
-                                   EntryDateStr = DateTime.Now.ToString("yyyy/MMM/dd HH:mm:ss");
+                                   EntryDateStr = DateTime.Now.ToString("yyyy/MMM/dd HH:mm:ss", CultureInfo.InvariantCulture);
                                 }
                                 // UserName, ClientID, OwnerID, Commission and the other
                                 // insert-only columns are not overwritten on an existing product.
@@ -408,7 +408,7 @@ UPDATE Inventory SET ClientID = (SELECT top 1 ClientID FROM Options WHERE Client
                                     updateCmd.Parameters.AddWithValue("@" + column, row[column].ToString());
                                 updateCmd.Parameters.AddWithValue("@EntryDate", EntryDateStr);
                                 string supdate = ExcecuteSQLCommand(updateCmd, localHazelConnection);
-                                if (!supdate.ToLower().Contains("success"))
+                                if (supdate != "Success")
                                 {
                                     WriteLog(" SyncHazelProductsAsyncDown SQL exception SQL " + supdateStatus);
                                 }
@@ -423,7 +423,7 @@ UPDATE Inventory SET ClientID = (SELECT top 1 ClientID FROM Options WHERE Client
                                     // reports success. Otherwise it stays 'Down' and is tried
                                     // again.
                                     supdate = ExcecuteSQLCommand(webCmd, cloudHazelConnection);
-                                    if (!supdate.ToLower().Contains("success"))
+                                    if (supdate != "Success")
                                         WriteLog(" SyncHazelProductsAsyncDown SQL exception SQL " + sqlweb);
                                 }
 

@@ -17,13 +17,13 @@ namespace HazelWebAccessService.Tests
             {
                 Db.Shop();
                 Db.Exec(Db.Local, User + "('mary', 'old', '2024/01/01 09:00:00', '2024/01/01 09:00:00', 'None', 'C1')");
-                Db.Exec(Db.Amali, User + "('mary', 'new', '2024/02/01 09:00:00', '2024/01/01 09:00:00', 'DOWN', 'C1'), ('tom', 'x', '2024/02/01 09:00:00', '2024/01/01 09:00:00', 'DOWN', 'C2')");
+                Db.Exec(Db.Amali, User + "('ann', 'a', '', '2024/01/01 09:00:00', 'DOWN', 'C1'), ('mary', 'new', '2024/02/01 09:00:00', '2024/01/01 09:00:00', 'DOWN', 'C1'), ('tom', 'x', '2024/02/01 09:00:00', '2024/01/01 09:00:00', 'DOWN', 'C2')");
                 Db.Exec(Db.Amali, "update Exk set [Add] = '1', Address = '12 O''Hara St', IDNumber = 'ID77', Void = '1' where [User Name] = 'mary'");
 
                 Hazel.Invoke(new FileManager(), "SyncHazelUsersDown");
 
-                var local = Db.Rows(Db.Local, "select * from Exk");
-                Assert.Single(local);
+                var local = Db.Rows(Db.Local, "select * from Exk order by [User Name] desc");
+                Assert.Equal(new[] { "mary", "ann" }, local.Select(r => r["User Name"]));
                 Assert.Equal("new", local[0]["Password"]);
                 Assert.Equal("2024/02/01 09:00:00", local[0]["DateTime"]);
                 Assert.Equal("1 12 O'Hara St ID77 1", local[0]["Add"] + " " + local[0]["Address"] + " " + local[0]["IDNumber"] + " " + local[0]["Void"]);
@@ -75,7 +75,10 @@ namespace HazelWebAccessService.Tests
                 Db.Exec(Db.Cloud("cloud-sql.example", "amali"), Expense + "('2024/Mar/05 00:00:00', 'Joe', 'Milk', 'FOOD', 'mary', 250, '2024/03/05', 'DOWN', 'C1'), ('2024/03/06 00:00:00', 'Ann', 'Soap', 'HOME', 'mary', 80, '', 'DOWN', 'C1')");
                 Db.Exec(Db.Amali, "update Expenses set Recipient = 'Dairy' where Person = 'Joe'");
 
-                Hazel.Invoke(new FileManager(), "SyncHazelExpensesDown");
+                var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+                try { Hazel.Invoke(new FileManager(), "SyncHazelExpensesDown"); }
+                finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
 
                 var local = Db.Rows(Db.Local, "select * from Expenses order by ID");
                 Assert.Equal(new[] { "Milk", "Soap" }, local.Select(r => r["Description"]));
@@ -163,6 +166,7 @@ namespace HazelWebAccessService.Tests
 
                 var local = Db.Rows(Db.Local, "select InvoiceNo, CustomerName, Amount from Invoice order by InvoiceNo");
                 Assert.Equal(new[] { "5 Ann 100", "6 Bob 300", "7 Cy 40" }, local.Select(r => r[0] + " " + r[1] + " " + r[2]));
+                Assert.Equal("None,None,None", string.Join(",", Db.Rows(Db.Local, "select SyncDirection from Invoice").Select(r => r[0])));
                 Assert.Equal(new[] { "6 P1", "6 P2", "7 P3" }, Db.Rows(Db.Local, "select InvoiceNo, ProductId from SIDetails order by ProductId").Select(r => r[0] + " " + r[1]));
                 Assert.Equal("None,None", string.Join(",", Db.Rows(Db.HazelCloud, "select SyncDirection from Invoice").Select(r => r[0])));
                 Assert.Equal("None,None,None", string.Join(",", Db.Rows(Db.HazelCloud, "select SyncDirection from SIDetails").Select(r => r[0])));
@@ -177,7 +181,7 @@ namespace HazelWebAccessService.Tests
                 Db.Shop();
                 Db.Exec(Db.Local, Product + "('P1', 'Bread', 5, 60, 'mary', '', 'None', 'C1')");
                 var cloud = Db.Cloud("cloud-sql.example", "amali");
-                Db.Exec(cloud, "insert into Inventory (ProductId, TransactionDate, QtyReceived, QtySold, UnitPrice, DiscountedUnitPrice, PercentageDiscount, Supplier, UserName, SyncDirection, ClientID) values ('P1', '2024/03/05 09:00:00', 12, '', 45.5, '', '', 'Acme', 'boss', 'Down', 'C1')");
+                Db.Exec(cloud, "insert into Inventory (ProductId, TransactionDate, QtyReceived, QtySold, UnitPrice, DiscountedUnitPrice, PercentageDiscount, Supplier, UserName, SyncDirection, ClientID) values ('P1', '2024/03/05 09:00:00', 12, '', 45.5, '', '', 'Acme', 'boss', 'Down', 'C1'), ('P1', 'soon', 3, '', 45.5, '', '', 'Acme', 'boss', 'Down', 'C1')");
 
                 Hazel.Invoke(new FileManager(), "SyncHazelInventoryAsyncDown");
 
@@ -190,7 +194,7 @@ namespace HazelWebAccessService.Tests
                 Assert.Equal("45.5", product["UnitPrice"].ToString());
                 Assert.Equal("Acme", product["SupplierID"]);
                 Assert.Equal("boss-Web", product["UserName"]);
-                Assert.Equal("None", Db.Value(cloud, "select SyncDirection from Inventory"));
+                Assert.Equal("None,Down", string.Join(",", Db.Rows(cloud, "select SyncDirection from Inventory order by QtyReceived desc").Select(r => r[0])));
             }
         }
     }

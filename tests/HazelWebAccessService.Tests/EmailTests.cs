@@ -59,7 +59,7 @@ namespace HazelWebAccessService.Tests
                 SmtpOptions("secret-pw");
                 string attachment = Path.Combine(dir.Path, "report.txt");
                 File.WriteAllText(attachment, "daily totals");
-                Db.Exec(Db.Local, Queue + "('boss@example.com;deputy@example.com', 'Boss', 'me@example.com;audit@example.com', 'First', 'Hello<br>there', '', 'Wait4Service'), ('boss@example.com', 'Boss', 'lone@example.com', 'Second', 'See attached', @a, 'Wait4Service'), ('x@example.com', 'X', '', 'Old', 'done', '', 'Sent')", "@a", attachment);
+                Db.Exec(Db.Local, Queue + "('', 'Nobody', '', 'Blank', 'x', '', 'Wait4Service'), ('boss@example.com;deputy@example.com', 'Boss', 'me@example.com;audit@example.com', 'First', 'Hello<br>there', '', 'Wait4Service'), ('boss@example.com', 'Boss', 'lone@example.com', 'Second', 'See attached', @a, 'Wait4Service'), ('x@example.com', 'X', '', 'Old', 'done', '', 'Sent')", "@a", attachment);
 
                 Hazel.Invoke(new FileManager(), "SendEmails");
 
@@ -72,7 +72,7 @@ namespace HazelWebAccessService.Tests
                 Assert.Equal("lone@example.com", Cc(mails[1]));
                 Assert.Contains("report.txt", mails[1]);
                 Assert.Contains(Convert.ToBase64String(Encoding.ASCII.GetBytes("daily totals")), mails[1]);
-                Assert.Equal("Sent Service,Sent Service,Sent ", string.Join(",", Db.Rows(Db.Local, "select Status, Mode from Email order by ID").Select(r => r[0] + " " + r[1])));
+                Assert.Equal("Wait4Service ,Sent Service,Sent Service,Sent ", string.Join(",", Db.Rows(Db.Local, "select Status, Mode from Email order by ID").Select(r => r[0] + " " + r[1])));
             }
         }
 

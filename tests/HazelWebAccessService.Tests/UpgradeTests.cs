@@ -77,11 +77,14 @@ namespace HazelWebAccessService.Tests
                 Db.Shop();
                 Db.Exec(Db.Local, "insert into Product (ProductId, VAT, StoreQuantity, KitchenOrder, SyncDirection, EntryDate, ClientID) values ('P1', '1', '4', 1, 'None', '2024/01/01', 'C1')");
                 Db.Exec(Db.Local, "insert into HappyHour (ProductID, Active, QuantityOnOffer) values ('A', 'NO', '3')");
+                Db.Exec(Db.Local, "insert into Product (ProductId) values ('P''2'); insert into SIDetails (InvoiceNo, ProductId) values ('1', 'P''2'); insert into Inventory (ProductId) values ('P''2')");
 
                 service.UpdateHazelSQLTables(Db.Local, "Hazel");
 
                 Assert.Equal("4 1 None", string.Join(" ", Db.Rows(Db.Local, "select StoreQuantity, KitchenOrder, SyncDirection from Product")[0].ItemArray));
                 Assert.Equal("NO 3", string.Join(" ", Db.Rows(Db.Local, "select Active, QuantityOnOffer from HappyHour")[0].ItemArray));
+                foreach (var table in new[] { "Product", "SIDetails", "Inventory" })
+                    Assert.Equal("P2", Db.Value(Db.Local, "select ProductId from " + table + " where ProductId <> 'P1'"));
             }
         }
 

@@ -62,6 +62,10 @@ namespace HazelWebAccessService.Tests
                     Assert.Equal(24, logo.Width);
                 Assert.Equal("1", Db.Value(Db.CloudDb, "select count(*) from Options where ClientID = 'C2'"));
                 Assert.Equal("None", Db.Value(Db.Local, "select SyncDirection from Options"));
+
+                Db.Exec(Db.Local, "update Options set Pic = NULL, Company_Name = 'No logo', SyncDirection = 'UP'");
+                Hazel.Invoke(new FileManager(), "SyncHazelOptions");
+                Assert.Equal("No logo", Db.Value(Db.CloudDb, "select Company_Name from Options where ClientID = 'C1'"));
             }
         }
 
@@ -93,7 +97,7 @@ namespace HazelWebAccessService.Tests
             using (new WorkDir())
             {
                 Db.Shop();
-                Db.Exec(Db.Local, "insert into " + table + " (ComputerName, " + column + ", DateOfEntry, UserName, SyncDirection, ClientID) values ('TILL1', 'new', '2024/03/01 10:00:00', 'mary', 'UP', 'C1'), ('TILL2', 'stays', '2024/03/01 10:00:00', 'mary', 'None', 'C1')");
+                Db.Exec(Db.Local, "insert into " + table + " (ComputerName, " + column + ", DateOfEntry, UserName, SyncDirection, ClientID) values ('TILL0', 'undated', '', 'mary', 'UP', 'C1'), ('TILL1', 'new', '2024/03/01 10:00:00', 'mary', 'UP', 'C1'), ('TILL2', 'stays', '2024/03/01 10:00:00', 'mary', 'None', 'C1')");
                 Db.Exec(Db.Amali, "insert into " + table + " (ComputerName, " + column + ", ClientID) values ('TILL1', 'old', 'C1'), ('TILL1', 'older', 'C1'), ('TILL3', 'other', 'C1')");
 
                 Hazel.Invoke(new FileManager(), method);
@@ -132,18 +136,17 @@ namespace HazelWebAccessService.Tests
             using (new WorkDir())
             {
                 Db.Shop();
-                Db.Exec(Db.Local, "insert into SIVoidDetails (InvoiceNo, ProductId, TransactionTime, SellingPrice, VoidReason, VoidedBy, SyncDirection, ClientID) values ('12', 'P1', '2024/03/05 14:07:09', 100, 'Wrong item', 'mary', 'UP', 'C1')");
+                Db.Exec(Db.Local, "insert into SIVoidDetails (InvoiceNo, ProductId, TransactionTime, SellingPrice, VoidReason, VoidedBy, SyncDirection, ClientID) values ('12', 'P0', '2024/03/05 14:00:00', 50, 'Cold', 'mary', 'None', 'C1'), ('12', 'P1', '2024/03/05 14:07:09', 100, 'Wrong item', 'mary', 'UP', 'C1')");
                 Db.Exec(Db.Priberex, "insert into SIVoidDetails (InvoiceNo, ProductId, ClientID) values ('12', 'OLD', 'C1'), ('13', 'P9', 'C1')");
 
                 Hazel.Invoke(new FileManager(), "SyncHazelVoids");
 
-                var cloud = Db.Rows(Db.Priberex, "select * from SIVoidDetails where InvoiceNo = '12'");
-                Assert.Single(cloud);
-                Assert.Equal("P1", cloud[0]["ProductId"]);
-                Assert.Equal("Wrong item", cloud[0]["VoidReason"]);
-                Assert.Equal("2024/03/05 14:07:09", cloud[0]["TransactionTime"]);
+                var cloud = Db.Rows(Db.Priberex, "select * from SIVoidDetails where InvoiceNo = '12' order by ProductId");
+                Assert.Equal(new[] { "P0", "P1" }, cloud.Select(r => r["ProductId"]));
+                Assert.Equal("Wrong item", cloud[1]["VoidReason"]);
+                Assert.Equal("2024/03/05 14:07:09", cloud[1]["TransactionTime"]);
                 Assert.Equal("1", Db.Value(Db.Priberex, "select count(*) from SIVoidDetails where InvoiceNo = '13'"));
-                Assert.Equal("None", Db.Value(Db.Local, "select SyncDirection from SIVoidDetails"));
+                Assert.Equal("None,None", string.Join(",", Db.Rows(Db.Local, "select SyncDirection from SIVoidDetails").Select(r => r[0])));
             }
         }
 
@@ -153,18 +156,18 @@ namespace HazelWebAccessService.Tests
             using (var dir = new WorkDir())
             {
                 Db.Shop();
-                Db.Exec(Db.Local, "insert into Product (ProductId, Description, Quantity, SellingPrice, EntryDate, ManfDate, Pic, SyncDirection, ClientID) values ('P1', 'Bread', 5, 60, '2024/03/01 08:00:00', '', @pic, 'UP', 'C1'), ('P2', 'Salt', 3, 20, '2024/03/01 08:00:00', '', NULL, 'UP', 'C1')", "@pic", WorkDir.Picture(32));
+                Db.Exec(Db.Local, "insert into Product (ProductId, Description, Quantity, SellingPrice, EntryDate, ManfDate, Pic, SyncDirection, ClientID) values ('P0', 'Undated', 1, 1, '', '', NULL, 'UP', 'C1'), ('P1', 'Bread', 5, 60, '2024/03/01 08:00:00', '', @pic, 'UP', 'C1'), ('P2', 'Baker''s salt', 3, 20, '2024/03/01 08:00:00', '', NULL, 'UP', 'C1')", "@pic", WorkDir.Picture(32));
                 Db.Exec(Db.Cloud("cloud-sql.example", "amali"), "insert into Product (ProductId, Description, ClientID) values ('P1', 'Old bread', 'C1')");
 
                 Hazel.Invoke(new FileManager(), "SyncHazelProductsAsync");
 
-                var cloud = Db.Rows(Db.Amali, "select * from Product order by ProductId");
-                Assert.Equal(new[] { "Bread", "Salt" }, cloud.Select(r => r["Description"]));
+                var cloud = Db.Rows(Db.Amali, "select * from Product where ProductId <> 'P0' order by ProductId");
+                Assert.Equal(new[] { "Bread", "Baker's salt" }, cloud.Select(r => r["Description"]));
                 Assert.Equal("60", cloud[0]["SellingPrice"].ToString());
                 using (var picture = new Bitmap(new MemoryStream((byte[])cloud[0]["Pic"])))
                     Assert.Equal(32, picture.Width);
                 Assert.Equal(File.ReadAllBytes(@"C:\Program Files\Hazel\Images\ProductID\Blank.jpg"), (byte[])cloud[1]["Pic"]);
-                Assert.Equal("None,None", string.Join(",", Db.Rows(Db.Local, "select SyncDirection from Product").Select(r => r[0])));
+                Assert.Equal("None,None,None", string.Join(",", Db.Rows(Db.Local, "select SyncDirection from Product").Select(r => r[0])));
             }
         }
 
