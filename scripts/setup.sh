@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # One-time setup of this machine (run as root): Mono, the stand-ins' packages, /etc/hosts lines
-# that point the cloud servers' names at this machine.
+# that point the cloud servers' names at this machine, and the stand-ins' test certificates.
 set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
 apt-get update -qq
@@ -18,4 +18,11 @@ if [ ! -f "$pki/localhost.crt" ]; then
     openssl x509 -req -days 3650 -in "$pki/localhost.csr" -CA "$pki/ca.crt" -CAkey "$pki/ca.key" -CAcreateserial -extfile "$pki/san.ext" -out "$pki/localhost.crt" 2>/dev/null
     cp "$pki/ca.crt" /usr/local/share/ca-certificates/hazel-test-ca.crt
     update-ca-certificates >/dev/null 2>&1
+fi
+# The SQL Server stand-in's certificate for the cloud servers' names, signed by the same CA.
+if [ ! -f "$pki/sql.pfx" ]; then
+    openssl req -newkey rsa:2048 -nodes -subj "/CN=sql.hazelcloud.example" -keyout "$pki/sql.key" -out "$pki/sql.csr" 2>/dev/null
+    printf 'subjectAltName=%s\n' "$(printf 'DNS:%s,' $hosts)DNS:localhost" >"$pki/sql.ext"
+    openssl x509 -req -days 3650 -in "$pki/sql.csr" -CA "$pki/ca.crt" -CAkey "$pki/ca.key" -CAcreateserial -extfile "$pki/sql.ext" -out "$pki/sql.crt" 2>/dev/null
+    openssl pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -in "$pki/sql.crt" -inkey "$pki/sql.key" -passout pass: -out "$pki/sql.pfx"
 fi

@@ -88,7 +88,7 @@ namespace HazelWebAccessService
 
         private string SyncHazelInvoices()
         {
-            string HazelConnectionString = "Data Source=sql.hazelcloud.example;Initial Catalog=HazelCloud;Integrated Security=False;User ID=<DB_USER>;Password='<DB_PASSWORD>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string HazelConnectionString = Properties.Settings.Default.HazelCloudConnection;
 
             string ClientID = "";
             string ConnectionString = "";
@@ -291,7 +291,7 @@ namespace HazelWebAccessService
 
         private string SyncHazelInvoicesDown()
         {
-            string HazelConnectionString = "Data Source=sql.hazelcloud.example;Initial Catalog=HazelCloud;Integrated Security=False;User ID=<DB_USER>;Password='<DB_PASSWORD>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string HazelConnectionString = Properties.Settings.Default.HazelCloudConnection;
 
             string ClientID = "";
             string ConnectionString = "";

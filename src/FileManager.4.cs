@@ -23,7 +23,7 @@ namespace HazelWebAccessService
         private void SyncHazelAsyncDown()
         {
 
-            string ConnectionStringCloud = "Data Source=clouddb.example;Initial Catalog=priberex;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string ConnectionStringCloud = Settings.Default.PriberexCloudConnection;
 
             string CId = "";
             string local_ConnectionString = "";
@@ -134,7 +134,7 @@ namespace HazelWebAccessService
         private void SyncHazelVoids()
         {
            
-            string ConnectionStringCloud = "Data Source=clouddb.example;Initial Catalog=priberex;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string ConnectionStringCloud = Settings.Default.PriberexCloudConnection;
 
             string CId = "";
             string local_ConnectionString = "";
@@ -302,7 +302,7 @@ namespace HazelWebAccessService
         private string SyncHazelUsers()
         {
          
-            string ConnectionStringCloud = "Data Source=clouddb.example;Initial Catalog=priberex;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string ConnectionStringCloud = Settings.Default.PriberexCloudConnection;
 
             string CId = "";
             string local_ConnectionString = "";
@@ -513,7 +513,7 @@ namespace HazelWebAccessService
         /// </summary>
         private string SyncHazelCustomers()
         {
-            string ConnectionStringCloud = "Data Source=clouddb.example;Initial Catalog=priberex;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string ConnectionStringCloud = Settings.Default.PriberexCloudConnection;
             string CId = "";
             string local_ConnectionString = "";
 

@@ -20,7 +20,7 @@ namespace HazelWebAccessService
         /// </summary>
         private string SyncHazelUsersDown()
         {
-            string cloudHazelConnection = "Data Source=cloudsql.example;Initial Catalog=amali;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string cloudHazelConnection = HazelWebAccessService.Properties.Settings.Default.AmaliCloudConnection;
             string lvClientID = "";
             string localHazelConnection = "";
             try
@@ -213,7 +213,7 @@ namespace HazelWebAccessService
         /// </summary>
         private async void SyncHazelDeletedUsersAsync()
         {
-            string cloudHazelConnection = "Data Source=cloudsql.example;Initial Catalog=amali;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string cloudHazelConnection = HazelWebAccessService.Properties.Settings.Default.AmaliCloudConnection;
             string lvClientID = "";
             string localHazelConnection = "";
             try
@@ -275,7 +275,7 @@ namespace HazelWebAccessService
         /// </summary>
         private string SyncHazelDisplayLayoutOptions()
         {
-            string cloudHazelConnection = "Data Source=cloudsql.example;Initial Catalog=amali;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string cloudHazelConnection = HazelWebAccessService.Properties.Settings.Default.AmaliCloudConnection;
             string lvClientID = "";
             string localHazelConnection = "";
             try
@@ -385,7 +385,7 @@ namespace HazelWebAccessService
         /// </summary>
         private async void SyncHazelPrintOptions()
         {
-            string cloudHazelConnection = "Data Source=cloudsql.example;Initial Catalog=amali;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string cloudHazelConnection = HazelWebAccessService.Properties.Settings.Default.AmaliCloudConnection;
             string lvClientID = "";
             string localHazelConnection = "";
             try
@@ -490,7 +490,7 @@ namespace HazelWebAccessService
         /// </summary>
         private string SyncHazelExpenses()
         {
-            string cloudHazelConnection = "Data Source=cloudsql.example;Initial Catalog=amali;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string cloudHazelConnection = HazelWebAccessService.Properties.Settings.Default.AmaliCloudConnection;
             string lvClientID = "";
             string localHazelConnection = "";
             try

@@ -356,7 +356,7 @@ namespace HazelWebAccessService
         private string SyncHazelOptions()
         {
             // local hand cloud insert/append
-            var cloudHazelConnection = "Data Source=sqlhost.example;Initial Catalog=clouddb;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            var cloudHazelConnection = Settings.Default.CloudDbConnection;
 
             var lvClientID = "";
             try
@@ -597,7 +597,7 @@ namespace HazelWebAccessService
         private async void SyncHazelDeletedProductsAsync()
         {
             // local hand cloud insert/append
-            var cloudHazelConnection = "Data Source=sqlhost.example;Initial Catalog=clouddb;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            var cloudHazelConnection = Settings.Default.CloudDbConnection;
 
             var lvClientID = "";
             var localHazelConnection = "";

@@ -23,7 +23,7 @@ namespace HazelWebAccessService
             string lvAccountNoToSave = "";
             string lvVTToSave = "";
             string lvID = "";
-            string cloudHazelConnection = "Data Source=cloud-sql.example;Initial Catalog=amali;Integrated Security=False;User ID=<USER_ID>;Password='<PASSWORD>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string cloudHazelConnection = Properties.Settings.Default.AmaliCloudSqlConnection;
             string lvClientID = "";
             string localHazelConnection = "";
             try
@@ -250,7 +250,7 @@ namespace HazelWebAccessService
             string lvAccountNoToSave = "";
             string lvVTToSave = "";
             string lvID = "";
-            string cloudHazelConnection = "Data Source=cloud-sql.example;Initial Catalog=amali;Integrated Security=False;User ID=<USER_ID>;Password='<PASSWORD>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string cloudHazelConnection = Properties.Settings.Default.AmaliCloudSqlConnection;
             string lvClientID = "";
             string localHazelConnection = "";
 
@@ -419,7 +419,7 @@ namespace HazelWebAccessService
         string SyncHazelExpensesDown()
         {
 
-            string cloudHazelConnection = "Data Source=cloud-sql.example;Initial Catalog=amali;Integrated Security=False;User ID=<USER_ID>;Password='<PASSWORD>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string cloudHazelConnection = Properties.Settings.Default.AmaliCloudSqlConnection;
             string lvClientID = "";
             string localHazelConnection = "";
             try

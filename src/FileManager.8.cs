@@ -67,7 +67,7 @@ namespace HazelWebAccessService
         /// </summary>
         private async void SyncHazelInventoryAsyncUp()
         {
-            string cloudHazelConnection = "Data Source=sql.hazelcloud.example;Initial Catalog=priberex;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string cloudHazelConnection = Properties.Settings.Default.PriberexHazelCloudConnection;
             string lvClientID = "";
             string localHazelConnection = "";
             {
@@ -254,7 +254,7 @@ UPDATE Inventory SET ClientID = (SELECT top 1 ClientID FROM Options WHERE Client
             string supdateStatus = "";
             string InvoiceNo = "";
             string ProductID = "";
-            string cloudHazelConnection = "Data Source=sql.hazelcloud.example;Initial Catalog=priberex;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=False;Packet Size=4096";
+            string cloudHazelConnection = Properties.Settings.Default.PriberexHazelCloudConnection;
             string lvClientID = "";
             string localHazelConnection = "";
             {

@@ -132,5 +132,77 @@ namespace HazelWebAccessService.Properties {
                 this["LocalHazelDBConnection"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=sql.hazelcloud.example;Initial Catalog=HazelCloud;Integrated Security=False;User ID=<DB_USER>;Password='<DB_PASSWORD>';Connect Timeout=15;Encrypt=True;Packet Size=4096")]
+        public string HazelCloudConnection {
+            get {
+                return ((string)(this["HazelCloudConnection"]));
+            }
+            set {
+                this["HazelCloudConnection"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=clouddb.example;Initial Catalog=priberex;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=True;Packet Size=4096")]
+        public string PriberexCloudConnection {
+            get {
+                return ((string)(this["PriberexCloudConnection"]));
+            }
+            set {
+                this["PriberexCloudConnection"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=cloudsql.example;Initial Catalog=amali;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=True;Packet Size=4096")]
+        public string AmaliCloudConnection {
+            get {
+                return ((string)(this["AmaliCloudConnection"]));
+            }
+            set {
+                this["AmaliCloudConnection"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=sqlhost.example;Initial Catalog=clouddb;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=True;Packet Size=4096")]
+        public string CloudDbConnection {
+            get {
+                return ((string)(this["CloudDbConnection"]));
+            }
+            set {
+                this["CloudDbConnection"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=cloud-sql.example;Initial Catalog=amali;Integrated Security=False;User ID=<USER_ID>;Password='<PASSWORD>';Connect Timeout=15;Encrypt=True;Packet Size=4096")]
+        public string AmaliCloudSqlConnection {
+            get {
+                return ((string)(this["AmaliCloudSqlConnection"]));
+            }
+            set {
+                this["AmaliCloudSqlConnection"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=sql.hazelcloud.example;Initial Catalog=priberex;Integrated Security=False;User ID=<db-user>;Password='<db-password>';Connect Timeout=15;Encrypt=True;Packet Size=4096")]
+        public string PriberexHazelCloudConnection {
+            get {
+                return ((string)(this["PriberexHazelCloudConnection"]));
+            }
+            set {
+                this["PriberexHazelCloudConnection"] = value;
+            }
+        }
     }
 }

@@ -1,14 +1,18 @@
 // Stand-in for SQL Server (test and local use only): a small TDS 7.4 server on 127.0.0.1:1433 and
 // an SSRP answer on UDP 127.0.0.1:1434 for named instances, written from MS-TDS and MS-SQLR. It
-// accepts any login without encryption, runs SQL batches and sp_executesql calls on the Engine
-// (TSql.cs) and answers with rows, row counts and errors.
-//   usage: mono SqlServer.exe <data folder> <layout script> [port]
+// accepts any login, encrypted with TLS on the given certificate when the client asks for
+// encryption, runs SQL batches and sp_executesql calls on the Engine (TSql.cs) and answers with
+// rows, row counts and errors.
+//   usage: mono SqlServer.exe <data folder> <layout script> <certificate .pfx> [port]
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 
@@ -18,11 +22,13 @@ namespace SqlServerStandIn
     {
         static Engine engine;
         static int port = 1433;
+        static X509Certificate2 certificate;
 
         static void Main(string[] args)
         {
             engine = new Engine(args[0], args[1]);
-            if (args.Length > 2) port = int.Parse(args[2]);
+            certificate = new X509Certificate2(args[2], "");
+            if (args.Length > 3) port = int.Parse(args[3]);
             new Thread(Browser) { IsBackground = true }.Start();
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
@@ -80,7 +86,11 @@ namespace SqlServerStandIn
                         var w = new Writer();
                         switch (type)
                         {
-                            case 0x12: PreLogin(w); break;
+                            case 0x12:
+                                bool encrypt = PreLogin(message, w);
+                                Send(s, w.ToArray());
+                                if (encrypt) StartTls(s);
+                                continue;
                             case 0x10: Login(s, message, w); break;
                             case 0x01: Batch(s, message, w); break;
                             case 0x03: Rpc(s, message, w); break;
@@ -147,10 +157,15 @@ namespace SqlServerStandIn
             s.Stream.Flush();
         }
 
-        static void PreLogin(Writer w)
+        /// <summary>Answers PRELOGIN. Encryption is on for the whole session when the client asks for
+        /// it (ENCRYPT_ON or ENCRYPT_REQ), else not supported. Returns whether it is on.</summary>
+        static bool PreLogin(byte[] m, Writer w)
         {
-            // VERSION, ENCRYPTION (not supported), INSTOPT, THREADID, MARS
-            byte[][] values = { new byte[] { 15, 0, 0x07, 0xD0, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, new byte[0], new byte[] { 0 } };
+            byte encryption = 2;
+            for (int i = 0; i + 4 < m.Length && m[i] != 0xFF; i += 5)
+                if (m[i] == 1 && (m[m[i + 1] << 8 | m[i + 2]] & 1) == 1) encryption = 1;
+            // VERSION, ENCRYPTION, INSTOPT, THREADID, MARS
+            byte[][] values = { new byte[] { 15, 0, 0x07, 0xD0, 0, 0 }, new byte[] { encryption }, new byte[] { 0 }, new byte[0], new byte[] { 0 } };
             int offset = values.Length * 5 + 1;
             for (int i = 0; i < values.Length; i++)
             {
@@ -161,6 +176,61 @@ namespace SqlServerStandIn
             }
             w.Byte(0xFF);
             foreach (var v in values) w.Bytes(v);
+            return encryption == 1;
+        }
+
+        /// <summary>The TLS handshake travels in PRELOGIN packets; after it, the TDS packets go
+        /// inside TLS records.</summary>
+        static void StartTls(Session s)
+        {
+            var framing = new PreLoginFraming(s.Stream);
+            var tls = new SslStream(framing, false);
+            tls.AuthenticateAsServer(certificate, false, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, false);
+            framing.Done = true;
+            s.Stream = tls;
+        }
+
+        class PreLoginFraming : Stream
+        {
+            readonly Stream inner;
+            int left;
+            public bool Done;
+            public PreLoginFraming(Stream inner) { this.inner = inner; }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (Done) return inner.Read(buffer, offset, count);
+                if (left == 0)
+                {
+                    var header = new byte[8];
+                    if (!ReadFull(inner, header, 8)) return 0;
+                    left = (header[2] << 8 | header[3]) - 8;
+                }
+                int n = inner.Read(buffer, offset, Math.Min(count, left));
+                left -= n;
+                return n;
+            }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                if (Done) { inner.Write(buffer, offset, count); return; }
+                var packet = new byte[count + 8];
+                packet[0] = 0x12;
+                packet[1] = 1;
+                packet[2] = (byte)((count + 8) >> 8);
+                packet[3] = (byte)(count + 8);
+                Buffer.BlockCopy(buffer, offset, packet, 8, count);
+                inner.Write(packet, 0, packet.Length);
+            }
+
+            public override void Flush() { inner.Flush(); }
+            public override bool CanRead { get { return true; } }
+            public override bool CanWrite { get { return true; } }
+            public override bool CanSeek { get { return false; } }
+            public override long Length { get { throw new NotSupportedException(); } }
+            public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+            public override void SetLength(long value) { throw new NotSupportedException(); }
         }
 
         static void Login(Session s, byte[] m, Writer w)
