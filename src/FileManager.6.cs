@@ -394,11 +394,11 @@ namespace HazelWebAccessService
 
                         var cmdOwn = new SqlCommand(sql);
 
-                        var DateCreated = DateTime.Parse(row["DateCreated"].ToString());
+                        DateTime DateCreated;
                         // DateCreated is parsed with the current culture and sent on as
-                        // "yyyy/MM/dd" text. A value that cannot be parsed throws to the outer
-                        // catch, and the cloud rows deleted above stay deleted.
-                        cmdOwn.Parameters.AddWithValue("@DateCreated", DateCreated.ToString("yyyy/MM/dd HH:mm:ss"));
+                        // "yyyy/MM/dd" text. A value that cannot be parsed is sent on as it is, so
+                        // that the cloud rows deleted above are inserted again.
+                        cmdOwn.Parameters.AddWithValue("@DateCreated", DateTime.TryParse(row["DateCreated"].ToString(), out DateCreated) ? DateCreated.ToString("yyyy/MM/dd HH:mm:ss") : row["DateCreated"].ToString());
                         cmdOwn.Parameters.AddWithValue("@SerialNumber", row["SerialNumber"].ToString());
                         cmdOwn.Parameters.AddWithValue("@IsDefault", row["IsDefault"].ToString());
                         cmdOwn.Parameters.AddWithValue("@Company_Name", row["Company_Name"].ToString());

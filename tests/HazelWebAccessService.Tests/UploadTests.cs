@@ -63,7 +63,7 @@ namespace HazelWebAccessService.Tests
                 Assert.Equal("1", Db.Value(Db.CloudDb, "select count(*) from Options where ClientID = 'C2'"));
                 Assert.Equal("None", Db.Value(Db.Local, "select SyncDirection from Options"));
 
-                Db.Exec(Db.Local, "update Options set Pic = NULL, Company_Name = 'No logo', SyncDirection = 'UP'");
+                Db.Exec(Db.Local, "update Options set Pic = NULL, Company_Name = 'No logo', DateCreated = '', SyncDirection = 'UP'");
                 Hazel.Invoke(new FileManager(), "SyncHazelOptions");
                 Assert.Equal("No logo", Db.Value(Db.CloudDb, "select Company_Name from Options where ClientID = 'C1'"));
             }
