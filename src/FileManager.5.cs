@@ -73,10 +73,8 @@ namespace HazelWebAccessService
                         // as "yyyy/MM/dd HH:mm:ss" keeps the literal independent of that culture,
                         // for example 2024/03/05 14:07:00. An empty or unparseable value is passed
                         // on as it is, so one bad date cannot end the loop for the other users.
-                        DateTime DT1;
-                        cmd.Parameters.AddWithValue("@DateTime", DateTime.TryParse(row["DateTime"].ToString(), out DT1) ? DT1.ToString("yyyy/MM/dd HH:mm:ss") : row["DateTime"].ToString());
-                        DateTime DT2;
-                        cmd.Parameters.AddWithValue("@DateCreated", DateTime.TryParse(row["DateCreated"].ToString(), out DT2) ? DT2.ToString("yyyy/MM/dd HH:mm:ss") : row["DateCreated"].ToString());
+                        cmd.Parameters.AddWithValue("@DateTime", DateText(row["DateTime"].ToString()));
+                        cmd.Parameters.AddWithValue("@DateCreated", DateText(row["DateCreated"].ToString()));
                         cmd.Parameters.AddWithValue("@Email", row["Email"].ToString());
                         cmd.Parameters.AddWithValue("@MobileNo", row["MobileNo"].ToString());
 
@@ -315,8 +313,7 @@ namespace HazelWebAccessService
                         cmd.Parameters.AddWithValue("@HazelPOSItemWidth", row["HazelPOSItemWidth"].ToString());
                         cmd.Parameters.AddWithValue("@HazelPOSFrameItemHeight", row["HazelPOSFrameItemHeight"].ToString());
                         cmd.Parameters.AddWithValue("@HazelPOSListItemHeight", row["HazelPOSListItemHeight"].ToString());
-                        DateTime DT2;
-                        cmd.Parameters.AddWithValue("@DateOfEntry", DateTime.TryParse(row["DateOfEntry"].ToString(), out DT2) ? DT2.ToString("yyyy/MM/dd HH:mm:ss") : row["DateOfEntry"].ToString());
+                        cmd.Parameters.AddWithValue("@DateOfEntry", DateText(row["DateOfEntry"].ToString()));
                         cmd.Parameters.AddWithValue("@UserName", row["UserName"].ToString());
                         cmd.Parameters.AddWithValue("@ClientID", row["ClientID"].ToString());
                         cmd.CommandType = CommandType.Text;
@@ -421,8 +418,7 @@ namespace HazelWebAccessService
                         cmd.Parameters.AddWithValue("@CaptainOrderPrinter", row["CaptainOrderPrinter"].ToString());
                         cmd.Parameters.AddWithValue("@KitchenPrinter", row["KitchenPrinter"].ToString());
                         cmd.Parameters.AddWithValue("@UserName", row["UserName"].ToString());
-                        DateTime DT2;
-                        cmd.Parameters.AddWithValue("@DateOfEntry", DateTime.TryParse(row["DateOfEntry"].ToString(), out DT2) ? DT2.ToString("yyyy/MM/dd HH:mm:ss") : row["DateOfEntry"].ToString());
+                        cmd.Parameters.AddWithValue("@DateOfEntry", DateText(row["DateOfEntry"].ToString()));
                         cmd.Parameters.AddWithValue("@ClientID", row["ClientID"].ToString());
                         cmd.CommandType = CommandType.Text;
                         try

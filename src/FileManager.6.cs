@@ -394,11 +394,10 @@ namespace HazelWebAccessService
 
                         var cmdOwn = new SqlCommand(sql);
 
-                        DateTime DateCreated;
                         // DateCreated is parsed with the current culture and sent on as
                         // "yyyy/MM/dd" text. A value that cannot be parsed is sent on as it is, so
                         // that the cloud rows deleted above are inserted again.
-                        cmdOwn.Parameters.AddWithValue("@DateCreated", DateTime.TryParse(row["DateCreated"].ToString(), out DateCreated) ? DateCreated.ToString("yyyy/MM/dd HH:mm:ss") : row["DateCreated"].ToString());
+                        cmdOwn.Parameters.AddWithValue("@DateCreated", DateText(row["DateCreated"].ToString()));
                         cmdOwn.Parameters.AddWithValue("@SerialNumber", row["SerialNumber"].ToString());
                         cmdOwn.Parameters.AddWithValue("@IsDefault", row["IsDefault"].ToString());
                         cmdOwn.Parameters.AddWithValue("@Company_Name", row["Company_Name"].ToString());

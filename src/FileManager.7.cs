@@ -83,8 +83,7 @@ namespace HazelWebAccessService
 
                         if (row["ManfDate"].ToString() != null && row["ManfDate"].ToString().Length != 0)
                         {
-                            DateTime dtManfDate;
-                            cmd.Parameters.AddWithValue("@ManfDate", DateTime.TryParse(row["ManfDate"].ToString(), out dtManfDate) ? dtManfDate.ToString("yyyy/MM/dd HH:mm:ss") : row["ManfDate"].ToString());
+                            cmd.Parameters.AddWithValue("@ManfDate", DateText(row["ManfDate"].ToString()));
                         }
                         else
                         {
@@ -93,8 +92,7 @@ namespace HazelWebAccessService
                         }
                         if (row["ExpiryDate"].ToString() != null && row["ExpiryDate"].ToString().Length != 0)
                         {
-                            DateTime dtExpiryDate;
-                            cmd.Parameters.AddWithValue("@ExpiryDate", DateTime.TryParse(row["ExpiryDate"].ToString(), out dtExpiryDate) ? dtExpiryDate.ToString("yyyy/MM/dd HH:mm:ss") : row["ExpiryDate"].ToString());
+                            cmd.Parameters.AddWithValue("@ExpiryDate", DateText(row["ExpiryDate"].ToString()));
                         }
                         else
                         {
@@ -103,8 +101,7 @@ namespace HazelWebAccessService
                         }
                         // A date that does not parse is passed on as it is, so that one product
                         // cannot end the loop after the cloud copies were all deleted.
-                        DateTime DT1;
-                        cmd.Parameters.AddWithValue("@EntryDate", DateTime.TryParse(row["EntryDate"].ToString(), out DT1) ? DT1.ToString("yyyy/MM/dd HH:mm:ss") : row["EntryDate"].ToString());
+                        cmd.Parameters.AddWithValue("@EntryDate", DateText(row["EntryDate"].ToString()));
                         cmd.Parameters.AddWithValue("@VAT", row["VAT"].ToString());
                         cmd.Parameters.AddWithValue("@ServiceCharge", row["ServiceCharge"].ToString());
                         cmd.Parameters.AddWithValue("@TrainingLevy", row["TrainingLevy"].ToString());

@@ -511,6 +511,15 @@ UPDATE Inventory SET ClientID = (SELECT top 1 ClientID FROM Options WHERE Client
                 return ex.Message;
             }
         }
+        /// <summary>
+        /// A date as "yyyy/MM/dd HH:mm:ss" text, parsed with the current culture, or the value as
+        /// it is when it does not parse, so that one bad date cannot end a sync loop.
+        /// </summary>
+        private static string DateText(string value)
+        {
+            DateTime date;
+            return DateTime.TryParse(value, out date) ? date.ToString("yyyy/MM/dd HH:mm:ss") : value;
+        }
         private string ConvertCommandParamatersToLiteralValues(SqlCommand cmd)
         {
             Functions fu = new Functions();
