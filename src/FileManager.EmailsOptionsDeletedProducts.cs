@@ -371,16 +371,16 @@ namespace HazelWebAccessService
                 var dr = new DataServer();
 
                 var sql2 = "SELECT * FROM Options with(nolock) WHERE   ClientID = '" + lvClientID.Replace("'", "''") + "' and SyncDirection ='UP'";
-                var dtInvoiceData = dr.FillDataTable(sql2, localHazelConnection);
+                var dtOptionsData = dr.FillDataTable(sql2, localHazelConnection);
                 var i = 0;
-                var RecordCount = dtInvoiceData.Rows.Count;
+                var RecordCount = dtOptionsData.Rows.Count;
 
-                if (dtInvoiceData.Rows.Count > 0)
+                if (dtOptionsData.Rows.Count > 0)
                 {
                     var sqlDelO = "";
                     // One delete statement is added per local row, but each one removes every
                     // cloud row for the client. Running it more than once does no harm.
-                    foreach (DataRow Clrow in dtInvoiceData.Rows)
+                    foreach (DataRow Clrow in dtOptionsData.Rows)
                     {
                         sqlDelO = sqlDelO + "delete from [Options] where ClientID = '" + lvClientID.Replace("'", "''") + "' "; ;
                     }
@@ -388,7 +388,7 @@ namespace HazelWebAccessService
                     // cloud has no Options row for the client until a later run succeeds.
                     ExcecuteSQLQuery(sqlDelO, false, "Hazel", cloudHazelConnection);
 
-                    foreach (DataRow row in dtInvoiceData.Rows)
+                    foreach (DataRow row in dtOptionsData.Rows)
                     {
                         string sql = "INSERT INTO [Options]([SerialNumber],[IsDefault],[Company_Name],[Slogan],[Location],[Address1],[Address2],[Address3],[Telephone_Numbers],[Mobile_Numbers],[Email_Address],[VAT_Number],[PIN_Number],[Business_Start_Date],[Number_of_Directors],[License_Type],[License_Start_Date],[License_Expiry],[ReportFooter],[InvoiceFooter1],[InvoiceFooter2],[Disp_CustName_Cash],[Disp_CustName_Invoice],[Allow_Ind_Disc],[Allow_Total_Disc],[Disp_Logo_Report],[VAT],[AllowManualInvoice],[POS],[Payroll],[Pharmacy],[Hotel],[Inventory],[Credit_Max],[Credit_Limit],[NotificationStyle],[Notification_Message],[DefaultPrinterName],[DateCreated],[UserName],[Pic],[PicSize],[VATRate],[ServiceChargeRate],[TrainingLevy],[PasswordAttempts],[SecurityModel],[AutoLogon],[BarcodeStyle],[Orders],[Accounts],[DebitBank],[DebitBranch],[DebitAccount],[DefaultExportFilePath],[BackupPath],[DefaultStyle],[PasswordIsComplex],[SMTPServer],[SMTPPort],[SMTPEmailAddress],[SMTPAddressName],[SMTPPassword],[SMTPOptions],[SMTPSignature],[SMTPDefaultRecipientEmail],[SMTPDefaultRecipientName],[DefaultLogonScreen],[AutoLogOffPOSScreen],[OnscreenKeyBoard],[DisplayDescriptionInPOS],[EmailSchedule],[DefaultPrintOutput],[CaptainOrderPrinterName],[KitchenOrderPrinterName],[ClientID]) VALUES(@SerialNumber,@IsDefault,@Company_Name,@Slogan,@Location,@Address1,@Address2,@Address3,@Telephone_Numbers,@Mobile_Numbers,@Email_Address,@VAT_Number,@PIN_Number,@Business_Start_Date,@Number_of_Directors,@License_Type,@License_Start_Date,@License_Expiry,@ReportFooter,@InvoiceFooter1,@InvoiceFooter2,@Disp_CustName_Cash,@Disp_CustName_Invoice,@Allow_Ind_Disc,@Allow_Total_Disc,@Disp_Logo_Report,@VAT,@AllowManualInvoice,@POS,@Payroll,@Pharmacy,@Hotel,@Inventory,@Credit_Max,@Credit_Limit,@NotificationStyle,@Notification_Message,@DefaultPrinterName,@DateCreated,@UserName,@Pic,@PicSize,@VATRate,@ServiceChargeRate,@TrainingLevy,@PasswordAttempts,@SecurityModel,@AutoLogon,@BarcodeStyle,@Orders,@Accounts,@DebitBank,@DebitBranch,@DebitAccount,@DefaultExportFilePath,@BackupPath,@DefaultStyle,@PasswordIsComplex,@SMTPServer,@SMTPPort,@SMTPEmailAddress,@SMTPAddressName,@SMTPPassword,@SMTPOptions,@SMTPSignature,@SMTPDefaultRecipientEmail,@SMTPDefaultRecipientName,@DefaultLogonScreen,@AutoLogOffPOSScreen,@OnscreenKeyBoard,@DisplayDescriptionInPOS,@EmailSchedule,@DefaultPrintOutput,@CaptainOrderPrinterName,@KitchenOrderPrinterName,@ClientID)";
 
@@ -617,13 +617,13 @@ namespace HazelWebAccessService
 
 
                 var sql = "SELECT * FROM Product  with(nolock) WHERE ClientID = '" + lvClientID.Replace("'", "''") + "' and SyncDirection  = 'DELETE' order by ProductID";
-                var dtInvoiceData = PriberexDs.FillDataTable(sql, cloudHazelConnection);
+                var dtProductData = PriberexDs.FillDataTable(sql, cloudHazelConnection);
 
-                var RecordCount = dtInvoiceData.Rows.Count;
+                var RecordCount = dtProductData.Rows.Count;
                 if (RecordCount > 0) WriteLog(" SyncHazelDeletedProductsAsync Found " + RecordCount + " records to delete...");
-                if (dtInvoiceData.Rows.Count > 0)
+                if (dtProductData.Rows.Count > 0)
                 {
-                    foreach (DataRow row in dtInvoiceData.Rows)
+                    foreach (DataRow row in dtProductData.Rows)
                     {
                         // The local delete matches on ProductID alone, with no ClientID filter.
                         // The cloud delete below is also limited to this client.

@@ -114,9 +114,9 @@ UPDATE Inventory SET ClientID = (SELECT top 1 ClientID FROM Options WHERE Client
                     string sql = "SELECT * FROM Inventory where ClientID = @ClientID and SyncDirection = 'UP' ORDER BY ProductID";
                     SqlCommand selectCmd = new SqlCommand(sql);
                     selectCmd.Parameters.AddWithValue("@ClientID", lvClientID);
-                    DataTable dtInvoiceData = GetDataTableFromCommand(selectCmd, localHazelConnection);
-                    int RecordCount = dtInvoiceData.Rows.Count;
-                    if (dtInvoiceData.Rows.Count > 0)
+                    DataTable dtInventoryData = GetDataTableFromCommand(selectCmd, localHazelConnection);
+                    int RecordCount = dtInventoryData.Rows.Count;
+                    if (dtInventoryData.Rows.Count > 0)
                     {
                         string ProductID = "";
                         string CurrentID = "";
@@ -125,7 +125,7 @@ UPDATE Inventory SET ClientID = (SELECT top 1 ClientID FROM Options WHERE Client
                         // Each row gets its own cloud connection and insert. A failure on one row
                         // is logged and the loop moves on to the next row, so a single bad row
                         // does not block the rest.
-                        foreach (DataRow row in dtInvoiceData.Rows)
+                        foreach (DataRow row in dtInventoryData.Rows)
                         {
                             //insert an ID while syncing to cloud
                             string sqlUpdate1 = @"INSERT INTO [dbo].[Inventory](ID,[ProductId],[TransactionDate],[QtyReceived],[QtySold],[Supplier],[EntryMethod],[ReceivedBy],[Comments],[UserName],[Complete],[InvoiceNo],[UnitPrice],[ComputerName],[ClientID],[DiscountedUnitPrice],[PercentageDiscount],[VAT],[SyncDirection])
@@ -287,11 +287,11 @@ UPDATE Inventory SET ClientID = (SELECT top 1 ClientID FROM Options WHERE Client
                     selectCmd.Parameters.AddWithValue("@ClientID", lvClientID);
                     // The pending list is read from the cloud. The existence check below runs
                     // against the local database.
-                    DataTable dtInvoiceData = GetDataTableFromCommand(selectCmd, cloudHazelConnection);
-                    int PendingCount = dtInvoiceData.Rows.Count;
-                    if (dtInvoiceData.Rows.Count > 0)
+                    DataTable dtProductData = GetDataTableFromCommand(selectCmd, cloudHazelConnection);
+                    int PendingCount = dtProductData.Rows.Count;
+                    if (dtProductData.Rows.Count > 0)
                     {
-                        foreach (System.Data.DataRow row in dtInvoiceData.Rows)
+                        foreach (System.Data.DataRow row in dtProductData.Rows)
                         {
                             string sqlCheckExists = "Select * from [PRODUCT] where ProductID = @ProductID";
                             SqlCommand checkCmd = new SqlCommand(sqlCheckExists);

@@ -45,21 +45,21 @@ namespace HazelWebAccessService
                 string sql = "SELECT * FROM Product " + " with(nolock) WHERE ClientID = '" + lvClientID + "' and SyncDirection " +
                                       " = 'UP' order by ProductID";
 
-                DataTable dtInvoiceData = AmaliDs.FillDataTable(sql, localHazelConnection);
+                DataTable dtProductData = AmaliDs.FillDataTable(sql, localHazelConnection);
                 int currentRecord = 0;
-                int RecordCount = dtInvoiceData.Rows.Count;
+                int RecordCount = dtProductData.Rows.Count;
                 if (RecordCount > 0)
                     WriteLog(" SyncHazelProductsAsync Found " + RecordCount.ToString() + " records...");
-                if (dtInvoiceData.Rows.Count > 0)
+                if (dtProductData.Rows.Count > 0)
                 {
                     string strQuery = "";
-                    foreach (DataRow row in dtInvoiceData.Rows)
+                    foreach (DataRow row in dtProductData.Rows)
                     {
                         strQuery += @"delete from [product] where ProductID = '" + row["ProductId"].ToString().Replace("'", "''") + "' and ClientID = '" + lvClientID + "'; " + Environment.NewLine;
                     }
                     ExcecuteSQLQuery(strQuery, false, "Hazel", cloudHazelConnection);
 
-                    foreach (DataRow row in dtInvoiceData.Rows)
+                    foreach (DataRow row in dtProductData.Rows)
                     {
                         strQuery = @"INSERT INTO [Product](ProductId,Name,Description,Dosage,Treatment,CategoryId,Brand,SupplierID,Quantify,Quantity,UnitPrice,SellingPrice,ReorderPt,Expires,ManfDate,ExpiryDate,EntryDate,VAT,ServiceCharge,TrainingLevy,UserName,PicSize,WholeSalePrice,Location,OwnerID,QuantityBought,Hide,MasterQtyToReduce,KitchenOrder,BarCode,StockSheetQty,StockSheetDate,StockSheetUserName,MasterProductID,Pic,MSRCOde,StockSheetDiff,Commission,FandFSellingPrice,HazelBarcode,ClientID,StoreQuantity,Specify,DiscountedUnitPrice,DateSynched) VALUES (@ProductId,@Name,@Description,@Dosage,@Treatment,@CategoryId,@Brand,@SupplierID,@Quantify,@Quantity,@UnitPrice,@SellingPrice,@ReorderPt,@Expires,@ManfDate,@ExpiryDate,@EntryDate,@VAT,@ServiceCharge,@TrainingLevy,@UserName,@PicSize,@WholeSalePrice,@Location,@OwnerID,@QuantityBought,@Hide,@MasterQtyToReduce,@KitchenOrder,@BarCode,@StockSheetQty,@StockSheetDate,@StockSheetUserName,@MasterProductID,@Pic,@MSRCOde,@StockSheetDiff,@Commission,@FandFSellingPrice,@HazelBarcode,@ClientID,@StoreQuantity,@Specify,@DiscountedUnitPrice,@DateSynched)";
                         
@@ -291,19 +291,19 @@ namespace HazelWebAccessService
                 string sql = "SELECT * FROM Inventory where ClientID = '" + lvClientID + "' and SyncDirection = 'Down' ORDER BY ProductID";
 
 
-                DataTable dtInvoiceData = AmaliDs.FillDataTable(sql, cloudHazelConnection);
+                DataTable dtInventoryData = AmaliDs.FillDataTable(sql, cloudHazelConnection);
 
-                int RecordCount = dtInvoiceData.Rows.Count;
-                if (dtInvoiceData.Rows.Count > 0)
+                int RecordCount = dtInventoryData.Rows.Count;
+                if (dtInventoryData.Rows.Count > 0)
                 {
-                    WriteLog(" SyncHazelInventoryAsyncDown Found Records To Download : " + dtInvoiceData.Rows.Count.ToString());
+                    WriteLog(" SyncHazelInventoryAsyncDown Found Records To Download : " + dtInventoryData.Rows.Count.ToString());
                     string ProductID = "";
                     string CurrentDate = "";
                     string SupplierName = "";
                     string UserName = "";
 
 
-                    foreach (DataRow row in dtInvoiceData.Rows)
+                    foreach (DataRow row in dtInventoryData.Rows)
                     {
 
                         string sqlUpdate1 = @"INSERT INTO [dbo].[Inventory]([ProductId],[TransactionDate],[QtyReceived],[QtySold],[Supplier],[EntryMethod],[ReceivedBy],[Comments],[UserName],[Complete],[InvoiceNo],[UnitPrice],[ComputerName],[ClientID],[DiscountedUnitPrice],[PercentageDiscount],[VAT],[SyncDirection])
@@ -451,15 +451,15 @@ namespace HazelWebAccessService
                                       " SyncDirection " + " = 'DOWN' ORDER BY ID Asc";
 
 
-                DataTable dtInvoiceData = AmaliDs.FillDataTable(sql, cloudHazelConnection);
+                DataTable dtExpenseData = AmaliDs.FillDataTable(sql, cloudHazelConnection);
 
                 int currentRecord = 0;
-                int RecordCount = dtInvoiceData.Rows.Count;
-                if (dtInvoiceData.Rows.Count > 0)
+                int RecordCount = dtExpenseData.Rows.Count;
+                if (dtExpenseData.Rows.Count > 0)
                 {
                     string sqltoExecute = "";
                     WriteLog(" SyncHazelExpensesDown found records using SQL :\n" + sql);
-                    foreach (DataRow row in dtInvoiceData.Rows)
+                    foreach (DataRow row in dtExpenseData.Rows)
                     {
                         string sql2 = @"SELECT top 1 *, (CONVERT(VARCHAR(11),Cast(ExDate as DateTime),111)) as DateFormatted" +
                               " FROM Expenses with(nolock) WHERE " + 
@@ -467,10 +467,10 @@ namespace HazelWebAccessService
                               " (CONVERT(VARCHAR(11),Cast(ExDate as DateTime),111)) = '" + row["DateFormatted"].ToString().Replace("'", "''") + "' and Cashier =" +
                               " '" + row["Cashier"].ToString().Replace("'", "''") + "'  and Category =  '" + row["Category"].ToString().Replace("'", "''") + "' and Amount = '" + row["Amount"].ToString().Replace("'", "''") + "'  ";
                         WriteLog(" Checking if the item exists, SQL " + sql2);
-                        DataTable dtInvoiceData1 = AmaliDs.FillDataTable(sql2, localHazelConnection);
-                        if (dtInvoiceData1.Rows.Count > 0)
+                        DataTable dtLocalExpenseData = AmaliDs.FillDataTable(sql2, localHazelConnection);
+                        if (dtLocalExpenseData.Rows.Count > 0)
                         {
-                            foreach (DataRow row1 in dtInvoiceData1.Rows)
+                            foreach (DataRow row1 in dtLocalExpenseData.Rows)
                             {
                                 sqltoExecute = "Update [Expenses] set [Person] = @Person,[Description]=@Description,[Category]=@Category,[Authorizer]=@Authorizer,[Recipient]=@Recipient,[VATPAID]=@VATPAID,[Amount]=@Amount,[Cashier]=@Cashier,[PaymentType]=@PaymentType,[CategoryCode]=@CategoryCode,[ChequeNumber]=@ChequeNumber,[VATAmount]=@VATAmount,[ShiftDate]=@ShiftDate,[ClientID]=@ClientID,SyncDirection = 'None' where ID ='" + row1["ID"].ToString()+"'";
                             }
@@ -486,7 +486,7 @@ namespace HazelWebAccessService
 
 
                         SqlCommand cmd = new SqlCommand(sqltoExecute);
-                        if (dtInvoiceData1.Rows.Count == 0)
+                        if (dtLocalExpenseData.Rows.Count == 0)
                         {
                             try
                             {

@@ -42,13 +42,13 @@ namespace HazelWebAccessService
                 // Rows come in ID order, so when the same user appears twice in the cloud, the
                 // higher ID is inserted last.
                 string sql = "SELECT * FROM exk with(nolock) WHERE ClientID = '" + lvClientID.Replace("'", "''") + "' and SyncDirection  = 'DOWN' ORDER BY ID Asc";
-                DataTable dtInvoiceData = AmaliDs.FillDataTable(sql, cloudHazelConnection);
+                DataTable dtUserData = AmaliDs.FillDataTable(sql, cloudHazelConnection);
                 int currentRecord = 0;
-                int RecordCount = dtInvoiceData.Rows.Count;
+                int RecordCount = dtUserData.Rows.Count;
 
-                if (dtInvoiceData.Rows.Count > 0)
+                if (dtUserData.Rows.Count > 0)
                 {
-                    foreach (DataRow row in dtInvoiceData.Rows)
+                    foreach (DataRow row in dtUserData.Rows)
                     {
                         // Every matching local user is deleted first, in its own pass, so that the
                         // insert loop below never meets an existing row. If an insert then fails,
@@ -59,7 +59,7 @@ namespace HazelWebAccessService
                     }
                     // Each insert is preceded by the same delete, so that when the cloud holds
                     // the same user name twice, the later row replaces the earlier one.
-                    foreach (DataRow row in dtInvoiceData.Rows)
+                    foreach (DataRow row in dtUserData.Rows)
                     {
                         ExcecuteSQLQuery("delete from [exk] where [User Name] = '" + row["User Name"].ToString().Replace("'", "''") + "' and ClientID = '" + lvClientID.Replace("'", "''") + "' ", false, "Hazel", localHazelConnection);
                         SqlCommand cmd = new SqlCommand("INSERT INTO [dbo].[Exk]([User Name],[Password],[User Level],[IDNumber],[Address],[Email],[MobileNo],[DateTime],[DateCreated],[TimeIn],[UpdatedBy],[LoggedIn],[Add],[Delete],[Edit],[Inventory],[Reports],[Locked],[Logs],[Users],[CanChangePwd],[MustChangePwd],[Accounts],[Void],[Backup],[Restore],[Customers],[POS],[SystemAdmin],[Orders],[CreatedBy],[WebAccess],[FullNames],[RolNotify],[BackGroundColour],[MouseOverColour],[Font],[FontColour],[FieldColour],[FocusColour],[TextColour],[StartUp],[FontSize],[FontItalic],[MouseOver],[FontName],[AccessCode],[CanCloseBill],[CategoriesAssigned],[MSRCOde],[Discount],[ClientID],[Rooms],SyncDirection)     " +
@@ -228,14 +228,14 @@ namespace HazelWebAccessService
                 // This has no ORDER BY, unlike the other queries. The delete order does not matter
                 // because each row is handled on its own.
                 string sql = "SELECT * FROM exk  with(nolock) WHERE ClientID = '" + lvClientID.Replace("'", "''") + "' and SyncDirection  = 'DELETE'";
-                DataTable dtInvoiceData = AmaliDs.FillDataTable(sql, cloudHazelConnection);
-                int RecordCount = dtInvoiceData.Rows.Count;
+                DataTable dtUserData = AmaliDs.FillDataTable(sql, cloudHazelConnection);
+                int RecordCount = dtUserData.Rows.Count;
                 if (RecordCount > 0)
                     WriteLog(" SyncHazelDeletedUsersAsync Found " + RecordCount.ToString() + " records to delete...");
 
-                if (dtInvoiceData.Rows.Count > 0)
+                if (dtUserData.Rows.Count > 0)
                 {
-                    foreach (DataRow row in dtInvoiceData.Rows)
+                    foreach (DataRow row in dtUserData.Rows)
                     {
                         // The local delete matches on user name only, with no ClientID filter. Any
                         // local user with this name is removed, whatever its ClientID.
@@ -290,13 +290,13 @@ namespace HazelWebAccessService
                 // The rows are read from the local database here, which is the reverse of the user
                 // sync. The deletes and inserts below target the cloud.
                 string sql = "SELECT * FROM DisplayLayoutOptions with(nolock) WHERE ClientID = '" + lvClientID.Replace("'", "''") + "' and SyncDirection = 'UP'  ORDER BY ID Asc";
-                DataTable dtInvoiceData = AmaliDs.FillDataTable(sql, localHazelConnection);
+                DataTable dtLayoutData = AmaliDs.FillDataTable(sql, localHazelConnection);
                 int currentRecord = 0;
-                int RecordCount = dtInvoiceData.Rows.Count;
+                int RecordCount = dtLayoutData.Rows.Count;
 
-                if (dtInvoiceData.Rows.Count > 0)
+                if (dtLayoutData.Rows.Count > 0)
                 {
-                    foreach (DataRow row in dtInvoiceData.Rows)
+                    foreach (DataRow row in dtLayoutData.Rows)
                     {
                         // All cloud rows for each computer are cleared before any insert. If an
                         // insert then fails, that computer has no cloud layout until a later run
@@ -304,7 +304,7 @@ namespace HazelWebAccessService
                         string strQuery = "delete from [DisplayLayoutOptions] where [ComputerName] = '" + row["ComputerName"].ToString().Replace("'", "''") + "' and ClientID = '" + lvClientID.Replace("'", "''") + "' ";
                         ExcecuteSQLQuery(strQuery, false, "Hazel", cloudHazelConnection);
                     }
-                    foreach (DataRow row  in dtInvoiceData.Rows)
+                    foreach (DataRow row  in dtLayoutData.Rows)
                     {
                         SqlCommand cmd = new SqlCommand("INSERT INTO [dbo].[DisplayLayoutOptions]([ComputerName],[HazelPOSCategoryWidth],[HazelPOSItemWidth],[HazelPOSFrameItemHeight],[HazelPOSListItemHeight],[DateOfEntry],[UserName],ClientID)" +
                         "VALUES (@ComputerName,@HazelPOSCategoryWidth,@HazelPOSItemWidth,@HazelPOSFrameItemHeight,@HazelPOSListItemHeight,@DateOfEntry,@UserName,@ClientID)");
@@ -399,18 +399,18 @@ namespace HazelWebAccessService
                 // Rows are ordered by ComputerName. When one computer has several 'UP' rows, all
                 // of them are inserted after the single delete.
                 string sql = "SELECT * FROM PrintOptions with(nolock) WHERE ClientID = '" + lvClientID.Replace("'", "''") + "' and SyncDirection  = 'UP' ORDER BY ComputerName Asc";
-                DataTable dtInvoiceData = AmaliDs.FillDataTable(sql, localHazelConnection);
+                DataTable dtPrintOptionData = AmaliDs.FillDataTable(sql, localHazelConnection);
                 int currentRecord = 0;
-                int RecordCount = dtInvoiceData.Rows.Count;
+                int RecordCount = dtPrintOptionData.Rows.Count;
 
-                if (dtInvoiceData.Rows.Count > 0)
+                if (dtPrintOptionData.Rows.Count > 0)
                 {
-                    foreach (DataRow row in dtInvoiceData.Rows)
+                    foreach (DataRow row in dtPrintOptionData.Rows)
                     {
                         string strQuery = "delete from [PrintOptions] where [ComputerName] = '" + row["ComputerName"].ToString().Replace("'", "''") + "' and ClientID = '" + lvClientID.Replace("'", "''") + "' ";
                         ExcecuteSQLQuery(strQuery, false, "Hazel", cloudHazelConnection);
                     }
-                    foreach (DataRow row in dtInvoiceData.Rows)
+                    foreach (DataRow row in dtPrintOptionData.Rows)
                     {
                         SqlCommand cmd = new SqlCommand("INSERT INTO [PrintOptions]([ComputerName],[POSPrinter],[CaptainOrderPrinter],[KitchenPrinter],[DateOfEntry],[UserName],[ClientID]) VALUES (@ComputerName,@POSPrinter,@CaptainOrderPrinter,@KitchenPrinter,@DateOfEntry,@UserName,@ClientID)");
                         cmd.Parameters.AddWithValue("@ComputerName", row["ComputerName"].ToString());
@@ -518,15 +518,15 @@ namespace HazelWebAccessService
                 // string (style 111) and drops the time part.
                 string sql = "SELECT *, (CONVERT(VARCHAR(11),Cast(ExDate as DateTime),111)) as DateFormatted FROM Expenses with(nolock) WHERE  SyncDirection  = 'UP' ORDER BY ID Asc";
 
-                DataTable dtInvoiceData = AmaliDs.FillDataTable(sql, localHazelConnection);
+                DataTable dtExpenseData = AmaliDs.FillDataTable(sql, localHazelConnection);
                 int currentRecord = 0;
-                int RecordCount = dtInvoiceData.Rows.Count;
+                int RecordCount = dtExpenseData.Rows.Count;
 
-                if (dtInvoiceData.Rows.Count > 0)
+                if (dtExpenseData.Rows.Count > 0)
                 {
                     string query = "";
                     
-                    foreach (DataRow row in dtInvoiceData.Rows)
+                    foreach (DataRow row in dtExpenseData.Rows)
                     {
                         query = "INSERT INTO [Expenses](ID,[ExDate],[Person],[Description],[Category],[Authorizer],[Recipient],[VATPAID],[Amount],[Cashier],[PaymentType],[CategoryCode],[ChequeNumber],[VATAmount],[ShiftDate],[ClientID],SyncDirection)" +
                         "VALUES(@ID,@ExDate,@Person,@Description,@Category,@Authorizer,@Recipient,@VATPAID,@Amount,@Cashier,@PaymentType,@CategoryCode,@ChequeNumber,@VATAmount,@ShiftDate,@ClientID,@SyncDirection)";
