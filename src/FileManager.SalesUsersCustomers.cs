@@ -125,7 +125,7 @@ namespace HazelWebAccessService
         }
         #endregion
 
-        #region sync Hazel Voids To Mysql cloud database
+        #region sync Hazel Voids to cloud
         /// <summary>
         /// Pushes the local void lines of each invoice with a line flagged 'UP' to the cloud. For
         /// each invoice number, the cloud rows are deleted first and then the local rows are
@@ -179,7 +179,7 @@ namespace HazelWebAccessService
                     // All the deletes are concatenated into one batch and sent in a single round
                     // trip. An invoice with several void lines produces the same delete several
                     // times, which does no harm.
-                    string Step1 = "";
+                    string Statement = "";
 
                     // clean up the data to be inserted 
                     foreach (DataRow dataRow in dt.Rows)
@@ -188,23 +188,23 @@ namespace HazelWebAccessService
                         // that invoice. The insert loop then recreates them all from the local
                         // rows, so the cloud copy ends up matching the local set instead of
                         // gaining duplicates.
-                        Step1 = Step1 +
+                        Statement = Statement +
                              "delete from [SIVoidDetails] where [InvoiceNo] = '" + EscapeSqlText(dataRow["InvoiceNo"].ToString()) +
                                   "' and ClientID = '" + EscapeSqlText(CId) + "' ;";
 
                     }
 
-                    ExcecuteSQLQuery(Step1, false, "Hazel", ConnectionStringCloud);
+                    ExcecuteSQLQuery(Statement, false, "Hazel", ConnectionStringCloud);
 
 
                     // insert the new data into the cloud
                     var failedInvoices = new System.Collections.Generic.List<string>();
                     foreach (DataRow dataRow in dt.Rows)
                     {
-                        Step1 =
+                        Statement =
                             @"INSERT INTO [dbo].[SIVoidDetails]([InvoiceNo],[ProductId],[TransactionTime],[SellingPrice],[VoidReason],[VoidedBy],[Specification],[ClientID],[ApprovedBy],[ShiftDate],[ComputerName]) VALUES (@InvoiceNo,@ProductId,@TransactionTime,@SellingPrice,@VoidReason,@VoidedBy,@Specification,@ClientID,@ApprovedBy,@ShiftDate,@ComputerName)";
 
-                        SqlCommand command = new SqlCommand(Step1);
+                        SqlCommand command = new SqlCommand(Statement);
 
                         command.Parameters.AddWithValue("@InvoiceNo", dataRow["InvoiceNo"].ToString());
                         command.Parameters.AddWithValue("@ProductId", dataRow["ProductId"].ToString());
@@ -212,8 +212,8 @@ namespace HazelWebAccessService
                         // gets a fixed layout whatever culture produced the local string. For
                         // example, 5 March 2024 at 14:07:09 becomes 2024/03/05 14:07:09. An
                         // unparseable value throws here, and the inner catch skips the row.
-                        DateTime dtOrderDate = DateTime.Parse(dataRow["TransactionTime"].ToString());
-                        command.Parameters.AddWithValue("@TransactionTime", dtOrderDate.ToString("yyyy/MM/dd HH:mm:ss"));
+                        DateTime dtTransactionTime = DateTime.Parse(dataRow["TransactionTime"].ToString());
+                        command.Parameters.AddWithValue("@TransactionTime", dtTransactionTime.ToString("yyyy/MM/dd HH:mm:ss"));
                         command.Parameters.AddWithValue("@SellingPrice", dataRow["SellingPrice"].ToString());
                         command.Parameters.AddWithValue("@VoidReason", dataRow["VoidReason"].ToString());
                         command.Parameters.AddWithValue("@VoidedBy", dataRow["VoidedBy"].ToString());
@@ -230,8 +230,8 @@ namespace HazelWebAccessService
                             // The parameters are inlined as literal SQL text so that the statement
                             // can go through ExcecuteSQLQuery, which takes a string and returns a
                             // status message.
-                            var firstQueryStringReplacement = ConvertCommandParamatersToLiteralValues(command).Replace("'Sig,", "',");
-                             string result = ExcecuteSQLQuery(firstQueryStringReplacement, false, "Hazel", ConnectionStringCloud);
+                            var insertSql = ConvertCommandParamatersToLiteralValues(command).Replace("'Sig,", "',");
+                             string result = ExcecuteSQLQuery(insertSql, false, "Hazel", ConnectionStringCloud);
                             
                             // Transient failures are detected by matching text in the returned
                             // message: timeout, pool exhaustion, or handshake failure. The insert
@@ -242,7 +242,7 @@ namespace HazelWebAccessService
 
                                 WriteLog(" Retrying...\n" + result);
                                 System.Threading.Thread.Sleep(2000);
-                                result = ExcecuteSQLQuery(firstQueryStringReplacement, false, "Hazel", ConnectionStringCloud);
+                                result = ExcecuteSQLQuery(insertSql, false, "Hazel", ConnectionStringCloud);
                             }
 
                             // Any result other than "Success" sets the invoice's lines back to
@@ -250,7 +250,7 @@ namespace HazelWebAccessService
                             // rows were already deleted in the pass above.
                             if (result != "Success")
                             {
-                                WriteLog(" SyncHazelVoids The sql error that caused the exception is \n" + firstQueryStringReplacement);
+                                WriteLog(" SyncHazelVoids The sql error that caused the exception is \n" + insertSql);
                                 failedInvoices.Add(dataRow["InvoiceNo"].ToString());
                                 ExcecuteSQLQuery("Update SIVoidDetails set SyncDirection  = 'UP' where [InvoiceNo] = '" + EscapeSqlText(dataRow["InvoiceNo"].ToString()) + "'", false, "Chess", local_ConnectionString);
                                 continue;
@@ -348,22 +348,22 @@ namespace HazelWebAccessService
                 {
 
                     // clean up the data to be inserted 
-                    foreach (DataRow ExistingSale in dt.Rows)
+                    foreach (DataRow UserAccount in dt.Rows)
                     {
                         // [User Name] together with ClientID identifies an account in the cloud.
                         // Deleting first makes the insert below replace the account instead of
                         // duplicating it.
-                        string Step1 =
-                             "delete from [exk] where [User Name] = '" + EscapeSqlText(ExistingSale["User Name"].ToString()) +
+                        string DeleteStatement =
+                             "delete from [exk] where [User Name] = '" + EscapeSqlText(UserAccount["User Name"].ToString()) +
                                   "' and ClientID = '" + EscapeSqlText(CId) + "' ";
 
-                        ExcecuteSQLQuery(Step1, false, "Hazel", ConnectionStringCloud);
+                        ExcecuteSQLQuery(DeleteStatement, false, "Hazel", ConnectionStringCloud);
 
                     }
 
 
                     // insert the new data into the cloud
-                    foreach (DataRow ExistingSale in dt.Rows)
+                    foreach (DataRow UserAccount in dt.Rows)
                     {
 
                         // SyncDirection is written as 'None', so the cloud copy is never itself
@@ -371,65 +371,65 @@ namespace HazelWebAccessService
                         var command = new SqlCommand(@"INSERT INTO [dbo].[Exk]([User Name],[Password],[User Level],[IDNumber],[Address],[Email],[MobileNo],[DateTime],[DateCreated],[TimeIn],[UpdatedBy],[LoggedIn],[Add],[Delete],[Edit],[Inventory],[Reports],[Locked],[Logs],[Users],[CanChangePwd],[MustChangePwd],[Accounts],[Void],[Backup],[Restore],[Customers],[POS],[SystemAdmin],[Orders],[CreatedBy],[WebAccess],[FullNames],[RolNotify],[BackGroundColour],[MouseOverColour],[Font],[FontColour],[FieldColour],[FocusColour],[TextColour],[StartUp],[FontSize],[FontItalic],[MouseOver],[FontName],[AccessCode],[CanCloseBill],[CategoriesAssigned],[MSRCOde],[Discount],[ClientID],[Rooms],SyncDirection)     VALUES(@UserName ,@Password ,@UserLevel,@IDNumber,@Address ,@Email,@MobileNo,@DateTime ,@DateCreated ,@TimeIn,@UpdatedBy,@LoggedIn ,@Add ,@Delete ,@Edit,@Inventory,@Reports,@Locked,@Logs,@Users,@CanChangePwd,@MustChangePwd,@Accounts,@Void,@Backup,@Restore,@Customers,@POS,@SystemAdmin,@Orders,@CreatedBy,@WebAccess ,@FullNames ,@RolNotify ,@BackGroundColour,@MouseOverColour,@Font ,@FontColour,@FieldColour,@FocusColour,@TextColour,@StartUp ,@FontSize,@FontItalic,@MouseOver,@FontName,@AccessCode ,@CanCloseBill ,@CategoriesAssigned ,@MSRCOde ,@Discount ,@ClientID ,@Rooms,@SyncDirection)");
 
 
-                        command.Parameters.AddWithValue("@UserName", ExistingSale["User Name"].ToString());
-                        command.Parameters.AddWithValue("@Password", ExistingSale["Password"].ToString());
-                        command.Parameters.AddWithValue("@UserLevel", ExistingSale["User Level"].ToString());
-                        command.Parameters.AddWithValue("@IDNumber", ExistingSale["IDNumber"].ToString());
-                        command.Parameters.AddWithValue("@Address", ExistingSale["Address"].ToString());
+                        command.Parameters.AddWithValue("@UserName", UserAccount["User Name"].ToString());
+                        command.Parameters.AddWithValue("@Password", UserAccount["Password"].ToString());
+                        command.Parameters.AddWithValue("@UserLevel", UserAccount["User Level"].ToString());
+                        command.Parameters.AddWithValue("@IDNumber", UserAccount["IDNumber"].ToString());
+                        command.Parameters.AddWithValue("@Address", UserAccount["Address"].ToString());
                         // Both dates are normalised to yyyy/MM/dd HH:mm:ss, as in the void sync. A
                         // value that cannot be parsed throws, and that account is skipped for this
                         // run.
-                        DateTime dtOrderDate = DateTime.Parse(ExistingSale["DateTime"].ToString());
-                        command.Parameters.AddWithValue("@DateTime", dtOrderDate.ToString("yyyy/MM/dd HH:mm:ss"));
-                        DateTime dtstkDate = DateTime.Parse(ExistingSale["DateCreated"].ToString());
-                        command.Parameters.AddWithValue("@DateCreated", dtstkDate.ToString("yyyy/MM/dd HH:mm:ss"));
-                        command.Parameters.AddWithValue("@Email", ExistingSale["Email"].ToString());
-                        command.Parameters.AddWithValue("@MobileNo", ExistingSale["MobileNo"].ToString());
-                        command.Parameters.AddWithValue("@TimeIn", ExistingSale["TimeIn"].ToString());
-                        command.Parameters.AddWithValue("@UpdatedBy", ExistingSale["UpdatedBy"].ToString());
-                        command.Parameters.AddWithValue("@LoggedIn", ExistingSale["LoggedIn"].ToString());
-                        command.Parameters.AddWithValue("@Add", ExistingSale["Add"].ToString());
-                        command.Parameters.AddWithValue("@Delete", ExistingSale["Delete"].ToString());
-                        command.Parameters.AddWithValue("@Edit", ExistingSale["Edit"].ToString());
-                        command.Parameters.AddWithValue("@Inventory", ExistingSale["Inventory"].ToString());
-                        command.Parameters.AddWithValue("@Reports", ExistingSale["Reports"].ToString());
-                        command.Parameters.AddWithValue("@Locked", ExistingSale["Locked"].ToString());
-                        command.Parameters.AddWithValue("@Logs", ExistingSale["Logs"].ToString());
-                        command.Parameters.AddWithValue("@Users", ExistingSale["Users"].ToString());
-                        command.Parameters.AddWithValue("@CanChangePwd", ExistingSale["CanChangePwd"].ToString());
-                        command.Parameters.AddWithValue("@MustChangePwd", ExistingSale["MustChangePwd"].ToString());
-                        command.Parameters.AddWithValue("@Accounts", ExistingSale["Accounts"].ToString());
-                        command.Parameters.AddWithValue("@Void", ExistingSale["Void"].ToString());
-                        command.Parameters.AddWithValue("@Backup", ExistingSale["Backup"].ToString());
-                        command.Parameters.AddWithValue("@Restore", ExistingSale["Restore"].ToString());
-                        command.Parameters.AddWithValue("@Customers", ExistingSale["Customers"].ToString());
-                        command.Parameters.AddWithValue("@POS", ExistingSale["POS"].ToString());
-                        command.Parameters.AddWithValue("@SystemAdmin", ExistingSale["SystemAdmin"].ToString());
-                        command.Parameters.AddWithValue("@Orders", ExistingSale["Orders"].ToString());
-                        command.Parameters.AddWithValue("@CreatedBy", ExistingSale["CreatedBy"].ToString());
-                        command.Parameters.AddWithValue("@WebAccess", ExistingSale["WebAccess"].ToString());
-                        command.Parameters.AddWithValue("@FullNames", ExistingSale["FullNames"].ToString());
-                        command.Parameters.AddWithValue("@RolNotify", ExistingSale["RolNotify"].ToString());
-                        command.Parameters.AddWithValue("@BackGroundColour", ExistingSale["BackGroundColour"].ToString());
-                        command.Parameters.AddWithValue("@MouseOverColour", ExistingSale["MouseOverColour"].ToString());
-                        command.Parameters.AddWithValue("@Font", ExistingSale["Font"].ToString());
-                        command.Parameters.AddWithValue("@FontColour", ExistingSale["FontColour"].ToString());
-                        command.Parameters.AddWithValue("@FieldColour", ExistingSale["FieldColour"].ToString());
-                        command.Parameters.AddWithValue("@FocusColour", ExistingSale["FocusColour"].ToString());
-                        command.Parameters.AddWithValue("@TextColour", ExistingSale["TextColour"].ToString());
-                        command.Parameters.AddWithValue("@StartUp", ExistingSale["StartUp"].ToString());
-                        command.Parameters.AddWithValue("@FontSize", ExistingSale["FontSize"].ToString());
-                        command.Parameters.AddWithValue("@FontItalic", ExistingSale["FontItalic"].ToString());
-                        command.Parameters.AddWithValue("@MouseOver", ExistingSale["MouseOver"].ToString());
-                        command.Parameters.AddWithValue("@FontName", ExistingSale["FontName"].ToString());
-                        command.Parameters.AddWithValue("@AccessCode", ExistingSale["AccessCode"].ToString());
-                        command.Parameters.AddWithValue("@CanCloseBill", ExistingSale["CanCloseBill"].ToString());
-                        command.Parameters.AddWithValue("@CategoriesAssigned", ExistingSale["CategoriesAssigned"].ToString());
-                        command.Parameters.AddWithValue("@MSRCOde", ExistingSale["MSRCOde"].ToString());
-                        command.Parameters.AddWithValue("@Discount", ExistingSale["Discount"].ToString());
-                        command.Parameters.AddWithValue("@Rooms", ExistingSale["Rooms"].ToString());
+                        DateTime dtDateTime = DateTime.Parse(UserAccount["DateTime"].ToString());
+                        command.Parameters.AddWithValue("@DateTime", dtDateTime.ToString("yyyy/MM/dd HH:mm:ss"));
+                        DateTime dtDateCreated = DateTime.Parse(UserAccount["DateCreated"].ToString());
+                        command.Parameters.AddWithValue("@DateCreated", dtDateCreated.ToString("yyyy/MM/dd HH:mm:ss"));
+                        command.Parameters.AddWithValue("@Email", UserAccount["Email"].ToString());
+                        command.Parameters.AddWithValue("@MobileNo", UserAccount["MobileNo"].ToString());
+                        command.Parameters.AddWithValue("@TimeIn", UserAccount["TimeIn"].ToString());
+                        command.Parameters.AddWithValue("@UpdatedBy", UserAccount["UpdatedBy"].ToString());
+                        command.Parameters.AddWithValue("@LoggedIn", UserAccount["LoggedIn"].ToString());
+                        command.Parameters.AddWithValue("@Add", UserAccount["Add"].ToString());
+                        command.Parameters.AddWithValue("@Delete", UserAccount["Delete"].ToString());
+                        command.Parameters.AddWithValue("@Edit", UserAccount["Edit"].ToString());
+                        command.Parameters.AddWithValue("@Inventory", UserAccount["Inventory"].ToString());
+                        command.Parameters.AddWithValue("@Reports", UserAccount["Reports"].ToString());
+                        command.Parameters.AddWithValue("@Locked", UserAccount["Locked"].ToString());
+                        command.Parameters.AddWithValue("@Logs", UserAccount["Logs"].ToString());
+                        command.Parameters.AddWithValue("@Users", UserAccount["Users"].ToString());
+                        command.Parameters.AddWithValue("@CanChangePwd", UserAccount["CanChangePwd"].ToString());
+                        command.Parameters.AddWithValue("@MustChangePwd", UserAccount["MustChangePwd"].ToString());
+                        command.Parameters.AddWithValue("@Accounts", UserAccount["Accounts"].ToString());
+                        command.Parameters.AddWithValue("@Void", UserAccount["Void"].ToString());
+                        command.Parameters.AddWithValue("@Backup", UserAccount["Backup"].ToString());
+                        command.Parameters.AddWithValue("@Restore", UserAccount["Restore"].ToString());
+                        command.Parameters.AddWithValue("@Customers", UserAccount["Customers"].ToString());
+                        command.Parameters.AddWithValue("@POS", UserAccount["POS"].ToString());
+                        command.Parameters.AddWithValue("@SystemAdmin", UserAccount["SystemAdmin"].ToString());
+                        command.Parameters.AddWithValue("@Orders", UserAccount["Orders"].ToString());
+                        command.Parameters.AddWithValue("@CreatedBy", UserAccount["CreatedBy"].ToString());
+                        command.Parameters.AddWithValue("@WebAccess", UserAccount["WebAccess"].ToString());
+                        command.Parameters.AddWithValue("@FullNames", UserAccount["FullNames"].ToString());
+                        command.Parameters.AddWithValue("@RolNotify", UserAccount["RolNotify"].ToString());
+                        command.Parameters.AddWithValue("@BackGroundColour", UserAccount["BackGroundColour"].ToString());
+                        command.Parameters.AddWithValue("@MouseOverColour", UserAccount["MouseOverColour"].ToString());
+                        command.Parameters.AddWithValue("@Font", UserAccount["Font"].ToString());
+                        command.Parameters.AddWithValue("@FontColour", UserAccount["FontColour"].ToString());
+                        command.Parameters.AddWithValue("@FieldColour", UserAccount["FieldColour"].ToString());
+                        command.Parameters.AddWithValue("@FocusColour", UserAccount["FocusColour"].ToString());
+                        command.Parameters.AddWithValue("@TextColour", UserAccount["TextColour"].ToString());
+                        command.Parameters.AddWithValue("@StartUp", UserAccount["StartUp"].ToString());
+                        command.Parameters.AddWithValue("@FontSize", UserAccount["FontSize"].ToString());
+                        command.Parameters.AddWithValue("@FontItalic", UserAccount["FontItalic"].ToString());
+                        command.Parameters.AddWithValue("@MouseOver", UserAccount["MouseOver"].ToString());
+                        command.Parameters.AddWithValue("@FontName", UserAccount["FontName"].ToString());
+                        command.Parameters.AddWithValue("@AccessCode", UserAccount["AccessCode"].ToString());
+                        command.Parameters.AddWithValue("@CanCloseBill", UserAccount["CanCloseBill"].ToString());
+                        command.Parameters.AddWithValue("@CategoriesAssigned", UserAccount["CategoriesAssigned"].ToString());
+                        command.Parameters.AddWithValue("@MSRCOde", UserAccount["MSRCOde"].ToString());
+                        command.Parameters.AddWithValue("@Discount", UserAccount["Discount"].ToString());
+                        command.Parameters.AddWithValue("@Rooms", UserAccount["Rooms"].ToString());
                         command.Parameters.AddWithValue("@SyncDirection", "None");
-                        command.Parameters.AddWithValue("@ClientID", ExistingSale["ClientID"].ToString());
+                        command.Parameters.AddWithValue("@ClientID", UserAccount["ClientID"].ToString());
 
                         command.CommandType = CommandType.Text;
 
@@ -437,7 +437,7 @@ namespace HazelWebAccessService
                         {
                             // The inlined SQL text is built here, but the command below is run
                             // with its own parameters.
-                            var firstQueryStringReplacement = ConvertCommandParamatersToLiteralValues(command).Replace("'Sig,", "',");
+                            var insertSql = ConvertCommandParamatersToLiteralValues(command).Replace("'Sig,", "',");
 
                             // The insert runs on a new cloud connection for each account. If it
                             // throws, control goes to the catch, so the local flag below stays
@@ -464,15 +464,15 @@ namespace HazelWebAccessService
 
                             if (result != "Success")
                             {
-                                WriteLog(" SyncHazelUsers The sql error that caused the exception is for user " + ExistingSale["User Name"].ToString());
+                                WriteLog(" SyncHazelUsers The sql error that caused the exception is for user " + UserAccount["User Name"].ToString());
                                 continue;
                             }
 
 
                             // The local flag is cleared by user name only, so the account is not
                             // uploaded again until something flags it 'UP'.
-                            string result2 = ExcecuteSQLQuery("Update exk set SyncDirection  = 'None' where [User Name] = '" + EscapeSqlText(ExistingSale["User Name"].ToString()) + "'", false, "Chess", local_ConnectionString);
-                            WriteLog(" SyncHazelUsers Successfully synched User" + ExistingSale["User Name"].ToString());
+                            string result2 = ExcecuteSQLQuery("Update exk set SyncDirection  = 'None' where [User Name] = '" + EscapeSqlText(UserAccount["User Name"].ToString()) + "'", false, "Chess", local_ConnectionString);
+                            WriteLog(" SyncHazelUsers Successfully synched User" + UserAccount["User Name"].ToString());
 
 
 
@@ -557,21 +557,21 @@ namespace HazelWebAccessService
                 {
 
                     // clean up the data to be inserted 
-                    foreach (DataRow ExistingSale in dt.Rows)
+                    foreach (DataRow Customer in dt.Rows)
                     {
                         // The customer is removed from the cloud by CustomerId and ClientID before
                         // it is reinserted, so each customer keeps a single cloud row.
-                        string Step1 =
-                             "delete from [Customers] where [CustomerId] = '" + EscapeSqlText(ExistingSale["CustomerId"].ToString()) +
+                        string DeleteStatement =
+                             "delete from [Customers] where [CustomerId] = '" + EscapeSqlText(Customer["CustomerId"].ToString()) +
                                   "' and ClientID = '" + EscapeSqlText(CId) + "' ";
 
-                        ExcecuteSQLQuery(Step1, false, "Hazel", ConnectionStringCloud);
+                        ExcecuteSQLQuery(DeleteStatement, false, "Hazel", ConnectionStringCloud);
 
                     }
 
 
                     // insert the new data into the cloud
-                    foreach (DataRow ExistingSale in dt.Rows)
+                    foreach (DataRow Customer in dt.Rows)
                     {
 
                         // IDENTITY_INSERT is switched on so the cloud row keeps the local
@@ -580,44 +580,44 @@ namespace HazelWebAccessService
                         SqlCommand command = new SqlCommand(@"SET IDENTITY_INSERT Customers ON;INSERT INTO [dbo].[Customers](CustomerId, [CustomerName],[CustomerAddress],[Balance],[Mobile],[Email],[DateBroughtFwd],[BalBroughtFwd],[Nationality],[IdentificationNumber],[Company],[Profession],[BillingInstructions],[ArrivalDate],[DepartureDate],[Destination],[Comments],[SalesPerson],[UserName],[DateOfEntry],[CreditLimit],[PostalCode],[Town],[BirthDay],[Anniversary],[AdvanceCredit],[FirstName],[ClientID],[SyncDirection],[BranchDetails],[UseWholeSalePrice])     VALUES(@CustomerId, @CustomerName,@CustomerAddress,@Balance,@Mobile,@Email,@DateBroughtFwd,@BalBroughtFwd,@Nationality,@IdentificationNumber,@Company,@Profession,@BillingInstructions,@ArrivalDate,@DepartureDate,@Destination,@Comments,@SalesPerson,@UserName,@DateOfEntry,@CreditLimit,@PostalCode,@Town,@BirthDay,@Anniversary,@AdvanceCredit,@FirstName,@ClientID,@SyncDirection,@BranchDetails,@UseWholeSalePrice)");
 
 
-                        command.Parameters.AddWithValue("@CustomerId", ExistingSale["CustomerId"].ToString());
-                        command.Parameters.AddWithValue("@CustomerName", ExistingSale["CustomerName"].ToString());
-                        command.Parameters.AddWithValue("@CustomerAddress", ExistingSale["CustomerAddress"].ToString());
-                        command.Parameters.AddWithValue("@Balance", ExistingSale["Balance"].ToString());
-                        command.Parameters.AddWithValue("@Mobile", ExistingSale["Mobile"].ToString());
-                        command.Parameters.AddWithValue("@PostalCode", ExistingSale["PostalCode"].ToString());
-                        command.Parameters.AddWithValue("@Email", ExistingSale["Email"].ToString());
-                        command.Parameters.AddWithValue("@DateBroughtFwd", ExistingSale["DateBroughtFwd"].ToString());
-                        command.Parameters.AddWithValue("@BalBroughtFwd", ExistingSale["BalBroughtFwd"].ToString());
-                        command.Parameters.AddWithValue("@Nationality", ExistingSale["Nationality"].ToString());
-                        command.Parameters.AddWithValue("@IdentificationNumber", ExistingSale["IdentificationNumber"].ToString());
-                        command.Parameters.AddWithValue("@Company", ExistingSale["Company"].ToString());
-                        command.Parameters.AddWithValue("@Profession", ExistingSale["Profession"].ToString());
-                        command.Parameters.AddWithValue("@BillingInstructions", ExistingSale["BillingInstructions"].ToString());
-                        command.Parameters.AddWithValue("@ArrivalDate", ExistingSale["ArrivalDate"].ToString());
-                        command.Parameters.AddWithValue("@DepartureDate", ExistingSale["DepartureDate"].ToString());
-                        command.Parameters.AddWithValue("@Destination", ExistingSale["Destination"].ToString());
-                        command.Parameters.AddWithValue("@Comments", ExistingSale["Comments"].ToString());
-                        command.Parameters.AddWithValue("@SalesPerson", ExistingSale["SalesPerson"].ToString());
-                        command.Parameters.AddWithValue("@UserName", ExistingSale["UserName"].ToString());
-                        command.Parameters.AddWithValue("@DateOfEntry", ExistingSale["DateOfEntry"].ToString());
-                        command.Parameters.AddWithValue("@CreditLimit", ExistingSale["CreditLimit"].ToString());
-                        command.Parameters.AddWithValue("@Town", ExistingSale["Town"].ToString());
-                        command.Parameters.AddWithValue("@BirthDay", ExistingSale["BirthDay"].ToString());
-                        command.Parameters.AddWithValue("@Anniversary", ExistingSale["Anniversary"].ToString());
-                        command.Parameters.AddWithValue("@AdvanceCredit", ExistingSale["AdvanceCredit"].ToString());
-                        command.Parameters.AddWithValue("@FirstName", ExistingSale["FirstName"].ToString());
-                        command.Parameters.AddWithValue("@ClientID", ExistingSale["ClientID"].ToString());
+                        command.Parameters.AddWithValue("@CustomerId", Customer["CustomerId"].ToString());
+                        command.Parameters.AddWithValue("@CustomerName", Customer["CustomerName"].ToString());
+                        command.Parameters.AddWithValue("@CustomerAddress", Customer["CustomerAddress"].ToString());
+                        command.Parameters.AddWithValue("@Balance", Customer["Balance"].ToString());
+                        command.Parameters.AddWithValue("@Mobile", Customer["Mobile"].ToString());
+                        command.Parameters.AddWithValue("@PostalCode", Customer["PostalCode"].ToString());
+                        command.Parameters.AddWithValue("@Email", Customer["Email"].ToString());
+                        command.Parameters.AddWithValue("@DateBroughtFwd", Customer["DateBroughtFwd"].ToString());
+                        command.Parameters.AddWithValue("@BalBroughtFwd", Customer["BalBroughtFwd"].ToString());
+                        command.Parameters.AddWithValue("@Nationality", Customer["Nationality"].ToString());
+                        command.Parameters.AddWithValue("@IdentificationNumber", Customer["IdentificationNumber"].ToString());
+                        command.Parameters.AddWithValue("@Company", Customer["Company"].ToString());
+                        command.Parameters.AddWithValue("@Profession", Customer["Profession"].ToString());
+                        command.Parameters.AddWithValue("@BillingInstructions", Customer["BillingInstructions"].ToString());
+                        command.Parameters.AddWithValue("@ArrivalDate", Customer["ArrivalDate"].ToString());
+                        command.Parameters.AddWithValue("@DepartureDate", Customer["DepartureDate"].ToString());
+                        command.Parameters.AddWithValue("@Destination", Customer["Destination"].ToString());
+                        command.Parameters.AddWithValue("@Comments", Customer["Comments"].ToString());
+                        command.Parameters.AddWithValue("@SalesPerson", Customer["SalesPerson"].ToString());
+                        command.Parameters.AddWithValue("@UserName", Customer["UserName"].ToString());
+                        command.Parameters.AddWithValue("@DateOfEntry", Customer["DateOfEntry"].ToString());
+                        command.Parameters.AddWithValue("@CreditLimit", Customer["CreditLimit"].ToString());
+                        command.Parameters.AddWithValue("@Town", Customer["Town"].ToString());
+                        command.Parameters.AddWithValue("@BirthDay", Customer["BirthDay"].ToString());
+                        command.Parameters.AddWithValue("@Anniversary", Customer["Anniversary"].ToString());
+                        command.Parameters.AddWithValue("@AdvanceCredit", Customer["AdvanceCredit"].ToString());
+                        command.Parameters.AddWithValue("@FirstName", Customer["FirstName"].ToString());
+                        command.Parameters.AddWithValue("@ClientID", Customer["ClientID"].ToString());
                         command.Parameters.AddWithValue("@SyncDirection", "None");
-                        command.Parameters.AddWithValue("@BranchDetails", ExistingSale["BranchDetails"].ToString());
-                        command.Parameters.AddWithValue("@UseWholeSalePrice", ExistingSale["UseWholeSalePrice"].ToString());
+                        command.Parameters.AddWithValue("@BranchDetails", Customer["BranchDetails"].ToString());
+                        command.Parameters.AddWithValue("@UseWholeSalePrice", Customer["UseWholeSalePrice"].ToString());
 
 
                         command.CommandType = CommandType.Text;
 
                         try
                         {
-                            var firstQueryStringReplacement = ConvertCommandParamatersToLiteralValues(command).Replace("'Sig,", "',");
+                            var insertSql = ConvertCommandParamatersToLiteralValues(command).Replace("'Sig,", "',");
 
                             // A failure to open the connection or run the insert throws into the
                             // catch below, which leaves the customer flagged 'UP'.
@@ -640,15 +640,15 @@ namespace HazelWebAccessService
 
                             if (result != "Success")
                             {
-                                WriteLog(" SyncHazelCustomers The sql error that caused the exception is \n" + firstQueryStringReplacement);
+                                WriteLog(" SyncHazelCustomers The sql error that caused the exception is \n" + insertSql);
                                 continue;
                             }
 
 
                             // After a successful insert, the local customer row is marked 'None'
                             // by CustomerID.
-                            string result2 = ExcecuteSQLQuery("Update Customers set SyncDirection  = 'None' where [CustomerID] = '" + EscapeSqlText(ExistingSale["CustomerID"].ToString()) + "'", false, "Chess", local_ConnectionString);
-                            WriteLog(" SyncHazelCustomers Successfully synched Customer " + ExistingSale["CustomerName"].ToString());
+                            string result2 = ExcecuteSQLQuery("Update Customers set SyncDirection  = 'None' where [CustomerID] = '" + EscapeSqlText(Customer["CustomerID"].ToString()) + "'", false, "Chess", local_ConnectionString);
+                            WriteLog(" SyncHazelCustomers Successfully synched Customer " + Customer["CustomerName"].ToString());
 
 
 
