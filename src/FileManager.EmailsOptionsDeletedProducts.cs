@@ -88,19 +88,15 @@ namespace HazelWebAccessService
                         return;
                     }
 
-                    var FROM = SMTPEmailAddress;
-                    var FROMPASSWORD = SMTPPassword;
-                    var smtpSvr = SMTPServer;
-
                     // SSL is always on and the default Windows credentials are not used. The port
                     // must be a whole number, or the outer catch ends the run before any e-mail is
                     // sent.
-                    var smtp = new SmtpClient(smtpSvr)
+                    var smtp = new SmtpClient(SMTPServer)
                     {
                         Port = int.Parse(SMTPPort),
                         DeliveryMethod = SmtpDeliveryMethod.Network,
                         UseDefaultCredentials = false,
-                        Credentials = new NetworkCredential(FROM, FROMPASSWORD),
+                        Credentials = new NetworkCredential(SMTPEmailAddress, SMTPPassword),
                         EnableSsl = true
                     };
 
@@ -330,7 +326,7 @@ namespace HazelWebAccessService
                         // DateSent is written as text with a month abbreviation, for example
                         // "2024/Mar/05 14:30:00", in English whatever the current culture. Quotes
                         // in the ID are doubled because it is joined straight into the SQL.
-                        var s = PriberexDs.ExcecuteQuery(
+                        PriberexDs.ExcecuteQuery(
                             "Update Email set Status  = 'Sent',DateSent = '" + DateTime.Now.ToString("yyyy/MMM/dd HH:mm:ss", CultureInfo.InvariantCulture) + "', Mode  = 'Service' where Id  = '" + emailID.Replace("'", "''") + "'", false, "Service",
                             localHazelConnection);
                         message.Dispose();
@@ -368,10 +364,10 @@ namespace HazelWebAccessService
                 if (lvClientID == null) return "";
                 if (lvClientID == "") return "";
 
-                var dr = new DataServer();
+                var ds = new DataServer();
 
                 var sql2 = "SELECT * FROM Options with(nolock) WHERE   ClientID = '" + lvClientID.Replace("'", "''") + "' and SyncDirection ='UP'";
-                var dtOptionsData = dr.FillDataTable(sql2, localHazelConnection);
+                var dtOptionsData = ds.FillDataTable(sql2, localHazelConnection);
                 var i = 0;
                 var RecordCount = dtOptionsData.Rows.Count;
 
@@ -437,24 +433,23 @@ namespace HazelWebAccessService
                         cmdOwn.Parameters.AddWithValue("@Notification_Message", row["Notification_Message"].ToString());
                         cmdOwn.Parameters.AddWithValue("@DefaultPrinterName", row["DefaultPrinterName"].ToString());
                         cmdOwn.Parameters.AddWithValue("@UserName", row["UserName"].ToString());
-                        var localCon2 = new SqlConnection(localHazelConnection);
-                        localCon2.Open();
+                        var localCon = new SqlConnection(localHazelConnection);
+                        localCon.Open();
                         // The picture is always read from the first local Options row for the
                         // client, not from the row being synced. It is saved as a JPEG named with
                         // a new GUID under C:\Hazel, which must already exist, and the file is
                         // deleted once it has been read.
-                        var cmd12 = new SqlCommand("select Pic from Options where ClientID = '" + lvClientID.Replace("'", "''") + "'", localCon2);
+                        var picCommand = new SqlCommand("select Pic from Options where ClientID = '" + lvClientID.Replace("'", "''") + "'", localCon);
                         var filePath = "C:\\Hazel\\" + Guid.NewGuid() + ".jpg";
                         Bitmap bmp = null;
-                        using (var dataReader = cmd12.ExecuteReader())
+                        using (var dataReader = picCommand.ExecuteReader())
                         {
                             if (dataReader.Read())
                             {
                                 var dataImage = dataReader["Pic"] as byte[];
-                                var imageData = dataImage == null ? null : dataImage;
-                                if (imageData != null)
+                                if (dataImage != null)
                                 {
-                                    using (var ms = new MemoryStream(imageData))
+                                    using (var ms = new MemoryStream(dataImage))
                                     {
                                         bmp = new Bitmap(ms);
                                         bmp.Save(filePath);
@@ -463,7 +458,7 @@ namespace HazelWebAccessService
                                 }
                             }
                         }
-                        localCon2.Close();
+                        localCon.Close();
                         // When there is no picture, or it could not be saved, the file is missing
                         // and ReadAllBytes throws. The row is then inserted in the cloud with no
                         // picture.
@@ -519,14 +514,13 @@ namespace HazelWebAccessService
 
                         try
                         {
-                            var remoteHazelConnection = cloudHazelConnection;
                             // The command is turned into literal SQL only so that it can be logged
                             // if the insert fails. It is never run itself.
                             var condensedCommand = ConvertCommandParamatersToLiteralValues(cmdOwn);
 
                             condensedCommand = condensedCommand.Replace("'Sig,", "',");
                             SqlConnection con;
-                            SqlDataReader cmd;
+                            SqlDataReader reader;
                             string res;
 
                             // The insert is run with ExecuteReader on a new cloud connection. res
@@ -534,10 +528,10 @@ namespace HazelWebAccessService
                             // a failed insert shows up as an exception in the catch below.
                             while (true)
                             {
-                                con = new SqlConnection(remoteHazelConnection);
+                                con = new SqlConnection(cloudHazelConnection);
                                 con.Open();
                                 cmdOwn.Connection = con;
-                                cmd = cmdOwn.ExecuteReader();
+                                reader = cmdOwn.ExecuteReader();
 
                                 res = "Success";
                                 if (res.Contains("timeout") || res.Contains("This may have occured because all pooled connections were in use and max pool size was reached"))
@@ -548,7 +542,7 @@ namespace HazelWebAccessService
 
                                 break;
                             }
-                            cmd.Close();
+                            reader.Close();
                             con.Close();
                             if (res != "Success")
                             {
@@ -559,7 +553,7 @@ namespace HazelWebAccessService
                             {
                                 // Sets SyncDirection to 'None' on every local Options row, not
                                 // only this client's, once an insert succeeds.
-                                var resp = ExcecuteSQLQuery("Update Options set SyncDirection  = 'None'",
+                                ExcecuteSQLQuery("Update Options set SyncDirection  = 'None'",
                                     false, "Chess", localHazelConnection);
                             }
                         }

@@ -47,8 +47,7 @@ namespace HazelWebAccessService
             // must pass fixed names.
             oCmd.CommandText = "Select top 1 " + ColumnName + " from " + TableName + " where " + ColumnName + "=@ValueToCheck";
             oCmd.Parameters.AddWithValue("@ValueToCheck", ValueToCheck);
-            var cmd = oCmd;
-            var DTResult = this.GetDataTableFromCommand(cmd, ConnectionString);
+            var DTResult = GetDataTableFromCommand(oCmd, ConnectionString);
 
             // An empty result means no match was found. Because of "top 1", duplicate matches
             // still count as one.
@@ -128,11 +127,11 @@ UPDATE Inventory SET ClientID = (SELECT top 1 ClientID FROM Options WHERE Client
                         foreach (DataRow row in dtInventoryData.Rows)
                         {
                             //insert an ID while syncing to cloud
-                            string sqlUpdate1 = @"INSERT INTO [dbo].[Inventory](ID,[ProductId],[TransactionDate],[QtyReceived],[QtySold],[Supplier],[EntryMethod],[ReceivedBy],[Comments],[UserName],[Complete],[InvoiceNo],[UnitPrice],[ComputerName],[ClientID],[DiscountedUnitPrice],[PercentageDiscount],[VAT],[SyncDirection])
+                            string sqlInsert = @"INSERT INTO [dbo].[Inventory](ID,[ProductId],[TransactionDate],[QtyReceived],[QtySold],[Supplier],[EntryMethod],[ReceivedBy],[Comments],[UserName],[Complete],[InvoiceNo],[UnitPrice],[ComputerName],[ClientID],[DiscountedUnitPrice],[PercentageDiscount],[VAT],[SyncDirection])
                                                 values (@ID,@ProductId,@TransactionDate,@QtyReceived,@QtySold,@Supplier,@EntryMethod,@ReceivedBy,@Comments,@UserName,@Complete,@InvoiceNo,@UnitPrice,@ComputerName,@ClientID,@DiscountedUnitPrice,@PercentageDiscount,@VAT,@SyncDirection)";
                             SqlConnection sqlConn = new SqlConnection(cloudHazelConnection);
                             sqlConn.Open();
-                            SqlCommand cmd1 = new SqlCommand(sqlUpdate1, sqlConn);
+                            SqlCommand cmd1 = new SqlCommand(sqlInsert, sqlConn);
                             string ProductId = row["ProductID"].ToString();
                             cmd1.Parameters.AddWithValue("@ProductId", row["ProductID"].ToString());
                             DateTime DTDate = DateTime.Parse(row["TransactionDate"].ToString());

@@ -69,12 +69,11 @@ namespace HazelWebAccessService
             try
             {
                 DataServer objDataServer = new DataServer();
-                DataTable dtblTerminals = new DataTable();
-                dtblTerminals = objDataServer.FillDataTable(sql, ConnectionString);
+                DataTable dtblOptions = objDataServer.FillDataTable(sql, ConnectionString);
 
-                if (dtblTerminals.Rows.Count > 0)
+                if (dtblOptions.Rows.Count > 0)
                 {
-                    return dtblTerminals.Rows[0]["ClientID"].ToString();
+                    return dtblOptions.Rows[0]["ClientID"].ToString();
                 }
 
                 return "";

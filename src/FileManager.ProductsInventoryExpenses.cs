@@ -131,7 +131,7 @@ namespace HazelWebAccessService
                         {
                             if (reader.Read())
                             {
-                                byte[] picData = reader["Pic"] as byte[] ?? null;
+                                byte[] picData = reader["Pic"] as byte[];
                                 if (picData != null)
                                 {
                                     using (var ms = new MemoryStream(picData))
@@ -204,7 +204,7 @@ namespace HazelWebAccessService
                                 continue;
                             }
                             string sqlupd1 = "Update Product set SyncDirection  = 'None' where ProductID = '" + row["ProductId"].ToString().Replace("'", "''") + "'";
-                            string result = ExcecuteSQLQuery(sqlupd1, false, "Chess", localHazelConnection);
+                            ExcecuteSQLQuery(sqlupd1, false, "Chess", localHazelConnection);
 
                             currentRecord++;
                             int percentComplete = (int)Math.Round((double)(100 * currentRecord) / RecordCount);
@@ -306,11 +306,11 @@ namespace HazelWebAccessService
                     foreach (DataRow row in dtInventoryData.Rows)
                     {
 
-                        string sqlUpdate1 = @"INSERT INTO [dbo].[Inventory]([ProductId],[TransactionDate],[QtyReceived],[QtySold],[Supplier],[EntryMethod],[ReceivedBy],[Comments],[UserName],[Complete],[InvoiceNo],[UnitPrice],[ComputerName],[ClientID],[DiscountedUnitPrice],[PercentageDiscount],[VAT],[SyncDirection])
+                        string sqlInsert = @"INSERT INTO [dbo].[Inventory]([ProductId],[TransactionDate],[QtyReceived],[QtySold],[Supplier],[EntryMethod],[ReceivedBy],[Comments],[UserName],[Complete],[InvoiceNo],[UnitPrice],[ComputerName],[ClientID],[DiscountedUnitPrice],[PercentageDiscount],[VAT],[SyncDirection])
                                                 Values (@ProductId,@TransactionDate,@QtyReceived,@QtySold,@Supplier,@EntryMethod,@ReceivedBy,@Comments,@UserName,@Complete,@InvoiceNo,@UnitPrice,@ComputerName,@ClientID,@DiscountedUnitPrice,@PercentageDiscount,@VAT,@SyncDirection)";
                         SqlConnection sqlConn = new SqlConnection(localHazelConnection);
                         sqlConn.Open();
-                        SqlCommand cmd1 = new SqlCommand(sqlUpdate1, sqlConn);
+                        SqlCommand cmd1 = new SqlCommand(sqlInsert, sqlConn);
                         string ProductId = row["ProductID"].ToString();
                         cmd1.Parameters.AddWithValue("@ProductId", row["ProductID"].ToString());
                         DateTime DTDate = DateTime.Parse(row["TransactionDate"].ToString());

@@ -262,7 +262,7 @@ namespace HazelWebAccessService
                             // of that invoice failed in this run.
                             if (failedInvoices.Contains(dataRow["InvoiceNo"].ToString())) continue;
                             string theQuery = "Update SIVoidDetails set SyncDirection  = 'None' where [InvoiceNo] = '" + EscapeSqlText(dataRow["InvoiceNo"].ToString()) +"'";
-                            string result2 = ExcecuteSQLQuery(theQuery, false, "Chess", local_ConnectionString);
+                            ExcecuteSQLQuery(theQuery, false, "Chess", local_ConnectionString);
 
                         }
 
@@ -471,7 +471,7 @@ namespace HazelWebAccessService
 
                             // The local flag is cleared by user name only, so the account is not
                             // uploaded again until something flags it 'UP'.
-                            string result2 = ExcecuteSQLQuery("Update exk set SyncDirection  = 'None' where [User Name] = '" + EscapeSqlText(UserAccount["User Name"].ToString()) + "'", false, "Chess", local_ConnectionString);
+                            ExcecuteSQLQuery("Update exk set SyncDirection  = 'None' where [User Name] = '" + EscapeSqlText(UserAccount["User Name"].ToString()) + "'", false, "Chess", local_ConnectionString);
                             WriteLog(" SyncHazelUsers Successfully synched User" + UserAccount["User Name"].ToString());
 
 
@@ -647,7 +647,7 @@ namespace HazelWebAccessService
 
                             // After a successful insert, the local customer row is marked 'None'
                             // by CustomerID.
-                            string result2 = ExcecuteSQLQuery("Update Customers set SyncDirection  = 'None' where [CustomerID] = '" + EscapeSqlText(Customer["CustomerID"].ToString()) + "'", false, "Chess", local_ConnectionString);
+                            ExcecuteSQLQuery("Update Customers set SyncDirection  = 'None' where [CustomerID] = '" + EscapeSqlText(Customer["CustomerID"].ToString()) + "'", false, "Chess", local_ConnectionString);
                             WriteLog(" SyncHazelCustomers Successfully synched Customer " + Customer["CustomerName"].ToString());
 
 
