@@ -324,17 +324,17 @@ namespace HazelWebAccessService
                     int rec = 0;
                     StringBuilder sb = new StringBuilder();
 
-                    string MaxInvoiceNo = "";
+                    string CloudInvoiceNo = "";
                     string invoiceNo = "";
                     foreach (DataRow dr in dtblInvoice.Rows)
                     {
-                        MaxInvoiceNo = dr["InvoiceNo"].ToString();
-                        invoiceNo = MaxInvoiceNo;
-                        WriteLog(" SyncHazelInvoicesDown InvoiceNo = " + MaxInvoiceNo);
+                        CloudInvoiceNo = dr["InvoiceNo"].ToString();
+                        invoiceNo = CloudInvoiceNo;
+                        WriteLog(" SyncHazelInvoicesDown InvoiceNo = " + CloudInvoiceNo);
                         //Check for the Invoice No
-                        sql = @"Select * from [Invoice] where InvoiceNo = '" + SqlSafe(MaxInvoiceNo) + "'";
-                        DataTable MaxInvoiceNoTable = objDataServer.FillDataTable(sql, ConnectionString);
-                        if (MaxInvoiceNoTable.Rows.Count > 0)
+                        sql = @"Select * from [Invoice] where InvoiceNo = '" + SqlSafe(CloudInvoiceNo) + "'";
+                        DataTable ExistingInvoiceTable = objDataServer.FillDataTable(sql, ConnectionString);
+                        if (ExistingInvoiceTable.Rows.Count > 0)
                         {
                             WriteLog(" SynchazelInvoicesDown Getting MaxInvoiceNo from Invoice");
                             //Get New Invoice No
