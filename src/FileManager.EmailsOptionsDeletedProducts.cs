@@ -152,18 +152,13 @@ namespace HazelWebAccessService
                         }
                         if (ToCC != "")
                         {
-                            var ccs = ToCC.Split(';');
-                            var iii = 0;
-                            foreach (var email in ccs)
+                            foreach (var cc in ToCC.Split(';'))
                             {
-                                var cc = ToCC.Split(';')[iii];
-
                                 if (cc != "")
                                 {
                                     var CCAddress = new MailAddress(cc, cc);
                                     message.CC.Add(CCAddress);
                                 }
-                                iii = iii + 1;
                             }
                         }
                         // Each of the twelve attachment columns is handled on its own. A path that
